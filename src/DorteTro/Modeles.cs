@@ -1,0 +1,25 @@
+using System;
+using DorteTro;
+
+namespace DorteTro
+{
+    // =====================================================================
+    //  Exceptions
+    // =====================================================================
+    public class ErreurCoffre : Exception
+    {
+        public ErreurCoffre(string m) : base(m) { }
+    }
+    public class TentativeBloquee : ErreurCoffre
+    {
+        public TimeSpan Restant;
+        /// <summary>
+        /// Shown wait is rounded up and at least 1 s, e.g. 0.2 s shows 1 s and 4.1 s shows 5 s.
+        /// </summary>
+        public TentativeBloquee(TimeSpan t)
+            : base(Textes.T("Trop de tentatives échouées. Réessayez dans ") + Math.Max(1, (int)Math.Ceiling(t.TotalSeconds)) + " s.")
+        {
+            Restant = t;
+        }
+    }
+}
