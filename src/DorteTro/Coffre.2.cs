@@ -349,7 +349,7 @@ namespace DorteTro
         {
             // A trailing backslash is trimmed so "C:\A\" and "C:\A" compare equal. A drive root
             // becomes "C:".
-            return Path.GetFullPath(chemin).TrimEnd('\\');
+            return Path.GetFullPath(chemin).TrimEnd(Path.DirectorySeparatorChar);
         }
 
         /// <summary>
@@ -365,7 +365,7 @@ namespace DorteTro
                 throw new ErreurCoffre(Textes.T("Ce fichier est déjà un coffre."));
             }
             // After trimming, a drive root equals its trimmed root, such as "C:".
-            if (String.Equals(Path.GetPathRoot(n).TrimEnd('\\'), n, StringComparison.OrdinalIgnoreCase))
+            if (String.Equals(Path.GetPathRoot(n).TrimEnd(Path.DirectorySeparatorChar), n, StringComparison.OrdinalIgnoreCase))
             {
                 throw new ErreurCoffre(Textes.T("Impossible de verrouiller un disque entier."));
             }
@@ -525,7 +525,7 @@ namespace DorteTro
         /// <summary>
         /// Verrouille un dossier ou un fichier.
         /// </summary>
-        public static Resultat Verrouiller(string chemin, CleVerrou cle, Options opt, Progression prog)
+        public static Resultat Verrouiller(string chemin, CleVerrou cle, Options opt = null, Progression prog = null)
         {
             if (opt == null)
             {
@@ -914,7 +914,7 @@ namespace DorteTro
         // Déverrouillage
         // ===================================================================
 
-        public static Resultat Deverrouiller(string conteneur, CleOuverture cle, string destination, Progression prog)
+        public static Resultat Deverrouiller(string conteneur, CleOuverture cle, string destination = null, Progression prog = null)
         {
             if (prog == null)
             {
@@ -1084,7 +1084,7 @@ namespace DorteTro
                 string p = Path.GetFullPath(Path.Combine(racine, rel));
                 // Resolves the full path and requires it to stay under the temporary folder, as a
                 // second barrier after VerifierRelatif.
-                if (!p.StartsWith(racine + "\\", StringComparison.OrdinalIgnoreCase))
+                if (!p.StartsWith(racine + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new ErreurCoffre(Textes.T("Chemin invalide dans le coffre (refusé par sécurité)."));
                 }

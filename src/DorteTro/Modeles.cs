@@ -22,4 +22,11 @@ namespace DorteTro
             Restant = t;
         }
     }
+    public class MotDePasseIncorrect : ErreurCoffre
+    {
+        public MotDePasseIncorrect() : base(Textes.T("Mot de passe incorrect.")) { }
+    }
+
+    /* Avancement d'une opération : fraction de 0 à 1 et ligne d'état. */
+    public delegate void Progression(double fraction, string texte);
 }
