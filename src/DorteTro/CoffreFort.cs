@@ -28,7 +28,7 @@ namespace DorteTro
         public static ReglagesPublics Publics = new ReglagesPublics();
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
-        public static void Initialiser(string dossier)
+        public static void Initialiser(string dossier = null)
         {
             // A null argument keeps the default folder under LocalApplicationData.
             if (dossier != null) Dossier = dossier;
@@ -442,7 +442,7 @@ namespace DorteTro
             Enregistrer();
         }
 
-        public static bool ConnecterQuestions(string[] reponses)
+        public static bool ConnecterQuestions(params string[] reponses)
         {
             Durcissement.ExigerEnvironnementSain();
             VerifierBlocage();
@@ -702,7 +702,7 @@ namespace DorteTro
 
         public static event Action Change;
 
-        public static void Journaliser(string action, string cible, string detail, bool echec = false)
+        public static void Journaliser(string action, string cible, string detail = "", bool echec = false)
         {
             // Sans session ouverte, la trace est mise en attente dans l'état de sécurité
             // et rejoint le journal à la prochaine connexion.

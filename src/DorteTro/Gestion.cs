@@ -77,7 +77,7 @@ namespace DorteTro
         private static readonly object operation = new object();
 
         /// <summary>Protège un fichier ou un dossier : il ne sera plus accessible comme avant.</summary>
-        public static ElementProtege Proteger(string chemin, OptionsProtection o, Progression prog)
+        public static ElementProtege Proteger(string chemin, OptionsProtection o, Progression prog = null)
         {
             // The operation lock is re-entrant for the same thread, so a locked action may call
             // another public action. RetirerSousVerrou calls Ouvrir and ReverrouillerPropre calls
@@ -153,7 +153,7 @@ namespace DorteTro
             if (c != null) { Crypto.Effacer(c.Maitre); Crypto.Effacer(c.Propre); Crypto.Effacer(c.Secours); }
         }
 
-        public static void Ouvrir(ElementProtege e, string mdpPropre, Progression prog)
+        public static void Ouvrir(ElementProtege e, string mdpPropre = null, Progression prog = null)
         {
             lock (operation) OuvrirSousVerrou(e, mdpPropre, prog);
         }
@@ -253,7 +253,7 @@ namespace DorteTro
                 try { Lecteurs.Monter(e); } catch (Exception ex) { CoffreFort.Journaliser("Lecteur non affiché", e.Nom, ex.Message, true); }
         }
 
-        public static void Reverrouiller(ElementProtege e, Progression prog, string raison = null)
+        public static void Reverrouiller(ElementProtege e, Progression prog = null, string raison = null)
         {
             lock (operation) ReverrouillerSousVerrou(e, prog, raison);
         }
@@ -369,7 +369,7 @@ namespace DorteTro
         }
 
         /// <summary>Reverrouille un élément à mot de passe propre dont la clé n'est plus en mémoire.</summary>
-        public static void ReverrouillerPropre(ElementProtege e, string mdp, Progression prog)
+        public static void ReverrouillerPropre(ElementProtege e, string mdp, Progression prog = null)
         {
             // The password is checked against the container before it is stored, so a wrong one
             // never replaces a key in memory.
@@ -401,7 +401,7 @@ namespace DorteTro
         }
 
         /// <summary>Retire la protection : les fichiers reviennent en clair et le coffre est supprimé.</summary>
-        public static void RetirerProtection(ElementProtege e, string mdpPropre, Progression prog)
+        public static void RetirerProtection(ElementProtege e, string mdpPropre, Progression prog = null)
         {
             lock (operation) RetirerSousVerrou(e, mdpPropre, prog);
         }

@@ -55,7 +55,7 @@ namespace DorteTro
 
         /// <summary>Crée un lecteur chiffré : un dossier dans le coffre, qui sera monté
         /// comme un disque au verrouillage.</summary>
-        public static ElementProtege Creer(string nom, string lettre, Progression prog)
+        public static ElementProtege Creer(string nom, string lettre, Progression prog = null)
         {
             if (!CoffreFort.Connecte) throw new ErreurCoffre(Textes.T("Connectez-vous d'abord."));
             nom = (nom ?? "").Trim();

@@ -19,6 +19,13 @@ namespace DorteTro
 
         private static int ok, ko;
 
+        // Vérifie qu'une action lève une exception du type attendu (ou d'un type dérivé)
+        private static void Leve<T>(Action a, string nom) where T : Exception
+        {
+            try { a(); V(false, nom + " (aucune erreur)"); }
+            catch (Exception e) { V(e is T, nom + (e is T ? "" : " — " + e.GetType().Name + " : " + e.Message)); }
+        }
+
         private static void V(bool condition, string nom, string detail = null)
         {
             if (condition)

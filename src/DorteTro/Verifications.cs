@@ -26,6 +26,13 @@ namespace DorteTro
 
         private static string H(byte[] b) { return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
 
+        // Vérifie qu'une action lève une exception du type attendu (ou d'un type dérivé)
+        private static void Leve<T>(Action a, string nom) where T : Exception
+        {
+            try { a(); V(false, nom + " (aucune erreur)"); }
+            catch (Exception e) { V(e is T, nom + (e is T ? "" : " — " + e.GetType().Name + " : " + e.Message)); }
+        }
+
         // Empreinte d'un arbre : chemin relatif → contenu, date, attributs
         private static Dictionary<string, string> Empreintes(string dossier)
         {

@@ -72,7 +72,7 @@ namespace DorteTro
 
         /// <summary>Verrouille tout le contenu de la clé dans « Contenu protégé ».</summary>
         public static ElementProtege Verrouiller(string racine, string mdp, string indice,
-                                                 bool copierPortable, Progression prog)
+                                                 bool copierPortable, Progression prog = null)
         {
             if (!CoffreFort.Connecte) throw new ErreurCoffre(Textes.T("Connectez-vous d'abord."));
             // Accepts any path on the drive and reduces it to its root, e.g. "E:\docs" becomes
