@@ -96,7 +96,7 @@ namespace DorteTro
 
         /// <summary>Écriture atomique : tout ou rien. Empêche la corruption du coffre si
         /// l'ordinateur s'éteint ou plante en pleine écriture.</summary>
-        static void EcrireAtomique(string f, byte[] b)
+        internal static void EcrireAtomique(string f, byte[] b)
         {
             lock (Verrou)
             {

@@ -19,7 +19,7 @@ namespace DorteTro
         [DllImport("kernel32.dll")]
         static extern int GetLogicalDrives();
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
-        static extern void SHChangeNotify(int evt, int flags, string a, IntPtr b);
+        internal static extern void SHChangeNotify(int evt, int flags, string a, IntPtr b);
 
         public static string Racine { get { return Path.Combine(CoffreFort.Dossier, "lecteurs"); } }
 
