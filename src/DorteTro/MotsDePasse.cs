@@ -84,7 +84,7 @@ namespace DorteTro
             return new string(mdp);
         }
 
-        static int Hasard(int max)
+        internal static int Hasard(int max)
         {
             // Rejet pour éviter le biais de module.
             uint limite = uint.MaxValue - uint.MaxValue % (uint)max;

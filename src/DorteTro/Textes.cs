@@ -824,6 +824,10 @@ namespace DorteTro
             { "Un programme a envoyé ", "A program sent " },
             { " à SELTARIX Sécurité à votre place. Rien n'a été exécuté.", " to SELTARIX Sécurité on your behalf. Nothing was executed." },
             { "échec(s)", "failure(s)" },
+            { "frappe(s) vue(s) par l'enregistreur sur le bureau normal, ", "keystroke(s) seen by the keylogger on the normal desktop, " },
+            { "sur le bureau sécurisé", "on the secure desktop" },
+            { "protégé", "protected" },
+            { "NON protégé", "NOT protected" },
 
             // --- Double authentification (TOTP) ---
             { "Saisissez le code à 6 chiffres de votre application d'authentification.", "Enter the 6-digit code from your authenticator app." },
