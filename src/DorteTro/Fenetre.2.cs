@@ -557,4 +557,220 @@ namespace DorteTro
             catch { }
         }
     }
+
+    /// <summary>Couches d'expérience (notifications, dépôt), aides de mise en page et travail de fond.</summary>
+    public partial class Fenetre : Window
+    {
+        private StackPanel coucheToasts;
+        private Grid voileDepot;
+        private bool preavisMontre;
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool GetLastInputInfo(ref LASTINPUTINFO i);
+
+        /// <summary>Petite notification en bas à droite ; bulle de la zone de notification quand la
+        /// fenêtre n'est pas visible. <paramref name="secondes"/> = 0 : reste jusqu'à fermeture.</summary>
+        public void Toast(string titre, string texte, string genre = "info", string action = null, Action sur = null, int secondes = 6)
+        {
+            if (Integre)
+            {
+                if (HoteVisible != null && !HoteVisible()) { if (BulleHote != null) BulleHote(titre, texte); return; }
+            }
+            else if (!IsVisible || WindowState == WindowState.Minimized)
+            {
+                if (zoneNotif != null)
+                {
+                    try { zoneNotif.ShowBalloonTip(secondes > 0 ? secondes * 1000 : 10000, titre, texte, genre == "alerte" ? Forms.ToolTipIcon.Warning : Forms.ToolTipIcon.Info); } catch { }
+                    return;
+                }
+            }
+            if (coucheToasts == null) return;
+            Brush couleur = genre == "succes" ? Succes : genre == "alerte" ? AccentTexte : Info;
+            var dp = new DockPanel();
+            var ico = Glyphe(genre == "succes" ? "\uE73E" : genre == "alerte" ? "\uE7BA" : "\uE946", 18, couleur);
+            ico.VerticalAlignment = VerticalAlignment.Top; ico.Margin = new Thickness(0, 2, 12, 0);
+            DockPanel.SetDock(ico, Dock.Left); dp.Children.Add(ico);
+            var carte = new Border
+            {
+                Background = Carte, BorderBrush = Bord, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
+                Padding = new Thickness(14, 12, 10, 12), Margin = new Thickness(0, 10, 0, 0), Width = 380, Child = dp
+            };
+            DispatcherTimer minuterie = null;
+            Action fermer = () => { if (minuterie != null) minuterie.Stop(); coucheToasts.Children.Remove(carte); };
+            var x = Bouton("", "Fantome", fermer, "\uE711");
+            x.VerticalAlignment = VerticalAlignment.Top; x.Padding = new Thickness(6, 4, 6, 4);
+            AutomationNom(x, T("Fermer"));
+            DockPanel.SetDock(x, Dock.Right); dp.Children.Add(x);
+            var corps = new StackPanel();
+            corps.Children.Add(Txt(titre, 14, FontWeights.SemiBold));
+            if (!string.IsNullOrEmpty(texte)) { var t = Txt(texte, 13, FontWeights.Normal, Doux); t.Margin = new Thickness(0, 3, 0, 0); corps.Children.Add(t); }
+            if (action != null && sur != null)
+            {
+                var b = Bouton(action, "Secondaire", () => { fermer(); sur(); });
+                b.HorizontalAlignment = HorizontalAlignment.Left; b.Margin = new Thickness(0, 10, 0, 0); b.Padding = new Thickness(12, 6, 12, 6);
+                corps.Children.Add(b);
+            }
+            dp.Children.Add(corps);
+            coucheToasts.Children.Add(carte);
+            // Pas plus de quatre à la fois : les plus anciennes laissent la place.
+            while (coucheToasts.Children.Count > 4) coucheToasts.Children.RemoveAt(0);
+            if (secondes > 0)
+            {
+                minuterie = new DispatcherTimer { Interval = TimeSpan.FromSeconds(secondes) };
+                minuterie.Tick += (s, e) => fermer();
+                minuterie.Start();
+            }
+        }
+
+        /// <summary>Ajoute à la racine la pile des notifications et le voile de dépôt (à chaque Construire).</summary>
+        private void CouchesExperience()
+        {
+            coucheToasts = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 24, 24) };
+            racine.Children.Add(coucheToasts);
+            voileDepot = new Grid { Visibility = Visibility.Collapsed, IsHitTestVisible = false, Background = new SolidColorBrush(Color.FromArgb(170, 0, 0, 0)) };
+            var cadre = new Border
+            {
+                BorderBrush = Accent, BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(16), Background = Panneau,
+                Padding = new Thickness(40, 30, 40, 30), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
+            };
+            var p = new StackPanel();
+            var g = Glyphe("\uE898", 40, AccentTexte); g.HorizontalAlignment = HorizontalAlignment.Center; p.Children.Add(g);
+            var t1 = Txt(T("Déposez pour sécuriser"), 20, FontWeights.SemiBold); t1.HorizontalAlignment = HorizontalAlignment.Center; t1.Margin = new Thickness(0, 12, 0, 6); p.Children.Add(t1);
+            var t2 = Txt(T("Les dossiers restent à leur place ; un coffre .dortetro déposé sera ouvert."), 13.5, FontWeights.Normal, Doux); t2.TextAlignment = TextAlignment.Center; t2.MaxWidth = 420; p.Children.Add(t2);
+            cadre.Child = p;
+            voileDepot.Children.Add(cadre);
+            racine.Children.Add(voileDepot);
+            // Un glisser qui ressort sans déposer referme aussi le voile.
+            racine.DragLeave += (s, e) => FinDepot();
+        }
+
+        private void SurSurvolDepot(object s, DragEventArgs e)
+        {
+            bool accepte = e.Data.GetDataPresent(DataFormats.FileDrop) && CoffreFort.Connecte && !occupe;
+            e.Effects = accepte ? DragDropEffects.Copy : DragDropEffects.None;
+            if (accepte && voileDepot != null) voileDepot.Visibility = Visibility.Visible;
+            e.Handled = true;
+        }
+
+        private void FinDepot()
+        {
+            if (voileDepot != null) voileDepot.Visibility = Visibility.Collapsed;
+        }
+
+        private void AideRaccourcis()
+        {
+            var p = new StackPanel();
+            p.Children.Add(Txt(T("Raccourcis clavier"), 18, FontWeights.SemiBold));
+            var g = new Grid { Margin = new Thickness(0, 14, 0, 0) };
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(120) });
+            g.ColumnDefinitions.Add(new ColumnDefinition());
+            var lignes = new List<string[]>
+            {
+                new[] { "Ctrl+1…" + Pages.Length, string.Join(", ", Pages.Select(x => T(x[1]))) },
+                new[] { "Ctrl+D", T("Sécuriser un dossier") },
+                new[] { "Ctrl+O", T("Sécuriser un fichier ou ouvrir un coffre") },
+                new[] { "Ctrl+F", T("Rechercher dans le tableau de bord") },
+                new[] { "Ctrl+L", T("Verrouiller la session") },
+                new[] { T("Échap"), T("Fermer la fenêtre en cours") },
+                new[] { "F1", T("Cette aide") }
+            };
+            for (int i = 0; i < lignes.Count; i++)
+            {
+                g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                var k = Txt(lignes[i][0], 13.5, FontWeights.SemiBold); k.Margin = new Thickness(0, 0, 0, 8); Grid.SetRow(k, i); g.Children.Add(k);
+                var v = Txt(lignes[i][1], 13.5, FontWeights.Normal, Doux); Grid.SetRow(v, i); Grid.SetColumn(v, 1); g.Children.Add(v);
+            }
+            p.Children.Add(g);
+            var astuce = Txt(T("Dans l'explorateur : clic droit sur un dossier ou un fichier › « Sécuriser par mot de passe »."), 13, FontWeights.Normal, Doux);
+            astuce.Margin = new Thickness(0, 10, 0, 0); p.Children.Add(astuce);
+            var ok = Bouton(T("Fermer"), "Primaire", Fermer);
+            ok.HorizontalAlignment = HorizontalAlignment.Right; ok.Margin = new Thickness(0, 18, 0, 0); ok.IsDefault = true; ok.IsCancel = true;
+            p.Children.Add(ok);
+            Dialogue(p, 520); ok.Focus();
+        }
+
+        /// <summary>Choix d'un dossier (puis protection) ou de fichiers (protection ou ouverture d'un coffre).</summary>
+        private void ChoisirEtProteger(bool dossier)
+        {
+            if (!CoffreFort.Connecte || occupe) return;
+            if (dossier)
+            {
+                using (var d = new Forms.FolderBrowserDialog { Description = T("Choisissez le dossier à protéger"), ShowNewFolderButton = false })
+                    if (d.ShowDialog() == Forms.DialogResult.OK && !string.IsNullOrEmpty(d.SelectedPath)) DialogueProteger(new[] { d.SelectedPath });
+                return;
+            }
+            var f = new Microsoft.Win32.OpenFileDialog { Title = T("Choisissez le fichier à protéger (ou un coffre .dortetro à ouvrir)"), Multiselect = true, CheckFileExists = true };
+            if (f.ShowDialog() == true && f.FileNames.Length > 0) TraiterChemins(f.FileNames);
+        }
+
+        /// <summary>Titre de section, avec un sous-titre discret s'il n'est pas vide.</summary>
+        private UIElement Titre2(string titre, string sousTitre)
+        {
+            var p = new StackPanel { Margin = new Thickness(0, 0, 0, 6) };
+            p.Children.Add(Txt(titre, 16, FontWeights.SemiBold));
+            if (!string.IsNullOrEmpty(sousTitre)) { var s = Txt(sousTitre, 13, FontWeights.Normal, Doux); s.Margin = new Thickness(0, 2, 0, 0); p.Children.Add(s); }
+            return p;
+        }
+
+        /// <summary>Champ de saisie avec une aide grisée, visible tant qu'il est vide.</summary>
+        private FrameworkElement AvecAide(TextBox champ, string aide)
+        {
+            var g = new Grid();
+            g.Children.Add(champ);
+            var a = new TextBlock { Text = aide, Foreground = Doux, Opacity = .8, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
+            a.Visibility = string.IsNullOrEmpty(champ.Text) ? Visibility.Visible : Visibility.Collapsed;
+            champ.TextChanged += (s, e) => a.Visibility = champ.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+            g.Children.Add(a);
+            return g;
+        }
+
+        /// <summary>Temps restant estimé, à placer après « NN % ».</summary>
+        private string Restant(DateTime debut, double f)
+        {
+            double ecoule = (DateTime.Now - debut).TotalSeconds;
+            if (f <= 0 || ecoule < 2) return "";
+            if (f >= 0.95) return " · " + T("presque terminé");
+            double reste = ecoule * (1 - f) / f;
+            if (reste < 60) return " · " + T("environ ") + Math.Max(1, (int)Math.Ceiling(reste)) + T(" s restantes");
+            return " · " + T("environ ") + (int)Math.Ceiling(reste / 60) + T(" min restantes");
+        }
+
+        /// <summary>Prévient une fois, une minute avant le verrouillage pour inactivité.</summary>
+        private void Preavis()
+        {
+            int limite = CoffreFort.D.Securite.VerrouillageInactiviteMin;
+            double inactif = Inactivite().TotalMinutes;
+            // L'activité reprend : le prochain passage pourra prévenir de nouveau.
+            if (limite <= 0 || inactif < limite - 1) { preavisMontre = false; return; }
+            if (preavisMontre || !CoffreFort.D.Elements.Any(x => x.Deverrouille)) return;
+            preavisMontre = true;
+            Toast(T("Verrouillage dans 1 minute"),
+                  T("Vos éléments ouverts seront reverrouillés. Enregistrez votre travail. ") + T("Bougez la souris ou touchez le clavier pour rester connecté."),
+                  "alerte", T("Verrouiller maintenant"), () => VerrouillerSession(T("manuel")), 0);
+        }
+
+        private void MajZoneNotification()
+        {
+            if (zoneNotif == null || CoffreFort.D == null) return;
+            int n = CoffreFort.D.Elements.Count(x => x.Deverrouille);
+            string t = Textes.NomApp + " — " + (n > 0 ? n + T(" élément(s) ouvert(s)") : T("tout est verrouillé"));
+            // NotifyIcon.Text refuse plus de 63 caractères.
+            zoneNotif.Text = t.Length > 63 ? t.Substring(0, 63) : t;
+        }
+
+        /// <summary>Les 4 entrées fixes du menu, puis un « Reverrouiller » par élément ouvert.</summary>
+        private void RemplirMenuNotification(Forms.ContextMenuStrip m)
+        {
+            while (m.Items.Count > 4) m.Items.RemoveAt(4);
+            if (!CoffreFort.Connecte || CoffreFort.D == null) return;
+            var ouverts = CoffreFort.D.Elements.Where(x => x.Deverrouille).ToList();
+            if (ouverts.Count == 0) return;
+            m.Items.Add(new Forms.ToolStripSeparator());
+            foreach (var el in ouverts)
+            {
+                var e = el;
+                m.Items.Add(T("Reverrouiller « ") + e.Nom + " »", null, (s, a) => { Afficher(); DemanderReverrouillage(e); });
+            }
+        }
+    }
 }

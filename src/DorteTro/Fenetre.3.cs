@@ -353,4 +353,83 @@ namespace DorteTro {
       return chemin.TrimEnd('\\').Replace("\\", " › ");
     }
   }
+
+  // ====================== API statique et surveillance de l'explorateur ======================
+  public partial class Fenetre : Window {
+    private DispatcherTimer surveillance;
+
+    // Vrai pour un dossier verrouillé à sa place, pour un coffre .dortetro et pour un élément connu
+    // encore verrouillé. Sans interface : les vérifications l'appellent sans fenêtre.
+    public static bool EstCibleVerrouillee(string c) {
+      if (string.IsNullOrEmpty(c)) return false;
+      try {
+        if (Directory.Exists(c) && Apparence.EstVerrouilleSurPlace(c)) return true;
+        if (Coffre.EstCoffre(c)) return true;
+        ElementProtege e = Gestion.Trouver(c);
+        return e != null && !e.Deverrouille;
+      } catch { return false; }
+    }
+
+    // --capture : un coffre de démonstration dans le dossier donné, puis une image PNG par page.
+    public static int CapturerTout(string dossier) {
+      try {
+        Directory.CreateDirectory(dossier);
+        CoffreFort.Initialiser(Path.Combine(dossier, "coffre"));
+        CoffreFort.Kdf = ParamsKdf.Rapide; CoffreFort.KdfPin = ParamsKdf.Rapide;
+        const string mdp = "Essai#Capture-2026x";
+        if (!CoffreFort.Existe) {
+          CoffreFort.Creer(mdp);
+          string d = Path.Combine(dossier, "demo", "Contrats clients");
+          Directory.CreateDirectory(d);
+          File.WriteAllText(Path.Combine(d, "contrat.txt"), "essai");
+          Gestion.Proteger(d, new Gestion.OptionsProtection(), null);
+        } else if (!CoffreFort.Connecte && !CoffreFort.Connecter(mdp)) return 1;
+        ModeCapture = true;
+        Application app = Application.Current ?? new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        int code = 0;
+        Fenetre f = new Fenetre { Left = -4000, Top = 0, ShowActivated = false, ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.Manual };
+        f.Show();
+        foreach (string[] page in Pages) {
+          try { f.Aller(page[0]); f.Capturer(Path.Combine(dossier, "coffre-" + page[0] + ".png")); }
+          catch (Exception ex) { Console.Error.WriteLine(page[0] + " : " + ex.Message); code = 1; }
+        }
+        f.Close();
+        CoffreFort.Deconnecter();
+        app.Shutdown();
+        return code;
+      } catch (Exception ex) { Console.Error.WriteLine(ex.Message); return 1; }
+    }
+
+    // Surveille les fenêtres de l'explorateur : un dossier sécurisé qu'on y ouvre fait apparaître la
+    // demande de mot de passe (réglage « Demander le mot de passe quand on ouvre un dossier sécurisé »).
+    public void DemarrerSurveillance() {
+      if (surveillance != null) { surveillance.Stop(); surveillance = null; }
+      if (ModeCapture || !CoffreFort.Publics.SurveillerExplorateur) return;
+      surveillance = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.5) };
+      surveillance.Tick += delegate { SurveillerExplorateur(); };
+      surveillance.Start();
+    }
+
+    void SurveillerExplorateur() {
+      if (occupe) return;
+      HashSet<string> vus = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+      object shell = null;
+      try {
+        Type t = Type.GetTypeFromProgID("Shell.Application");
+        if (t == null) return;
+        shell = Activator.CreateInstance(t);
+        foreach (dynamic w in ((dynamic)shell).Windows()) {
+          string chemin = null;
+          try { chemin = (string)w.Document.Folder.Self.Path; } catch { }
+          if (string.IsNullOrEmpty(chemin) || !Directory.Exists(chemin)) continue;
+          vus.Add(chemin);
+          // Un dossier déjà demandé ne l'est plus tant que sa fenêtre reste ouverte.
+          if (dejaDemande.ContainsKey(chemin) || !EstCibleVerrouillee(chemin)) continue;
+          DemanderMotDePasse(chemin);
+        }
+      } catch { return; }
+      finally { if (shell != null) try { System.Runtime.InteropServices.Marshal.ReleaseComObject(shell); } catch { } }
+      foreach (string k in dejaDemande.Keys.Where(k => !vus.Contains(k)).ToList()) dejaDemande.Remove(k);
+    }
+  }
 }

@@ -643,6 +643,7 @@ namespace DorteTro
             { "Rechercher dans le tableau de bord", "Search the dashboard" },
             { "Fermer la fenêtre en cours", "Close the current dialog" },
             { "Cette aide", "This help" },
+            { "Échap", "Esc" },
             { "Dans l'explorateur : clic droit sur un dossier ou un fichier › « Sécuriser par mot de passe ».",
               "In File Explorer: right-click a folder or file › “Secure with password”." },
             { "tout est verrouillé", "everything is locked" },
