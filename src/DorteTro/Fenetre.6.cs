@@ -463,7 +463,7 @@ namespace DorteTro
             // write it down. miseAJour is called directly to refresh the button state.
             generer.Click += (s, e) =>
             {
-                string fort = ForceMdp.GenererPhrase();
+                string fort = ForceMdp.Generer();
                 m1.Texte = fort;
                 m2.Texte = fort;
                 miseAJour();
@@ -474,55 +474,25 @@ namespace DorteTro
             okAss.Click += delegate (object s, RoutedEventArgs e)
             {
                 // The password is kept in a local variable before both fields are cleared, so the
-                // fields are empty whether Initialiser succeeds or fails.
+                // fields are empty whether Creer succeeds or fails.
                 string mdp = m1.Texte;
                 m1.Vider();
                 m2.Vider();
-                // The busy cursor covers initialization and key generation. The finally block
-                // always restores it, even when an error is shown.
-                SetCurseur(true, null);
-                try
+                bool clicDroit = ciClic.IsChecked == true;
+                string cle = null;
+                // Creer derives two Argon2id keys: it runs off the UI thread behind a progress
+                // panel. On failure the error is shown in the wizard and no key is created.
+                Tache(T("Création du coffre-fort…"), p =>
                 {
-                    // The recovery key is generated only after Initialiser succeeds. If
-                    // Initialiser throws, the user sees the error and no key is created.
-                    CoffreFort.Initialiser(mdp, AppliquerClicDroit);
-
-                    // Cle de recuperation : affichee une seule fois.
-                    string cle = CoffreFort.GenererCleRecuperation();
-
-                    // finir runs only after the user confirms the recovery key is saved. It
-                    // enables identification and then opens the vault with the tour starting
-                    // again.
-                    Action finir = delegate ()
-                    {
-                        CoffreFort.ActiverIdentification();
-                        MarquerActivite();
-                        this.visiteFaite = false;
-                        this.AfficherCoffre();
-                        this.DemarrerVisite();
-                    };
-
-                    Action apresCle;
-                    // When ContreparteActive is true, the optional step runs between the key
-                    // screen and finir. The inner callback chains DialogueConfigMoi and then
-                    // finir.
-                    if (ContreparteActive())
-                    {
-                        apresCle = delegate ()
-                        {
-                            DialogueConfigContrepartie("", delegate () { DialogueConfigMoi(finir); },
-                                "\uE7EF", T("Environnements contradictoires (optionnel)"),
-                                T("Optionnel"), "Secondaire");
-                        };
-                    }
-                    else apresCle = finir;
-                    AfficherCleRecuperation(cle, apresCle);
-                }
-                catch (Exception ex)
-                {
-                    errAss.Text = ex.Message;
-                }
-                finally { SetCurseur(false, null); }
+                    p(0.1, T("Dérivation de la clé (Argon2id, 256 Mo)…"));
+                    // Cle de recuperation : renvoyee par Creer, affichee une seule fois.
+                    cle = CoffreFort.Creer(mdp);
+                    if (clicDroit) try { Explorateur.Installer(); } catch { }
+                },
+                // After the key screen comes step 3 (security questions), which ends in
+                // ApresConnexion.
+                () => AfficherCleRecuperation(cle, () => DialogueQuestions(true)),
+                ex => errAss.Text = ex.Message);
             };
 
             c.Children.Add(okAss);
@@ -536,6 +506,227 @@ namespace DorteTro
             // been added to the visual tree and laid out.
             this.Dispatcher.BeginInvoke(new Action(() => m1.Focaliser()),
                 System.Windows.Threading.DispatcherPriority.Input);
+        }
+
+        /// <summary>Langue de l'interface : enregistrée (EnregistrerPublics règle aussi Textes.Langue), puis tout est reconstruit.</summary>
+        void ChangerLangue(string code)
+        {
+            CoffreFort.Publics.Langue = code;
+            try { CoffreFort.EnregistrerPublics(); } catch { Textes.Langue = code; }
+            Construire();
+        }
+
+        // ------------------------------------------------------------------ connexion
+
+        /// <summary>Carte centrée dans la coque (écrans de connexion et de récupération).
+        /// La coque garde ses lignes d'origine : seuls ses enfants et ses colonnes sont vidés.</summary>
+        StackPanel CarteEcran(string titre, string sousTitre)
+        {
+            coque.Children.Clear();
+            coque.ColumnDefinitions.Clear();
+            Border carte = new Border
+            {
+                Background = Panneau, BorderBrush = Bord, BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(16), Padding = new Thickness(36), Width = 480,
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                VerticalAlignment = System.Windows.VerticalAlignment.Center
+            };
+            StackPanel c = new StackPanel();
+            StackPanel entete = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 18) };
+            try { entete.Children.Add(new Image { Source = ImageDe(Icones.Dessiner(96)), Width = 44, Height = 44 }); } catch { }
+            StackPanel titres = new StackPanel { Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            titres.Children.Add(Txt(titre, 21, FontWeights.Bold, null));
+            if (sousTitre != null) titres.Children.Add(Txt(sousTitre, 13, FontWeights.Normal, Doux));
+            entete.Children.Add(titres);
+            c.Children.Add(entete);
+            carte.Child = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = c };
+            Grid.SetColumnSpan(carte, 2); Grid.SetRowSpan(carte, 2);
+            coque.Children.Add(carte);
+            return c;
+        }
+
+        /// <summary>Écran de connexion : mot de passe (ou PIN), Windows Hello, mot de passe oublié.</summary>
+        void AfficherConnexion()
+        {
+            StackPanel c = CarteEcran(T("SELTARIX Coffre est verrouillé"), null);
+            string libelle = CoffreFort.PinActif ? T("Mot de passe principal") + " / PIN" : T("Mot de passe principal");
+            ChampMdp champ = new ChampMdp(libelle);
+            c.Children.Add(champ);
+            c.Children.Add(BoutonSaisieProtegee(T("SELTARIX Coffre est verrouillé"), null, new ChampMdp[] { champ }, new string[] { libelle }));
+            TextBlock err = Txt("", 13, FontWeights.Normal, Danger);
+            err.Margin = new Thickness(0, 8, 0, 0);
+            c.Children.Add(err);
+
+            // Every way in ends the same: success opens the shell, a refusal shows how many
+            // tries are left before the lockout, and a lockout or other error shows its message.
+            Action<Func<bool>> tenter = essai =>
+            {
+                err.Text = "";
+                System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+                bool ok;
+                try { ok = essai(); }
+                catch (Exception ex) { err.Text = ex.Message; return; }
+                finally { System.Windows.Input.Mouse.OverrideCursor = null; champ.Vider(); }
+                if (ok) { ApresConnexion(); return; }
+                TimeSpan bloque = CoffreFort.BlocageRestant();
+                if (bloque > TimeSpan.Zero) { err.Text = new TentativeBloquee(bloque).Message; return; }
+                int reste = CoffreFort.MaxEchecs - CoffreFort.EchecsConsecutifs % CoffreFort.MaxEchecs;
+                err.Text = T("Identifiants incorrects.") + " " + reste + T(" essai(s) avant blocage temporaire.");
+                champ.Focaliser();
+            };
+
+            Button ok2 = Bouton(T("Déverrouiller"), "Primaire", () =>
+            {
+                string m = champ.Texte;
+                // 4 to 6 digits go to the PIN when one is set; anything else is the password.
+                bool pin = CoffreFort.PinActif && m.Length >= 4 && m.Length <= 6 && m.All(char.IsDigit);
+                tenter(() => pin ? CoffreFort.ConnecterPin(m) : CoffreFort.Connecter(m));
+            }, "\uE785");
+            ok2.IsDefault = true;
+            ok2.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            ok2.Margin = new Thickness(0, 14, 0, 0);
+            c.Children.Add(ok2);
+
+            if (CoffreFort.HelloActif)
+            {
+                Button hello = Bouton(T("Se connecter avec Windows Hello"), "Secondaire", () => tenter(() => CoffreFort.ConnecterHello(Poignee())), "\uE8D7");
+                hello.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+                hello.Margin = new Thickness(0, 8, 0, 0);
+                c.Children.Add(hello);
+            }
+            Button oubli = Bouton(T("Mot de passe oublié ?"), "Fantome", AfficherRecuperation, null);
+            oubli.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            oubli.Margin = new Thickness(0, 10, 0, 0);
+            c.Children.Add(oubli);
+            this.Dispatcher.BeginInvoke(new Action(() => champ.Focaliser()), System.Windows.Threading.DispatcherPriority.Input);
+        }
+
+        /// <summary>Mot de passe oublié : questions de sécurité (si définies) ou clé de récupération,
+        /// puis nouveau mot de passe principal.</summary>
+        void AfficherRecuperation()
+        {
+            StackPanel c = CarteEcran(T("Récupérer l'accès"), null);
+            StackPanel corps = new StackPanel();
+            c.Children.Add(corps);
+            TextBlock err = Txt("", 13, FontWeights.Normal, Danger);
+            err.Margin = new Thickness(0, 8, 0, 0);
+
+            // Once connected, the new password is chosen in a dialog. Should that dialog be
+            // cancelled, the card keeps a button to reopen it.
+            Action nouveauMdp = () => DialogueNouveauMdp(T("Choisissez un nouveau mot de passe principal"), m =>
+            {
+                CoffreFort.ChangerMdp(m);
+                ApresConnexion();
+                Message(T("Accès récupéré"), T("Votre nouveau mot de passe est actif. Pensez à générer une nouvelle clé de récupération dans les Paramètres."));
+            });
+            Action reussi = () =>
+            {
+                corps.Children.Clear(); err.Text = "";
+                Button choisir = Bouton(T("Choisissez un nouveau mot de passe principal"), "Primaire", nouveauMdp, null);
+                choisir.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+                corps.Children.Add(choisir);
+                nouveauMdp();
+            };
+            Action<Func<bool>, string> essayer = (essai, refus) =>
+            {
+                err.Text = "";
+                System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
+                try { if (essai()) reussi(); else err.Text = refus; }
+                catch (Exception ex) { err.Text = ex.Message; }
+                finally { System.Windows.Input.Mouse.OverrideCursor = null; }
+            };
+
+            Action parCle = null;
+            parCle = () =>
+            {
+                corps.Children.Clear(); err.Text = "";
+                corps.Children.Add(Txt(T("Saisissez la clé de récupération de 24 caractères obtenue à la création du coffre-fort. Vous choisirez ensuite un nouveau mot de passe."), 13.5, FontWeights.Normal, Doux));
+                TextBox cle = new TextBox { Margin = new Thickness(0, 14, 0, 0), FontFamily = new FontFamily("Cascadia Mono, Consolas"), CharacterCasing = CharacterCasing.Upper };
+                AutomationNom(cle, T("Clé de récupération"));
+                corps.Children.Add(cle);
+                Button verifier = Bouton(T("Vérifier la clé"), "Primaire", () =>
+                {
+                    if (Crypto.NormaliserCleRecuperation(cle.Text).Length != 24) { err.Text = T("La clé doit contenir 24 caractères."); return; }
+                    string k = cle.Text;
+                    essayer(() => CoffreFort.ConnecterRecuperation(k), T("Clé de récupération incorrecte."));
+                }, null);
+                verifier.IsDefault = true;
+                verifier.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+                verifier.Margin = new Thickness(0, 14, 0, 0);
+                corps.Children.Add(verifier);
+                this.Dispatcher.BeginInvoke(new Action(() => cle.Focus()), System.Windows.Threading.DispatcherPriority.Input);
+            };
+
+            if (CoffreFort.QuestionsDefinies)
+            {
+                corps.Children.Add(Txt(T("Répondez à vos trois questions de sécurité. Vous choisirez ensuite un nouveau mot de passe."), 13.5, FontWeights.Normal, Doux));
+                TextBox[] reponses = new TextBox[3];
+                for (int i = 0; i < 3; i++)
+                {
+                    TextBlock q = Txt(T(CoffreFort.Cles.Questions[i]), 13.5, FontWeights.SemiBold, null);
+                    q.Margin = new Thickness(0, 14, 0, 6);
+                    corps.Children.Add(q);
+                    reponses[i] = new TextBox();
+                    AutomationNom(reponses[i], T("Votre réponse à la question ") + (i + 1));
+                    corps.Children.Add(reponses[i]);
+                }
+                Button verifier = Bouton(T("Vérifier"), "Primaire", () =>
+                {
+                    string[] r = reponses.Select(x => x.Text).ToArray();
+                    essayer(() => CoffreFort.ConnecterQuestions(r), T("Au moins une réponse est incorrecte."));
+                }, null);
+                verifier.IsDefault = true;
+                verifier.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+                verifier.Margin = new Thickness(0, 14, 0, 0);
+                corps.Children.Add(verifier);
+                Button autre = Bouton(T("Utiliser plutôt la clé de récupération"), "Fantome", parCle, null);
+                autre.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                autre.Margin = new Thickness(0, 6, 0, 0);
+                corps.Children.Add(autre);
+                this.Dispatcher.BeginInvoke(new Action(() => reponses[0].Focus()), System.Windows.Threading.DispatcherPriority.Input);
+            }
+            else parCle();
+
+            c.Children.Add(err);
+            Button retour = Bouton(T("Annuler"), "Fantome", AfficherConnexion, null);
+            retour.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            retour.Margin = new Thickness(0, 10, 0, 0);
+            c.Children.Add(retour);
+        }
+
+        /// <summary>Second facteur : CoffreFort demande le code par une fenêtre modale (un dialogue
+        /// du voile ne peut pas bloquer). Annuler renvoie null.</summary>
+        void BrancherDoubleAuth()
+        {
+            CoffreFort.DemanderCode = () => Dispatcher.CheckAccess() ? DemanderCodeModal() : (string)Dispatcher.Invoke(new Func<string>(DemanderCodeModal));
+        }
+
+        string DemanderCodeModal()
+        {
+            StackPanel p;
+            Window w = FenetreModale(T("Double authentification"), out p);
+            TextBlock intro = Txt(T("Ouvrez votre application d'authentification et saisissez le code à 6 chiffres affiché pour") + " " + Textes.NomApp + ".", 13.5, FontWeights.Normal, Doux);
+            intro.Margin = new Thickness(0, 8, 0, 12);
+            p.Children.Add(intro);
+            TextBox code = new TextBox { MaxLength = 7, FontSize = 20, FontFamily = new FontFamily("Cascadia Mono, Consolas") };
+            AutomationNom(code, T("Code à 6 chiffres"));
+            p.Children.Add(Txt(T("Code à 6 chiffres"), 12.5, FontWeights.Normal, Doux));
+            p.Children.Add(code);
+            TextBlock perdu = Txt(T("Téléphone perdu ? Utilisez « Mot de passe oublié › clé de récupération » : elle ouvre le coffre-fort sans code, puis vous pourrez réactiver la double authentification."), 12, FontWeights.Normal, Doux);
+            perdu.Margin = new Thickness(0, 12, 0, 0);
+            p.Children.Add(perdu);
+            string resultat = null;
+            StackPanel boutons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
+            Button annuler = Bouton(T("Annuler"), "Secondaire", () => w.Close(), null);
+            annuler.IsCancel = true;
+            Button ok = Bouton(T("Valider"), "Primaire", () => { resultat = code.Text.Replace(" ", ""); w.Close(); }, null);
+            ok.IsDefault = true;
+            ok.Margin = new Thickness(8, 0, 0, 0);
+            boutons.Children.Add(annuler); boutons.Children.Add(ok);
+            p.Children.Add(boutons);
+            w.Loaded += delegate { code.Focus(); };
+            w.ShowDialog();
+            return string.IsNullOrEmpty(resultat) ? null : resultat;
         }
     }
 }

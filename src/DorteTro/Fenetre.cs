@@ -461,5 +461,229 @@ namespace DorteTro
             // A null name is stored as an empty string.
             System.Windows.Automation.AutomationProperties.SetName(e, nom ?? "");
         }
+
+        // --- crochets posés par l'hôte (antivirus) et par Programme ---
+        public static bool Integre;
+        public static bool ModeCapture;
+        public static Action<Grid> PlacerRacine;
+        public static Func<IntPtr> HandleHote;
+        public static Action AfficherHote;
+        public static Func<bool> HoteVisible;
+        public static Action<string, string> BulleHote;
+        public static Fenetre Instance;
+
+        const string CleRun = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+        const string ValeurRun = "SELTARIX Coffre";
+        /// <summary>
+        /// Lancement du coffre à l'ouverture de session (valeur HKCU Run). Lire ne lève jamais ;
+        /// écrire laisse les erreurs du registre à l'appelant.
+        /// </summary>
+        public static bool DemarrageAuto
+        {
+            get
+            {
+                try
+                {
+                    using (var cle = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(CleRun))
+                        return cle != null && cle.GetValue(ValeurRun) != null;
+                }
+                catch { return false; }
+            }
+            set
+            {
+                using (var cle = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(CleRun))
+                {
+                    if (value) cle.SetValue(ValeurRun, "\"" + Explorateur.Exe + "\" --arriere-plan");
+                    else cle.DeleteValue(ValeurRun, false);
+                }
+            }
+        }
+
+        // --- thème : pinceaux figés, remplacés en bloc par AppliquerThemeChoisi ---
+        public static SolidColorBrush Doux, Texte, Fond, Panneau, Carte, Bord, Survol, Accent, SurAccent, AccentTexte, Succes, Danger, Info, Blanc;
+        public static bool Sombre = true;
+        public static readonly FontFamily Police = new FontFamily("Segoe UI Variable Text, Segoe UI");
+        public static readonly FontFamily Glyphes = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
+        // id, libellé (clé de Textes), glyphe ; l'ordre donne Ctrl+1…Ctrl+5.
+        static readonly string[][] Pages =
+        {
+            new[] { "tableau", "Tableau de bord", "\uE80F" },
+            new[] { "perso", "Personnalisation", "\uE790" },
+            new[] { "journal", "Journal d'activité", "\uE81C" },
+            new[] { "parametres", "Paramètres", "\uE713" },
+            new[] { "mdp", "Mots de passe", "\uE8D7" }
+        };
+
+        public static string Hex(Brush b) { return ((SolidColorBrush)b).Color.ToString(); }
+
+        /// <summary>Pinceau figé ; une couleur invalide lève (Pinceau s'en sert pour se replier sur Doux).</summary>
+        public static Brush B(string hex)
+        {
+            var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
+            b.Freeze();
+            return b;
+        }
+
+        /// <summary>Thème « systeme » (réglage de Windows), « sombre » ou « clair ». Doit précéder ChargerStyles.</summary>
+        void AppliquerThemeChoisi()
+        {
+            string choix = CoffreFort.Publics.Theme;
+            Sombre = choix == "sombre" || (choix != "clair" && !WindowsClair());
+            string[] s = Sombre
+                ? new[] { "#A3A8B8", "#EEF0F6", "#0C0D11", "#121318", "#191B22", "#252833", "#20232C", "#FF7A1A", "#0C0D11", "#F5A524", "#3DD68C", "#E64646", "#4C9AFF" }
+                : new[] { "#4A5060", "#15171C", "#F3F4F7", "#FFFFFF", "#FFFFFF", "#E2E4EA", "#F0F1F5", "#E8650A", "#FFFFFF", "#B86E00", "#12A55B", "#D9363E", "#2F6FEB" };
+            Doux = (SolidColorBrush)B(s[0]); Texte = (SolidColorBrush)B(s[1]); Fond = (SolidColorBrush)B(s[2]);
+            Panneau = (SolidColorBrush)B(s[3]); Carte = (SolidColorBrush)B(s[4]); Bord = (SolidColorBrush)B(s[5]);
+            Survol = (SolidColorBrush)B(s[6]); Accent = (SolidColorBrush)B(s[7]); SurAccent = (SolidColorBrush)B(s[8]);
+            AccentTexte = (SolidColorBrush)B(s[9]); Succes = (SolidColorBrush)B(s[10]); Danger = (SolidColorBrush)B(s[11]);
+            Info = (SolidColorBrush)B(s[12]); Blanc = (SolidColorBrush)B("#FFFFFF");
+        }
+
+        static bool WindowsClair()
+        {
+            try
+            {
+                using (var cle = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize"))
+                {
+                    object v = cle == null ? null : cle.GetValue("AppsUseLightTheme");
+                    return v is int && (int)v != 0;
+                }
+            }
+            catch { return false; }
+        }
+
+        // --- état de la fenêtre ---
+        Grid racine, coque, voile;
+        ContentControl zone;
+        StackPanel navigation;
+        bool occupe, quitter, dejaPrevenu;
+        string pageCourante = "tableau";
+        string recherche = "";
+        string filtre = "tous";
+        string filtreJournal = "tous", rechercheJournal = "", rechercheMdp = "";
+        List<string> cheminsEnAttente = new List<string>(), arrivees = new List<string>();
+        System.Windows.Threading.DispatcherTimer regroupement;
+        System.Windows.Threading.DispatcherTimer minuteur;
+        int tics;
+        List<string> IAActives = new List<string>();
+        string iaSignalees = "";
+        Dictionary<string, DateTime> dejaDemande;
+        TextBox champRecherche;
+        System.Windows.Forms.NotifyIcon zoneNotif;
+        string[] cheminPerso = new string[0];
+        string pCouleur = "#3E7BFA";
+        string pIcone, pEmbleme;
+        List<string> pEtiquettes = new List<string>();
+        bool pSous;
+    }
+
+    /// <summary>Champ de mot de passe : masqué par défaut, bouton « œil » pour l'afficher,
+    /// avertissement Verr. Maj. Le texte en clair n'existe que pendant l'affichage.</summary>
+    public class ChampMdp : StackPanel
+    {
+        readonly PasswordBox cache;
+        readonly TextBox clair;
+        readonly TextBlock majuscules;
+        bool enClair, interne;
+        /// <summary>À chaque frappe ; pas quand Texte est écrit par le code.</summary>
+        public event Action Change;
+
+        public ChampMdp(string libelle = null)
+        {
+            var g = new Grid();
+            cache = new PasswordBox { Padding = new Thickness(10, 0, 44, 0) };
+            clair = new TextBox { Padding = new Thickness(10, 0, 44, 0), Visibility = Visibility.Collapsed };
+            System.Windows.Automation.AutomationProperties.SetName(cache, libelle ?? "");
+            System.Windows.Automation.AutomationProperties.SetName(clair, libelle ?? "");
+            var oeil = new Button { Content = Fenetre.Glyphe("\uE7B3", 15, Fenetre.Doux), HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Top, Height = 40, Width = 40, Padding = new Thickness(0), ToolTip = Fenetre.T("Afficher / masquer") };
+            oeil.SetResourceReference(StyleProperty, "Fantome");
+            System.Windows.Automation.AutomationProperties.SetName(oeil, Fenetre.T("Afficher le mot de passe"));
+            oeil.Click += delegate { Afficher = !enClair; Focaliser(); };
+            g.Children.Add(cache); g.Children.Add(clair); g.Children.Add(oeil);
+            Children.Add(g);
+            majuscules = Fenetre.Txt(Fenetre.T("Verr. Maj est activé"), 12, FontWeights.Normal, Fenetre.AccentTexte);
+            majuscules.Margin = new Thickness(2, 4, 0, 0); majuscules.Visibility = Visibility.Collapsed;
+            Children.Add(majuscules);
+            cache.PasswordChanged += delegate { if (!interne && Change != null) Change(); };
+            clair.TextChanged += delegate { if (!interne && Change != null) Change(); };
+            System.Windows.Input.KeyEventHandler maj = delegate { Majuscules(); };
+            PreviewKeyDown += maj; PreviewKeyUp += maj;
+            IsKeyboardFocusWithinChanged += delegate { Majuscules(); };
+        }
+
+        void Majuscules()
+        {
+            majuscules.Visibility = IsKeyboardFocusWithin && System.Windows.Input.Keyboard.IsKeyToggled(System.Windows.Input.Key.CapsLock)
+                ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        public string Texte
+        {
+            get { return enClair ? clair.Text : cache.Password; }
+            set
+            {
+                interne = true;
+                if (enClair) clair.Text = value ?? ""; else cache.Password = value ?? "";
+                interne = false;
+            }
+        }
+
+        /// <summary>true : texte en clair ; false : masqué (la copie en clair est effacée).</summary>
+        public bool Afficher
+        {
+            set
+            {
+                if (value == enClair) return;
+                string t = Texte;
+                interne = true;
+                if (value) { clair.Text = t; cache.Clear(); }
+                else { cache.Password = t; clair.Clear(); }
+                interne = false;
+                enClair = value;
+                clair.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+                cache.Visibility = value ? Visibility.Collapsed : Visibility.Visible;
+            }
+        }
+
+        public void Vider() { interne = true; cache.Clear(); clair.Clear(); interne = false; }
+
+        public void Focaliser() { if (enClair) { clair.Focus(); clair.CaretIndex = clair.Text.Length; } else cache.Focus(); }
+    }
+
+    /// <summary>Jauge de force (ForceMdp) : barre de 5 segments, libellé et premier problème.</summary>
+    public class Jauge : StackPanel
+    {
+        public ForceMdp.Evaluation Eval = ForceMdp.Evaluer("");
+        readonly Border[] segments = new Border[5];
+        readonly TextBlock texte;
+
+        public Jauge()
+        {
+            Margin = new Thickness(0, 8, 0, 0);
+            var barre = new Grid();
+            for (int i = 0; i < segments.Length; i++)
+            {
+                barre.ColumnDefinitions.Add(new ColumnDefinition());
+                segments[i] = new Border { Height = 5, CornerRadius = new CornerRadius(2.5), Margin = new Thickness(i == 0 ? 0 : 4, 0, 0, 0) };
+                Grid.SetColumn(segments[i], i); barre.Children.Add(segments[i]);
+            }
+            Children.Add(barre);
+            texte = Fenetre.Txt("", 12.5, FontWeights.Normal, Fenetre.Doux);
+            texte.Margin = new Thickness(0, 6, 0, 0);
+            Children.Add(texte);
+            Maj("");
+        }
+
+        public void Maj(string m)
+        {
+            m = m ?? "";
+            Eval = ForceMdp.Evaluer(m);
+            Brush couleur = Eval.Score <= 1 ? Fenetre.Danger : Eval.Score == 2 ? Fenetre.AccentTexte : Fenetre.Succes;
+            for (int i = 0; i < segments.Length; i++) segments[i].Background = m.Length > 0 && i <= Eval.Score ? couleur : Fenetre.Bord;
+            if (m.Length == 0) { texte.Text = Fenetre.T("8 caractères minimum. Évitez mots, prénoms, dates et suites : une IA les devine en premier."); texte.Foreground = Fenetre.Doux; return; }
+            texte.Text = Eval.Libelle + (Eval.Problemes.Count > 0 ? " — " + Eval.Problemes[0] : "");
+            texte.Foreground = couleur;
+        }
     }
 }
