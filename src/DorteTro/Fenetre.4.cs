@@ -40,12 +40,12 @@ namespace DorteTro {
    panneau.Children.Add(grille);
    var options=new StackPanel{Margin=new Thickness(0,10,0,0)};
    var ckMasque=new CheckBox{Content=T("Masqué dans l'explorateur et la recherche"),IsChecked=e.Masque,Margin=new Thickness(0,0,0,10)};
-   // The handler looks the item up again by path through Filtre() and writes to that entry, not to
-   // the captured e, so the change lands on the current stored item. If the item no longer
-   // matches, the click changes nothing and nothing is written.
-   ckMasque.Click+=delegate{var el=Filtre().FirstOrDefault(z=>z.Es(e.Chemin));if(el!=null){el.Masque=ckMasque.IsChecked==true;Ecrire();}};
+   // The handler looks the item up again by path through Gestion.Trouver and changes that entry,
+   // not the captured e, so the change lands on the current stored item (flag, disk, journal and
+   // save). If the item is no longer known, the click changes nothing.
+   ckMasque.Click+=delegate{var el=Gestion.Trouver(e.Chemin);if(el!=null)Gestion.ChangerMasquage(el,ckMasque.IsChecked==true);};
    var ckLectSeule=new CheckBox{Content=T("Lecture seule quand il est ouvert"),IsChecked=e.LectureSeule,Margin=new Thickness(0,0,0,10)};
-   ckLectSeule.Click+=delegate{var el=Filtre().FirstOrDefault(z=>z.Es(e.Chemin));if(el!=null){el.LectureSeule=ckLectSeule.IsChecked==true;Ecrire();}};
+   ckLectSeule.Click+=delegate{var el=Gestion.Trouver(e.Chemin);if(el!=null)Gestion.ChangerLectureSeule(el,ckLectSeule.IsChecked==true);};
    options.Children.Add(ckMasque);options.Children.Add(ckLectSeule);panneau.Children.Add(options);
    panneau.Children.Add(Txt(T("Étiquettes"),13,FontWeights.SemiBold,Doux));
    var etic=new WrapPanel{Margin=new Thickness(0,6,0,12)};
@@ -54,13 +54,13 @@ namespace DorteTro {
     bouton.Template=GabaritEtiquette(et.Couleur);
     // The tag list is changed on the entry found again by path, not on e. The Contains check stops
     // a tag from being added twice, and Remove on a missing tag does nothing.
-    bouton.Click+=delegate{var el=Filtre().FirstOrDefault(z=>z.Es(e.Chemin));if(el!=null){if(bouton.IsChecked==true){if(!el.Etiquettes.Contains(n))el.Etiquettes.Add(n);}else el.Etiquettes.Remove(n);Ecrire();}};
+    bouton.Click+=delegate{var el=Gestion.Trouver(e.Chemin);if(el!=null){if(bouton.IsChecked==true){if(!el.Etiquettes.Contains(n))el.Etiquettes.Add(n);}else el.Etiquettes.Remove(n);CoffreFort.Enregistrer();}};
     etic.Children.Add(bouton);
    }
    panneau.Children.Add(etic);
-   // The history lists the 8 most recent entries for this item, matched on both the vault and the
-   // object.
-   var acces=CoffreFort.D.Journal.Where(j=>j.Coffre==e.Conteneur&&j.Objet==e.Objet).OrderByDescending(j=>j.Date).Take(8).ToList();
+   // The history lists the 8 most recent entries for this item: every entry about an element
+   // stores its name as the target.
+   var acces=CoffreFort.D.Journal.Where(j=>j.Cible==e.Nom).OrderByDescending(j=>j.Date).Take(8).ToList();
    if(acces.Count>0){
     panneau.Children.Add(Txt(T("Historique d'accès"),13,FontWeights.SemiBold,Doux));
     var liste=new StackPanel{Margin=new Thickness(0,6,0,12)};
@@ -69,14 +69,14 @@ namespace DorteTro {
    }
    var actions=new WrapPanel{Margin=new Thickness(0,6,0,0)};
    if(e.Deverrouille){
-    actions.Children.Add(Bouton(T("Afficher dans l'explorateur"),"Secondaire",()=>Afficher(e.Chemin),"\uE838"));
-    var verrouiller=Bouton(T("Reverrouiller"),"Primaire",()=>SupprimerEnregistrement(e),"\uE72E");verrouiller.Margin=new Thickness(8,0,0,0);actions.Children.Add(verrouiller);
+    actions.Children.Add(Bouton(T("Afficher dans l'explorateur"),"Secondaire",()=>Explorer(e.Chemin),"\uE838"));
+    var verrouiller=Bouton(T("Reverrouiller"),"Primaire",()=>DemanderReverrouillage(e),"\uE72E");verrouiller.Margin=new Thickness(8,0,0,0);actions.Children.Add(verrouiller);
    }else{
-    actions.Children.Add(Bouton(T("Déverrouiller"),"Primaire",()=>Deverrouiller(),"\uE785"));
+    actions.Children.Add(Bouton(T("Déverrouiller"),"Primaire",()=>DemanderOuverture(e),"\uE785"));
     // The search is cleared first so the vault page shows all items and not a filtered list.
-    var ouvrir=Bouton(T("Afficher le coffre"),"Secondaire",delegate{recherche=null;Aller("coffre");Notifier.Effacer();},"\uE838");ouvrir.Margin=new Thickness(8,0,0,0);actions.Children.Add(ouvrir);
+    var ouvrir=Bouton(T("Afficher le coffre"),"Secondaire",delegate{recherche="";Fermer();Aller("tableau");},"\uE838");ouvrir.Margin=new Thickness(8,0,0,0);actions.Children.Add(ouvrir);
    }
-   var supprimer=Bouton(T("Retirer la protection"),"Danger",()=>Supprimer(),"\uE74D");supprimer.Margin=new Thickness(8,0,0,0);actions.Children.Add(supprimer);
+   var supprimer=Bouton(T("Retirer la protection"),"Danger",()=>DemanderRetrait(e),"\uE74D");supprimer.Margin=new Thickness(8,0,0,0);actions.Children.Add(supprimer);
    panneau.Children.Add(actions);Dialogue(panneau,600);
   }
 
