@@ -411,7 +411,8 @@ namespace DorteTro {
     }
 
     void SurveillerExplorateur() {
-      if (occupe) return;
+      // Le réglage peut être coupé pendant que la minuterie tourne.
+      if (occupe || !CoffreFort.Publics.SurveillerExplorateur) return;
       HashSet<string> vus = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
       object shell = null;
       try {
