@@ -549,7 +549,7 @@ namespace DorteTro
         void AfficherConnexion()
         {
             StackPanel c = CarteEcran(T("SELTARIX Coffre est verrouillé"), null);
-            string libelle = CoffreFort.PinActif ? T("Mot de passe principal") + " / PIN" : T("Mot de passe principal");
+            string libelle = T("Mot de passe principal");
             ChampMdp champ = new ChampMdp(libelle);
             c.Children.Add(champ);
             c.Children.Add(BoutonSaisieProtegee(T("SELTARIX Coffre est verrouillé"), null, new ChampMdp[] { champ }, new string[] { libelle }));
