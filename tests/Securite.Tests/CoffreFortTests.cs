@@ -11,6 +11,12 @@ namespace Securite.Tests
     [CollectionDefinition("coffre-fort", DisableParallelization = true)]
     public class CollectionCoffreFort { }
 
+    /* Essai qui passe par une API de Windows absente sous Mono (gestionnaire de redémarrage, rstrtmgr.dll). */
+    public class FactWindowsAttribute : FactAttribute
+    {
+        public FactWindowsAttribute() { if (Environment.OSVersion.Platform != PlatformID.Win32NT) Skip = "Windows seulement (rstrtmgr.dll)"; }
+    }
+
     [Collection("coffre-fort")]
     public class CoffreFortTests
     {
@@ -85,7 +91,7 @@ namespace Securite.Tests
             Assert.True(DoubleAuth.Verifier(cle, "abcdef", 0) < 0);
         }
 
-        [Fact]
+        [FactWindows]
         public void ProtegerOuvrirReverrouillerUnDossier()
         {
             Nouveau();
