@@ -37,7 +37,7 @@ namespace FenleRo
     return new List<Evenement>(memoire);
    }
   }
-  public static Evenement Ajouter(string type,string gravite,string titre,string detail,string chemin,string action)
+  public static Evenement Ajouter(string type,string gravite,string titre,string detail,string chemin=null,string action=null)
   {
    var e=new Evenement{ Date=DateTime.Now.ToString("o"), Type=type, Gravite=gravite, Titre=titre, Detail=detail, Chemin=chemin, Action=action };
    lock(verrou){

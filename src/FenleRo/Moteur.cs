@@ -138,7 +138,7 @@ namespace FenleRo {
             var v = new Verdict { Chemin = chemin };
             FileInfo fi;
             try { fi = new FileInfo(chemin); if (!fi.Exists) return v; } catch { return v; }
-            string cle = chemin + "|" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks, hit;
+            string cle = chemin + "|" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks; Verdict hit;
             lock (cache) if (cache.TryGetValue(cle, out hit)) return hit;
             byte[] buf = null;
             try {

@@ -253,7 +253,7 @@ namespace FenleRo {
                 Verdict f = Moteur.Analyser(e.Cible, false);
                 if (f.Signe) e.Editeur = f.Editeur ?? Textes.T("signé");
                 // On ne propage le score de l'exécutable que s'il est suspect à lui seul.
-                if (f.Niveau != Niveau.Ordinaire || f.Score > 0) {
+                if (f.Niveau != Niveau.Sain || f.Score > 0) {
                     e.Score += f.Score;
                     e.Raisons.AddRange(f.Raisons);
                     foreach (string m in f.Mitre) if (!e.Mitre.Contains(m)) e.Mitre.Add(m);
@@ -281,9 +281,9 @@ namespace FenleRo {
         /// <summary>Note finale selon le score, et raisons sans doublon.</summary>
         static void Conclure(EntreeDemarrage e) {
             // A Menace level set earlier by a file verdict is never lowered here; otherwise the
-            // score decides: 70 and above is Menace, 35 to 69 Suspect, below 35 Ordinaire.
+            // score decides: 70 and above is Menace, 35 to 69 Suspect, below 35 Sain.
             // Example: a WMI consumer gets +35 and is Suspect even with a zero command score.
-            if (e.Niveau != Niveau.Menace) e.Niveau = e.Score >= 70 ? Niveau.Menace : (e.Score >= 35 ? Niveau.Suspect : Niveau.Ordinaire);
+            if (e.Niveau != Niveau.Menace) e.Niveau = e.Score >= 70 ? Niveau.Menace : (e.Score >= 35 ? Niveau.Suspect : Niveau.Sain);
             // Several analyses can add the same reason, so duplicates are removed once the score
             // is final.
             e.Raisons = e.Raisons.Distinct().ToList();
@@ -333,7 +333,7 @@ namespace FenleRo {
 
         /// <summary>Premier script ou fichier désigné dans une commande qui appelle un interpréteur.
         /// Nul si la commande n'appelle aucun interpréteur ou ne désigne aucun fichier de ce genre.</summary>
-        static string ScriptVise(string commande) {
+        internal static string ScriptVise(string commande) {
             if (string.IsNullOrEmpty(commande)) return null;
             string c = Environment.ExpandEnvironmentVariables(commande);
             string bas = c.ToLowerInvariant();
@@ -349,7 +349,7 @@ namespace FenleRo {
         }
 
         /// <summary>Découpe une ligne CSV en respectant les guillemets.</summary>
-        static List<string> Csv(string l) {
+        internal static List<string> Csv(string l) {
             var champs = new List<string>();
             var b = new StringBuilder();
             bool guillemets = false;

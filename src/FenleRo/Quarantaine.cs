@@ -201,7 +201,7 @@ namespace FenleRo
         // Quarantaine d'éléments non fichier (registre, tâches, services)
         // -------------------------------------------------------------------
         public static ElementQuarantaine MettreEntree(string type, string emplacement, string nom,
-            string menace, string restauration, byte[] contenu)
+            string menace, string restauration, byte[] contenu = null)
         {
             ElementQuarantaine e = new ElementQuarantaine();
             e.Id = DateTime.Now.ToString("yyyyMMddHHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);

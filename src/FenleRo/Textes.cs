@@ -39,7 +39,7 @@ namespace FenleRo
             if (fr == null) return null;
             // Starting from the French text is what makes an untranslated phrase fall back to
             // French, as the class comment says.
-            string t = fr;
+            string t = fr = fr.Replace("SELTARIX Antivirus", "VD Antivirus");
             // The table is only built once English is actually used, so a French-only session
             // never allocates it.
             if (Anglais)
