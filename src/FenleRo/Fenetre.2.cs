@@ -126,49 +126,14 @@ namespace FenleRo
                 {
                     // Les signatures sont à jour : l'affichage de la page qui les
                     // montre est rafraîchi.
-                    if (pageCourante == "parametres" || pageCourante == "accueil") Aller(pageCourante);
+                    if (pageCourante == "reglages" || pageCourante == "accueil") Aller(pageCourante);
                     if (!Reglages.Actuel.ModeSilencieux)
                         Notifier(new Alerte { Type = "info", Titre = T("Bases de signatures à jour"), Detail = res.Replace("\n", " · ") });
                 }));
             });
 
-            int tics = 0;
-            // Each tick rotates the scan indicator by 9 degrees, so a full turn takes 40 ticks;
-            // the heavier refreshes below run only on every fifth tick.
-            minuteur.Tick += (s, e) =>
-            {
-                if (session != null && !session.Termine)
-                {
-                    coureurGle.Angle = (coureurGle.Angle + 9) % 360;
-                    chiffreGle.Text = session.SommeSignatures();
-                    EcrireDecompte(decompteGle);
-                }
-                else if (pageCourante == "analyses" && session != null && session.Termine)
-                {
-                    MettreAJourBarreRapide();
-                }
-                RafraichirEtatNav();
-                // Les décisions automatiques (ransomware bloqué, extension
-                // malveillante retirée) paraissent dans le journal sans qu'on
-                // appuie sur Actualiser : la page se reconstruit toute seule.
-                if (pageCourante == "journal" && !session_journalOuvert()
-                    && Journal.Total != journalCompte)
-                    AfficherJournal();
-                tics++;
-                // The branches are exclusive, in priority order: the open vault, then the AI
-                // tester, then the privacy page, and only otherwise the settings state.
-                if (!SurScene && coffreOuvert) { ActualiserCoffreGle(); }
-                else if (pageCourante == "ia" && Ia.IATesteur.Actif) { RafraichirTesteurIA(); }
-                else if (pageCourante == "confidentialite" && tics % 5 == 0) { TraceursRafraichir(); }
-                else if (tics % 5 == 0 && !SurScene) { AppliquerEtatReglages(); }
-                // Coffre : on relâche la vraie fenêtre au moment où QG tombe de
-                // la scène.
-                if (!SurScene && coffreOuvert && !qgTombe && qg != null && qg.transfo.ScaleY < 0.9)
-                {
-                    RelacherQG();
-                    qgTombe = true;
-                }
-            };
+            // Le tic régulier de la fenêtre (Pulsation) : journal du service, page vivante, fuites, état, connexions.
+            minuteur.Tick += new Pulsation { fenetre = this }.Tic;
             minuteur.Start();
             // The clipboard hook is attached only after Loaded, when the window has a handle, and
             // never during a capture.
@@ -199,6 +164,188 @@ namespace FenleRo
             CreerZoneNotification();
             AppliquerFurtif();
             DemarrerProtection();
+        }
+
+        /// <summary>Remet la fenêtre au premier plan (zone de notification, raccourci, seconde instance).</summary>
+        internal void Afficher()
+        {
+            Show();
+            if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
+            // Toggling Topmost on and off brings the window to the front without leaving it
+            // always on top.
+            Activate(); Topmost = true; Topmost = false;
+        }
+
+        // ------------------------------------------------- zone de notification
+
+        private void CreerZoneNotification()
+        {
+            zoneNotif = new Forms.NotifyIcon { Text = NomProduit, Visible = true };
+            // If the icon cannot be drawn, the tray entry still works without one.
+            try { zoneNotif.Icon = Icones.Icone(32); }
+            catch { }
+            var menu = new Forms.ContextMenuStrip();
+            // The menu is refilled each time it opens, so its labels follow the language and the
+            // silent-mode tick follows the setting.
+            Action remplir = () =>
+            {
+                menu.Items.Clear();
+                menu.Items.Add(T("Ouvrir VD Antivirus"), null, (s, e) => Afficher());
+                menu.Items.Add(T("Coffre-fort"), null, (s, e) => OuvrirCoffre());
+                menu.Items.Add(T("Analyse rapide"), null, (s, e) => { Afficher(); LancerAnalyse("rapide"); });
+                var silencieux = new Forms.ToolStripMenuItem(T("Mode silencieux")) { Checked = Reglages.Actuel.ModeSilencieux };
+                silencieux.Click += (s, e) =>
+                {
+                    Reglages.Actuel.ModeSilencieux = !Reglages.Actuel.ModeSilencieux;
+                    Reglages.Actuel.Enregistrer();
+                    if (pageCourante == "reglages") Aller("reglages");
+                };
+                menu.Items.Add(silencieux);
+                menu.Items.Add(new Forms.ToolStripSeparator());
+                menu.Items.Add(T("Quitter"), null, (s, e) => Quitter());
+            };
+            remplir();
+            menu.Opening += (s, e) => remplir();
+            zoneNotif.ContextMenuStrip = menu;
+            zoneNotif.DoubleClick += (s, e) => Afficher();
+        }
+
+        /// <summary>Quitter depuis la zone de notification : mot de passe, confirmation, puis arrêt.</summary>
+        internal void Quitter()
+        {
+            if (!Autoriser()) return;
+            if (Message(T("Quitter VD Antivirus"), T("La protection en temps réel et le contrôle de l'IA seront arrêtés jusqu'au prochain lancement."),
+                T("Quitter"), T("Annuler")) != 0) return;
+            Journal.Ajouter("info", "moyenne", T("VD Antivirus arrêté par l'utilisateur"), "");
+            FinQuitter();
+        }
+
+        /// <summary>Fin de Quitter, commune avec la commande --quitter : la fermeture n'est plus prise pour un masquage.</summary>
+        internal void FinQuitter()
+        {
+            quitterDemande = true;
+            if (zoneNotif != null) { zoneNotif.Visible = false; zoneNotif.Dispose(); zoneNotif = null; }
+            Application.Current.Shutdown();
+        }
+
+        // ------------------------------------------------------------ alertes
+
+        /// <summary>
+        /// Alerte en petite fenêtre près de l'horloge, même quand la fenêtre principale est cachée.
+        /// Une alerte qui attend une décision reste ouverte jusqu'à la réponse ; les autres se
+        /// referment seules. Le journal est déjà écrit par l'émetteur.
+        /// </summary>
+        internal void Notifier(Alerte a)
+        {
+            if (a == null || ModeCapture) return;
+            // Silent mode: only alerts that need a decision are shown; everything stays in the log.
+            if (Reglages.Actuel.ModeSilencieux && !a.Demande) return;
+            string page = a.Type == "ia" ? "ia" : a.Type == "fuite" ? "confidentialite" : a.Type == "usb" ? "analyses"
+                : a.Type == "menace" ? (a.Verdict != null ? "quarantaine" : "journal")
+                : a.Type == "ransomware" || a.Type == "distance" ? "journal" : null;
+            if (!a.Demande)
+            {
+                // A burst (more than three alerts within ten seconds) ends in one grouped notice;
+                // the rest of it is only in the log.
+                if ((DateTime.Now - debutRafale).TotalSeconds > 10) { debutRafale = DateTime.Now; alertesRegroupees = 0; }
+                alertesRegroupees++;
+                if (alertesRegroupees > 4) return;
+                if (alertesRegroupees == 4)
+                {
+                    a = new Alerte { Type = "info", Titre = T("Plusieurs alertes"), Detail = T("D'autres événements ont été enregistrés dans le journal.") };
+                    page = "journal";
+                }
+            }
+
+            Brush couleur = a.Type == "menace" || a.Type == "ransomware" ? Rouge
+                : a.Type == "info" ? Accent : Orange;
+            Window w = new Window
+            {
+                WindowStyle = WindowStyle.None, AllowsTransparency = true, Background = Brushes.Transparent,
+                ResizeMode = ResizeMode.NoResize, Topmost = true, ShowActivated = false, ShowInTaskbar = false,
+                Width = 380, SizeToContent = SizeToContent.Height, FontFamily = Police,
+                Left = SystemParameters.WorkArea.Right - 380, Top = SystemParameters.WorkArea.Bottom
+            };
+            var pile = new StackPanel();
+            var haut = new StackPanel { Orientation = Orientation.Horizontal };
+            haut.Children.Add(Icone(a.Type == "info" ? IcBouclier : IcAlerte, couleur, 20, 1.8));
+            var titre = Titre(a.Titre, 14);
+            titre.Margin = new Thickness(10, 0, 0, 0);
+            titre.MaxWidth = 300;
+            titre.VerticalAlignment = VerticalAlignment.Center;
+            haut.Children.Add(titre);
+            pile.Children.Add(haut);
+            if (!string.IsNullOrEmpty(a.Detail))
+            {
+                var detail = Txt(a.Detail, 12.5, Doux);
+                detail.Margin = new Thickness(30, 6, 0, 0);
+                pile.Children.Add(detail);
+            }
+            var actions = new WrapPanel { Margin = new Thickness(30, 12, 0, 0) };
+            pile.Children.Add(actions);
+            w.Content = new Border
+            {
+                Background = CarteB, BorderBrush = couleur, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(16, 14, 16, 14), Margin = new Thickness(0, 6, 0, 0), Child = pile
+            };
+
+            Action fermer = () => { if (w.IsVisible) w.Close(); };
+            if (a.Demande && a.Choix != null && a.Choix.Length > 0)
+            {
+                // The process in question is held until the user answers, so this notice has no
+                // timeout and no close button: only a choice closes it.
+                Alerte question = a;
+                for (int i = 0; i < a.Choix.Length; i++)
+                {
+                    string code = a.Choix[i];
+                    Button b = Bouton(LibelleChoix(code), () => { fermer(); if (question.Reponse != null) question.Reponse(code); }, i == 0 ? "primaire" : "secondaire");
+                    b.Margin = new Thickness(0, 0, 8, 6);
+                    actions.Children.Add(b);
+                }
+            }
+            else
+            {
+                actions.Children.Add(Bouton(T("Ouvrir"), () => { fermer(); Afficher(); if (page != null) Aller(page); }, "primaire"));
+                actions.Children.Add(Bouton(T("Fermer"), fermer));
+                var fin = new DispatcherTimer { Interval = TimeSpan.FromSeconds(8) };
+                fin.Tick += delegate { fin.Stop(); fermer(); };
+                fin.Start();
+            }
+            w.SizeChanged += delegate { PlacerNotifications(); };
+            w.Closed += delegate { notifications.Remove(w); PlacerNotifications(); };
+            notifications.Add(w);
+            w.Show();
+            PlacerNotifications();
+        }
+
+        /// <summary>Empile les alertes ouvertes depuis le coin bas droit de l'écran, la plus ancienne en bas.</summary>
+        private void PlacerNotifications()
+        {
+            Rect ecran = SystemParameters.WorkArea;
+            double bas = ecran.Bottom - 8;
+            foreach (Window n in notifications)
+            {
+                bas -= n.ActualHeight;
+                n.Left = ecran.Right - n.ActualWidth - 8;
+                n.Top = bas;
+            }
+        }
+
+        private static string LibelleChoix(string code)
+        {
+            switch (code)
+            {
+                case "quarantaine": return T("Mettre en quarantaine");
+                case "ignorer": return T("Ignorer");
+                case "exclure": return T("Toujours autoriser");
+                case "arreter": return T("Arrêter et isoler");
+                case "reprendre": return T("C'est moi, reprendre");
+                case "autoriser": return T("Autoriser cette fois");
+                case "bloquer": return T("Bloquer");
+                case "autoriser-toujours": return T("Toujours autoriser");
+                case "bloquer-toujours": return T("Toujours bloquer");
+                default: return code;
+            }
         }
 
         // ----------------------------------------------------------- protection

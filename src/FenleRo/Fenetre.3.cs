@@ -65,7 +65,7 @@ namespace FenleRo
             string derniereMiseAJour = DateTime.TryParse(reglages.DerniereMiseAJour, out dateMiseAJour) ? Duree(dateMiseAJour) : T("jamais");
             // Total shown is the engine's own signatures plus the VirusShare and ClamAV counts
             // held by BaseVirale.
-            int signatures = Moteur.Signatures.Count + BaseVirale.NombreVirusShare + BaseVirale.NombreClamAV;
+            long signatures = Moteur.Signatures.Count + BaseVirale.NombreVirusShare + BaseVirale.NombreClamAV;
             TextBlock infos = Txt(T("Dernière analyse") + " : " + derniereAnalyse + "   ·   " + T("Mise à jour") + " : " + derniereMiseAJour + "   ·   " + signatures.ToString("N0") + " " + T("signatures"), 12, Discret, false);
             infos.Margin = new Thickness(0, 10, 0, 0);
             resume.Children.Add(infos);
@@ -321,7 +321,7 @@ namespace FenleRo
             });
         }
 
-        internal void LancerAnalyse(string type, string cible)
+        internal void LancerAnalyse(string type, string cible = null)
         {
             // Only one scan session runs at a time; while one is in progress the user is sent to
             // its page instead of starting another.
@@ -357,7 +357,13 @@ namespace FenleRo
                 {
                     if (v.Niveau == Niveau.Menace)
                     {
-                        _ = Reglages.Actuel.AutoQuarantaine;
+                        // Quarantaine automatique : une menace certaine est isolée sans attendre.
+                        if (Reglages.Actuel.AutoQuarantaine)
+                        {
+                            ElementQuarantaine q = Quarantaine.MettreFichier(v.Chemin, v.Nom, v.Resume);
+                            Journal.Ajouter("menace", "haute", T("Menace bloquée") + " : " + v.Nom, v.Resume, v.Chemin,
+                                q != null ? T("Mis en quarantaine") : T("Quarantaine impossible (fichier verrouillé)"));
+                        }
                     }
                 }));
             };

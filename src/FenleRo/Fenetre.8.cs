@@ -414,6 +414,58 @@ namespace FenleRo
             // Returning zero with traite left unchanged lets other handlers still see the message.
             return IntPtr.Zero;
         }
+
+        // écoute du presse-papiers : Windows envoie WM_CLIPBOARDUPDATE à chaque changement
+        void BrancherPressePapiers()
+        {
+            IntPtr hwnd = new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
+            System.Windows.Interop.HwndSource src = System.Windows.Interop.HwndSource.FromHwnd(hwnd);
+            if (src == null) return;
+            src.AddHook(CrochetMessages);
+            Systeme.AddClipboardFormatListener(hwnd);
+        }
+
+        // prévention des fuites : un texte sensible copié reste en attente jusqu'à ce qu'on change de fenêtre
+        void PressePapiersChange()
+        {
+            if (!Reglages.Actuel.FuiteDonnees) return;
+            string texte = null;
+            // Another program may hold the clipboard open, so reading it can fail.
+            try { if (Clipboard.ContainsText()) texte = Clipboard.GetText(); } catch { }
+            List<string> trouves = IA.DonneesSensibles(texte);
+            if (trouves.Count > 0)
+            {
+                sensibleEnAttente = texte; typesSensibles = trouves; sensibleDepuis = DateTime.Now;
+                fenetreSource = Systeme.GetForegroundWindow();
+            }
+            else { sensibleEnAttente = null; typesSensibles = null; }
+        }
+
+        // à chaque tic : le texte sensible copié est-il sur le point d'être collé dans une IA ?
+        void VerifierFuite()
+        {
+            if (sensibleEnAttente == null) return;
+            // A copy left unused for three minutes is no longer followed.
+            if ((DateTime.Now - sensibleDepuis).TotalMinutes > 3) { sensibleEnAttente = null; typesSensibles = null; return; }
+            if (Systeme.GetForegroundWindow() == fenetreSource) return;
+            int pid;
+            string titre = Systeme.TitreFenetreActive(out pid);
+            string processus = null;
+            try { if (pid != 0) using (Process p = Process.GetProcessById(pid)) processus = p.ProcessName; } catch { }
+            ServiceIA service = IA.ServiceFenetre(titre, processus);
+            if (service == null) return;
+            string types = string.Join(", ", typesSensibles.ToArray());
+            sensibleEnAttente = null; typesSensibles = null;
+            if (IA.ActionReglee(service.Id) == "empecher")
+            {
+                try { Clipboard.Clear(); } catch { }
+                Journal.Ajouter("fuite", "moyenne", T("Presse-papiers vidé"), types + " — " + service.Nom, null, T("Le presse-papiers a été vidé."));
+                Notifier(new Alerte { Type = "fuite", Titre = T("Presse-papiers vidé"), Detail = T("Le presse-papiers a été vidé.") + " (" + service.Nom + " : " + types + ")" });
+            }
+            else
+                Notifier(new Alerte { Type = "fuite", Titre = T("Données sensibles vers une IA"),
+                    Detail = T("Vous allez peut-être coller") + " " + types + " (" + service.Nom + "). " + T("Vérifiez avant d'envoyer.") });
+        }
         void SignalerAlerte(Alerte a) => Dispatcher.BeginInvoke(new Action(() => Notifier(a)));
         void SignalerDetectionIA(DetectionIA d) => Dispatcher.BeginInvoke(new Action(() => DemanderIA(d)));
         void SignalerAnalyse(string t) => Dispatcher.BeginInvoke(new Action(() =>

@@ -45,7 +45,7 @@ namespace FenleRo
                 Dispatcher.BeginInvoke(new Action(() => {
                     // Only the settings and home pages are rebuilt, so that they pick up the new
                     // signature state. Other pages are left as they are.
-                    if (pageCourante == "parametres" || pageCourante == "accueil") Aller(pageCourante);
+                    if (pageCourante == "reglages" || pageCourante == "accueil") Aller(pageCourante);
                     if (!Reglages.Actuel.ModeSilencieux)
                         Notifier(new Alerte { Type = "info", Titre = T("Bases de signatures à jour"), Detail = res.Replace("\n", " · ") });
                 }));

@@ -37,7 +37,7 @@ namespace FenleRo
         internal const string NomProduit = "SELTARIX Sécurité";
 
         private DateTime autoriseJusqua;
-        private readonly List<Window> notifications;
+        private readonly List<Window> notifications = new List<Window>();
         private int alertesRegroupees;
         private DateTime debutRafale;
         private System.Windows.Forms.NotifyIcon zoneNotif;
@@ -52,21 +52,36 @@ namespace FenleRo
         private TextBlock titrePage;
         private TextBlock sousTitrePage;
         private Border etatNav;
-        private string pageCourante;
+        private string pageCourante = "accueil";
         private Action actualiser;
         private SessionAnalyse session;
-        private readonly System.Windows.Threading.DispatcherTimer minuteur;
+        // Un tic par seconde : la progression des analyses, et SurveillerConnexions agit tous les 60 tics.
+        private readonly System.Windows.Threading.DispatcherTimer minuteur = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         private readonly bool enArrierePlan;
         private bool dejaPrevenu;
         internal static bool ModeCapture;
-        private readonly string[][] pages;
-        private string filtreJournal;
+        // Table de navigation {id, libellé, icône}, dans l'ordre des raccourcis Ctrl+1..9.
+        private readonly string[][] pages =
+        {
+            new[] { "accueil", "Tableau de bord", IcBouclier },
+            new[] { "coffre", "Coffre-fort", IcCadenas },
+            new[] { "analyses", "Analyses", IcLoupe },
+            new[] { "protection", "Protection", IcVerif },
+            new[] { "ia", "Contrôle de l'IA", IcIA },
+            new[] { "confidentialite", "Confidentialité", IcOeil },
+            new[] { "failles", "Failles et réseau", IcFaille },
+            new[] { "parefeu", "Pare-feu", IcMur },
+            new[] { "quarantaine", "Quarantaine", IcBoite },
+            new[] { "journal", "Journal", IcJournal },
+            new[] { "reglages", "Réglages", IcReglages }
+        };
+        private string filtreJournal = "tout";
         private List<Collecteur> resultatCollecte;
         private DateTime dateCollecte;
         private volatile bool collecteEnCours;
         private double progresCollecte;
         private string etapeCollecte;
-        private readonly HashSet<string> dejaSignales;
+        private readonly HashSet<string> dejaSignales = new HashSet<string>();
         private System.Threading.Timer minuteurCollecte;
         private List<LogicielObsolete> resLogiciels;
         private string errLogiciels;
@@ -476,6 +491,228 @@ namespace FenleRo
             // dispatcher. A failing action therefore never takes the window down.
             if (clic != null) b.Click += delegate { try { clic(); } catch (Exception ex) { Message(T("Erreur"), ex.Message, new string[0]); } };
             return b;
+        }
+
+        internal static string T(string s) => Textes.T(s);
+
+        /// <summary>Couleurs d'un bouton selon son genre : primaire, secondaire (par défaut), danger ou fantome.</summary>
+        private void Peindre(Button b, string genre)
+        {
+            switch (genre)
+            {
+                case "primaire": b.Background = Accent; b.Foreground = SurAccent; b.BorderBrush = Accent; break;
+                case "danger": b.Background = RougeDoux; b.Foreground = Rouge; b.BorderBrush = RougeDoux; break;
+                case "fantome": b.Background = Brushes.Transparent; b.Foreground = Texte; b.BorderBrush = Bord; break;
+                default: b.Background = Actif; b.Foreground = Texte; b.BorderBrush = Bord; break;
+            }
+        }
+
+        /// <summary>Petite étiquette arrondie, posée devant un texte ou seule dans une pile.</summary>
+        private Border Pastille(string texte, Brush fond, Brush couleur)
+        {
+            return new Border
+            {
+                Background = fond, CornerRadius = new CornerRadius(10), Padding = new Thickness(8, 2, 8, 2),
+                Margin = new Thickness(0, 0, 8, 0), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center,
+                Child = new TextBlock { Text = texte ?? "", FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = couleur, FontFamily = Police }
+            };
+        }
+
+        /// <summary>Ligne titre + détail avec un interrupteur (style « Inter »). Un conseil s'affiche dans la couleur d'accent.</summary>
+        private UIElement Interrupteur(string titre, string detail, bool valeur, Action<bool> change, bool conseil = false)
+        {
+            Grid g = new Grid { Margin = new Thickness(0, 0, 0, 14) };
+            g.ColumnDefinitions.Add(new ColumnDefinition());
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            StackPanel textes = new StackPanel { Margin = new Thickness(0, 0, 16, 0) };
+            textes.Children.Add(Txt(titre, 13.5, Texte, true));
+            if (!string.IsNullOrEmpty(detail))
+            {
+                TextBlock d = Txt(detail, 12, conseil ? Accent : Discret);
+                d.Margin = new Thickness(0, 3, 0, 0);
+                textes.Children.Add(d);
+            }
+            g.Children.Add(textes);
+            CheckBox c = new CheckBox { Style = (Style)Resources["Inter"], IsChecked = valeur, VerticalAlignment = VerticalAlignment.Center };
+            AutomationProperties.SetName(c, titre);
+            // IsChecked is set before the handlers are attached, so only a user's toggle calls
+            // change; an exception is shown in a dialog, as Bouton does.
+            Action<bool> basculer = v => { try { change(v); } catch (Exception ex) { Message(T("Erreur"), ex.Message); } };
+            c.Checked += delegate { basculer(true); };
+            c.Unchecked += delegate { basculer(false); };
+            Grid.SetColumn(c, 1);
+            g.Children.Add(c);
+            return g;
+        }
+
+        /// <summary>Choix segmenté : un bouton par valeur, celui de la valeur actuelle en couleur d'accent.</summary>
+        private Border Segmente(string[] valeurs, string[] libelles, string actuel, Action<string> choix, double taille)
+        {
+            StackPanel rang = new StackPanel { Orientation = Orientation.Horizontal };
+            List<Button> boutons = new List<Button>();
+            // The segment re-highlights itself on a click, for the callers that do not rebuild the
+            // page (first-run wizard).
+            Action<string> surligner = delegate(string v)
+            {
+                for (int i = 0; i < boutons.Count; i++)
+                {
+                    bool choisi = valeurs[i] == v;
+                    boutons[i].Background = choisi ? Accent : Brushes.Transparent;
+                    boutons[i].Foreground = choisi ? SurAccent : Doux;
+                }
+            };
+            for (int i = 0; i < valeurs.Length; i++)
+            {
+                string v = valeurs[i];
+                Button b = new Button
+                {
+                    Content = i < libelles.Length ? libelles[i] : v, Style = (Style)Resources["Btn"], Cursor = Cursors.Hand,
+                    FontSize = taille, FontWeight = FontWeights.SemiBold, FontFamily = Police, BorderBrush = Brushes.Transparent,
+                    Padding = new Thickness(taille, taille / 3, taille, taille / 3), Margin = new Thickness(i == 0 ? 0 : 2, 0, 0, 0)
+                };
+                b.Click += delegate { surligner(v); try { choix(v); } catch (Exception ex) { Message(T("Erreur"), ex.Message); } };
+                boutons.Add(b);
+                rang.Children.Add(b);
+            }
+            surligner(actuel);
+            return new Border
+            {
+                Background = Saisie, BorderBrush = Bord, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
+                Padding = new Thickness(3), Child = rang, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center
+            };
+        }
+
+        /// <summary>Champ de saisie d'une ligne ; le style implicite des TextBox lui donne les couleurs du thème.</summary>
+        private TextBox Champ(string texte, double largeur)
+        {
+            return new TextBox { Text = texte ?? "", Width = largeur, FontSize = 13, FontFamily = Police,
+                HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
+        }
+
+        private UIElement Separateur()
+        {
+            return new Border { Height = 1, Background = Bord, Margin = new Thickness(0, 12, 0, 12) };
+        }
+
+        /// <summary>
+        /// Icône tracée (sans remplissage) d'après un chemin de la grille 24 × 24. La géométrie est
+        /// mise à l'échelle, pas l'élément : l'épaisseur du trait reste celle demandée et deux icônes
+        /// superposées gardent leurs positions relatives.
+        /// </summary>
+        private Path Icone(string donnees, Brush couleur, double taille, double epaisseur)
+        {
+            Geometry g = Geometry.Parse(donnees).Clone();
+            g.Transform = new ScaleTransform(taille / 24, taille / 24);
+            return new Path
+            {
+                Data = g, Stroke = couleur, StrokeThickness = epaisseur, Width = taille, Height = taille,
+                StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+        }
+
+        /// <summary>Temps écoulé depuis une date : « à l'instant », « il y a 5 min », « il y a 3 h », « il y a 2 j », sinon la date.</summary>
+        private string Duree(DateTime d)
+        {
+            if (d == DateTime.MinValue) return T("jamais");
+            TimeSpan e = DateTime.Now - d;
+            if (e.TotalMinutes < 1) return T("à l'instant");
+            // In English "il y a" has an empty translation, hence the Trim.
+            if (e.TotalHours < 1) return (T("il y a") + " " + (int)e.TotalMinutes + " min").Trim();
+            if (e.TotalDays < 1) return (T("il y a") + " " + (int)e.TotalHours + " h").Trim();
+            if (e.TotalDays < 30) return (T("il y a") + " " + (int)e.TotalDays + " " + T("j")).Trim();
+            return d.ToString("d");
+        }
+
+        private static string Taille(long o) => DorteTro.Coffre.Taille(o);
+
+        // ================================================================
+        //  DIALOGUES
+        // ================================================================
+        /// <summary>
+        /// Fenêtre modale aux couleurs du thème : titre, texte, saisie facultative, boutons à droite.
+        /// Échap la ferme.
+        /// </summary>
+        private Window Dialogue(string titre, string texte, UIElement saisie, StackPanel actions)
+        {
+            StackPanel p = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
+            p.Children.Add(Titre(titre, 17));
+            TextBlock t = Txt(texte, 13.5, Doux);
+            t.Margin = new Thickness(0, 10, 0, 18);
+            p.Children.Add(t);
+            if (saisie != null) p.Children.Add(saisie);
+            actions.Orientation = Orientation.Horizontal;
+            actions.HorizontalAlignment = HorizontalAlignment.Right;
+            p.Children.Add(actions);
+            // The owner is set only while this window is on screen: setting Owner to a window
+            // never shown throws, and a dialog owned by a minimised window would stay hidden. The
+            // window often sits in the tray, so the dialog then stands on its own, on top.
+            bool visible = IsVisible && WindowState != WindowState.Minimized;
+            Window d = new Window
+            {
+                Title = titre, Content = p, Width = 480, SizeToContent = SizeToContent.Height, ResizeMode = ResizeMode.NoResize,
+                Background = Panneau, FontFamily = Police, Icon = Icon, ShowInTaskbar = !visible, Topmost = !visible,
+                WindowStartupLocation = visible ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen
+            };
+            if (visible) d.Owner = this;
+            d.PreviewKeyDown += (s, e) => { if (e.Key == Key.Escape) d.Close(); };
+            return d;
+        }
+
+        /// <summary>Message modal. Renvoie l'indice du bouton choisi (le premier est le principal), -1 si la fenêtre est fermée.</summary>
+        internal int Message(string titre, string texte, params string[] boutons)
+        {
+            if (boutons == null || boutons.Length == 0) boutons = new string[] { T("OK") };
+            int choix = -1;
+            StackPanel actions = new StackPanel();
+            Window d = Dialogue(titre, texte, null, actions);
+            for (int i = 0; i < boutons.Length; i++)
+            {
+                int n = i;
+                actions.Children.Add(Bouton(boutons[i], () => { choix = n; d.Close(); }, i == 0 ? "primaire" : "secondaire"));
+            }
+            d.ShowDialog();
+            return choix;
+        }
+
+        /// <summary>Demande un texte (masqué pour un mot de passe). Renvoie null si l'utilisateur annule.</summary>
+        private string SaisirTexte(string titre, string texte, bool masque)
+        {
+            string resultat = null;
+            PasswordBox mdp = masque ? new PasswordBox { Style = (Style)Resources[typeof(PasswordBox)] } : null;
+            TextBox ligne = masque ? null : new TextBox { Style = (Style)Resources[typeof(TextBox)] };
+            Control saisie = masque ? (Control)mdp : ligne;
+            saisie.FontSize = 14;
+            saisie.Margin = new Thickness(0, 0, 0, 18);
+            StackPanel actions = new StackPanel();
+            Window d = Dialogue(titre, texte, saisie, actions);
+            Action valider = () => { resultat = masque ? mdp.Password : ligne.Text; d.Close(); };
+            actions.Children.Add(Bouton(T("Valider"), valider, "primaire"));
+            actions.Children.Add(Bouton(T("Annuler"), d.Close));
+            saisie.KeyDown += (s, e) => { if (e.Key == Key.Enter) valider(); };
+            d.Loaded += delegate { saisie.Focus(); };
+            d.ShowDialog();
+            return resultat;
+        }
+
+        /// <summary>
+        /// Barrière du mot de passe administrateur : libre sans mot de passe ou dans les 5 minutes
+        /// qui suivent une autorisation, sinon le mot de passe est demandé.
+        /// </summary>
+        internal bool Autoriser()
+        {
+            Reglages r = Reglages.Actuel;
+            if (!r.ProtegeParMotDePasse || DateTime.Now < autoriseJusqua) return true;
+            string mdp = SaisirTexte(T("Mot de passe administrateur"), T("Cette action est protégée. Saisissez le mot de passe administrateur de VD Antivirus."), true);
+            // Cancelling the prompt refuses the action without the wrong-password message.
+            if (mdp == null) return false;
+            if (r.VerifierMotDePasse(mdp))
+            {
+                autoriseJusqua = DateTime.Now.AddMinutes(5);
+                return true;
+            }
+            Message(T("Mot de passe incorrect"), T("L'action n'a pas été effectuée."));
+            return false;
         }
     }
 }

@@ -94,8 +94,9 @@ namespace FenleRo
                     int i = WaitHandle.WaitAny(attente);
                     // Window calls are sent to the UI thread through its Dispatcher.
                     if (i == 0) win.Dispatcher.BeginInvoke((Action)win.Afficher);
+                    // --quitter ends like the tray's Quitter: the close is not taken for a hide.
                     else if (!Reglages.Actuel.ProtegeParMotDePasse)
-                        win.Dispatcher.BeginInvoke((Action)delegate { Application.Current.Shutdown(); });
+                        win.Dispatcher.BeginInvoke((Action)win.FinQuitter);
                 }
             }) { IsBackground = true };
             ecouteur.Start();
