@@ -648,6 +648,9 @@ namespace DorteTro
 
         public void Vider() { interne = true; cache.Clear(); clair.Clear(); interne = false; }
 
+        /// <summary>Écrit le texte comme une frappe : Change part (saisie protégée).</summary>
+        public void Remplir(string valeur) { Texte = valeur; if (Change != null) Change(); }
+
         public void Focaliser() { if (enClair) { clair.Focus(); clair.CaretIndex = clair.Text.Length; } else cache.Focus(); }
     }
 
