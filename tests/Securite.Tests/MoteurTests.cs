@@ -8,6 +8,11 @@ using Xunit;
 
 namespace Securite.Tests
 {
+    /* Les données, les signatures et la langue de l'antivirus sont communes : ses essais tournent l'un après l'autre. */
+    [CollectionDefinition("antivirus", DisableParallelization = true)]
+    public class CollectionAntivirus { }
+
+    [Collection("antivirus")]
     public class MoteurTests
     {
         // Les données de l'antivirus vont dans un dossier temporaire (VDAV_DONNEES, lu une fois par Chemins.Racine).

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Securite.Tests
 {
+    [Collection("antivirus")]
     public class ProgrammeTests
     {
         // Les données de l'antivirus vont dans un dossier temporaire (VDAV_DONNEES, lu une fois par Chemins.Racine).
