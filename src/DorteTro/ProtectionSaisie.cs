@@ -93,7 +93,7 @@ namespace DorteTro
             int p; GetWindowThreadProcessId(GetForegroundWindow(), out p); return p == pid;
         }
         // ---- hooks bas niveau ----
-        delegate IntPtr ProcCrochet(int code, IntPtr w, IntPtr l);
+        internal delegate IntPtr ProcCrochet(int code, IntPtr w, IntPtr l);
         /// <summary>
         /// Kept in static fields so the collector never frees the delegates that Windows calls
         /// through native pointers; a freed delegate would crash at the next input.
@@ -101,14 +101,14 @@ namespace DorteTro
         static readonly ProcCrochet procClavier = ProcClavier, procSouris = ProcSouris;
         [StructLayout(LayoutKind.Sequential)] struct KBDLLHOOKSTRUCT { public uint vk, scan, flags, time; public IntPtr extra; }
         [StructLayout(LayoutKind.Sequential)] struct MSLLHOOKSTRUCT { public int x, y; public uint data, flags, time; public IntPtr extra; }
-        [StructLayout(LayoutKind.Sequential)] struct MSG { public IntPtr h; public uint m; public IntPtr w, l; public uint t; public int x, y; }
-        [DllImport("user32.dll", SetLastError = true)] static extern IntPtr SetWindowsHookEx(int id, ProcCrochet p, IntPtr mod, int tid);
-        [DllImport("user32.dll")] static extern bool UnhookWindowsHookEx(IntPtr h);
-        [DllImport("user32.dll")] static extern IntPtr CallNextHookEx(IntPtr h, int code, IntPtr w, IntPtr l);
-        [DllImport("user32.dll")] static extern int GetMessage(out MSG m, IntPtr h, uint a, uint b);
+        [StructLayout(LayoutKind.Sequential)] internal struct MSG { public IntPtr h; public uint m; public IntPtr w, l; public uint t; public int x, y; }
+        [DllImport("user32.dll", SetLastError = true)] internal static extern IntPtr SetWindowsHookEx(int id, ProcCrochet p, IntPtr mod, int tid);
+        [DllImport("user32.dll")] internal static extern bool UnhookWindowsHookEx(IntPtr h);
+        [DllImport("user32.dll")] internal static extern IntPtr CallNextHookEx(IntPtr h, int code, IntPtr w, IntPtr l);
+        [DllImport("user32.dll")] internal static extern int GetMessage(out MSG m, IntPtr h, uint a, uint b);
         [DllImport("user32.dll")] static extern IntPtr GetForegroundWindow();
         [DllImport("user32.dll")] static extern int GetWindowThreadProcessId(IntPtr h, out int pid);
-        [DllImport("kernel32.dll")] static extern IntPtr GetModuleHandle(string m);
+        [DllImport("kernel32.dll")] internal static extern IntPtr GetModuleHandle(string m);
 
         static IntPtr ProcClavier(int code, IntPtr w, IntPtr l)
         {

@@ -80,22 +80,22 @@ namespace DorteTro
             const int n = 5;
             int vues = 0; uint filEspion = 0; IntPtr crochet = IntPtr.Zero; string detail = null;
             var pret = new ManualResetEvent(false);
-            ProcCrochet espion = (code, w, l) =>
+            ProtectionSaisie.ProcCrochet espion = (code, w, l) =>
             {
                 if (code >= 0 && (int)w == 0x0100 && Marshal.ReadInt32(l) == VK_F24) Interlocked.Increment(ref vues); // WM_KEYDOWN
-                return CallNextHookEx(IntPtr.Zero, code, w, l);
+                return ProtectionSaisie.CallNextHookEx(IntPtr.Zero, code, w, l);
             };
             var fil = new Thread(() =>
             {
                 try
                 {
-                    crochet = SetWindowsHookEx(13, espion, GetModuleHandle(null), 0); // WH_KEYBOARD_LL
+                    crochet = ProtectionSaisie.SetWindowsHookEx(13, espion, ProtectionSaisie.GetModuleHandle(null), 0); // WH_KEYBOARD_LL
                     if (crochet == IntPtr.Zero) { detail = new Win32Exception().Message; return; }
                     filEspion = GetCurrentThreadId();
                     pret.Set();
                     // A low-level hook is only called while its thread pumps messages.
-                    MSG m; while (GetMessage(out m, IntPtr.Zero, 0, 0) > 0) { }
-                    UnhookWindowsHookEx(crochet);
+                    ProtectionSaisie.MSG m; while (ProtectionSaisie.GetMessage(out m, IntPtr.Zero, 0, 0) > 0) { }
+                    ProtectionSaisie.UnhookWindowsHookEx(crochet);
                 }
                 catch (Exception e) { detail = e.Message; }
                 finally { pret.Set(); }
@@ -272,11 +272,9 @@ namespace DorteTro
             return (int)SendInput((uint)e.Length, e, Marshal.SizeOf(typeof(ENTREE))) / 2;
         }
 
-        delegate IntPtr ProcCrochet(int code, IntPtr w, IntPtr l);
         [StructLayout(LayoutKind.Sequential)] struct KEYBDINPUT { public ushort vk, scan; public uint flags, time; public IntPtr extra; }
         /// <summary>INPUT : le remplissage donne la taille de l'union (MOUSEINPUT), 28 octets en 32 bits, 40 en 64 bits.</summary>
         [StructLayout(LayoutKind.Sequential)] struct ENTREE { public int type; public KEYBDINPUT ki; public int r1, r2; }
-        [StructLayout(LayoutKind.Sequential)] struct MSG { public IntPtr h; public uint m; public IntPtr w, l; public uint t; public int x, y; }
         [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern IntPtr CreateDesktop(string nom, IntPtr peripherique, IntPtr mode, int drapeaux, uint acces, IntPtr securite);
         [DllImport("user32.dll", SetLastError = true)] static extern IntPtr OpenInputDesktop(uint drapeaux, bool heritable, uint acces);
         [DllImport("user32.dll", SetLastError = true)] static extern bool SwitchDesktop(IntPtr bureau);
@@ -284,13 +282,8 @@ namespace DorteTro
         [DllImport("user32.dll", SetLastError = true)] static extern IntPtr GetThreadDesktop(uint fil);
         [DllImport("user32.dll", SetLastError = true)] static extern bool CloseDesktop(IntPtr bureau);
         [DllImport("user32.dll", SetLastError = true)] static extern uint SendInput(uint n, ENTREE[] entrees, int taille);
-        [DllImport("user32.dll", SetLastError = true)] static extern IntPtr SetWindowsHookEx(int id, ProcCrochet p, IntPtr mod, int tid);
-        [DllImport("user32.dll")] static extern bool UnhookWindowsHookEx(IntPtr h);
-        [DllImport("user32.dll")] static extern IntPtr CallNextHookEx(IntPtr h, int code, IntPtr w, IntPtr l);
-        [DllImport("user32.dll")] static extern int GetMessage(out MSG m, IntPtr h, uint a, uint b);
         [DllImport("user32.dll")] static extern bool PostThreadMessage(uint fil, uint msg, IntPtr w, IntPtr l);
         [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
         [DllImport("kernel32.dll")] static extern uint GetCurrentThreadId();
-        [DllImport("kernel32.dll")] static extern IntPtr GetModuleHandle(string m);
     }
 }
