@@ -359,9 +359,10 @@ namespace DorteTro
         /// <summary>Une seconde qui passe : inactivité, préavis et surveillance des IA.</summary>
         private void Tic()
         {
-            // Nothing is checked while disconnected or while a task runs, so a relock never starts
+            // Nothing is checked while disconnected, while a login waits for its second factor
+            // (D is loaded once it is done) or while a task runs, so a relock never starts
             // during another job.
-            if (!CoffreFort.Connecte || occupe) return;
+            if (!CoffreFort.Connecte || CoffreFort.D == null || occupe) return;
             var sec = CoffreFort.D.Securite;
             MajZoneNotification();
             // Analyse détectée : session close.

@@ -292,9 +292,10 @@ namespace DorteTro
             confirme.Click += delegate (object s, RoutedEventArgs e) { ok.IsEnabled = confirme.IsChecked == true; };
             panneau.Children.Add(ok);
 
-            // The dialog has no Cancel button, so the user can only leave through Continuer once
-            // the box is checked.
+            // The dialog has no Cancel button. In the wizard Escape is unhooked too, so the user
+            // can only leave through Continuer once the box is checked.
             Dialogue(panneau, 560);
+            if (ensuite != null) voile.KeyDown -= FermerSurEchap;
         }
 
         /// <summary>Impression physique de la cle de recuperation (dialogue Windows standard).</summary>

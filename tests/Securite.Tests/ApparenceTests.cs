@@ -42,6 +42,34 @@ namespace Securite.Tests
         }
 
         [Fact]
+        public void ChoixDuClicDroitGardeParLeCoffreOuvert()
+        {
+            string racine, d = Dossier(out racine);
+            Apparence.Appliquer(new[] { d }, embleme: "etoile");
+            // le clic droit tourne dans un autre processus : ici, un autre domaine d'application
+            var autre = AppDomain.CreateDomain("clic-droit", null, AppDomain.CurrentDomain.SetupInformation);
+            autre.SetData("donnees", CoffreFort.Dossier);
+            autre.SetData("dossier", d);
+            autre.DoCallBack(ClicDroit);
+            AppDomain.Unload(autre);
+            // le coffre ouvert enregistre ensuite une nouvelle étiquette
+            Apparence.S.Etiquettes.Add(new Etiquette { Nom = "Client", Couleur = "#E5484D" });
+            Apparence.Enregistrer();
+            Apparence.Recharger();
+            Assert.Equal("#3E7BFA", Apparence.Lire(d).Couleur);
+            Assert.Equal("etoile", Apparence.Lire(d).Embleme);
+            Assert.Equal("Client", Apparence.S.Etiquettes.Single().Nom);
+            Apparence.Reinitialiser(d);
+            Directory.Delete(racine, true);
+        }
+
+        static void ClicDroit()
+        {
+            CoffreFort.Initialiser((string)AppDomain.CurrentDomain.GetData("donnees"));
+            Apparence.Appliquer(new[] { (string)AppDomain.CurrentDomain.GetData("dossier") }, couleur: "#3E7BFA");
+        }
+
+        [Fact]
         public void SignatureEtDesktopIniEtranger()
         {
             string racine, d = Dossier(out racine);
