@@ -210,7 +210,7 @@ namespace FenleRo
                         // since a running executable's file is usually locked. A failure to kill
                         // is ignored so quarantine is still attempted.
                         if (x.Pid > 0) { try { Process.GetProcessById(x.Pid).Kill(); Thread.Sleep(400); } catch { } }
-                        Quarantaine.MettreFichier(x.Chemin, "Collecte." + x.Categorie, x.Explication);
+                        if (Quarantaine.MettreFichier(x.Chemin, "Collecte." + x.Categorie, x.Explication) == null) throw new IOException(T("Fichier verrouillé"));
                         Journal.Ajouter("fuite", "haute", T("Collecteur de données mis en quarantaine"), x.Nom, x.Chemin, T("Quarantaine"));
                         // The item is removed from the in-memory results only after quarantine
                         // succeeds. On failure it stays listed.

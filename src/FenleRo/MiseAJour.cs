@@ -23,6 +23,8 @@ namespace FenleRo {
                 "VirusShare : " + Source(() => BaseVirale.MettreAJourVirusShare(r.VirusShareFichiers)),
                 "ClamAV : " + Source(BaseVirale.MettreAJourClamAV)
             };
+            // Les verdicts déjà rendus sont oubliés : un fichier analysé avant la mise à jour l'est à nouveau.
+            Moteur.ViderCache();
             string resume = string.Join("\n", lignes);
             r.DerniereMiseAJour = DateTime.Now.ToString("o");
             try { r.Enregistrer(); } catch { }
@@ -59,7 +61,6 @@ namespace FenleRo {
             if (n == 0) return Textes.T("échec");
             File.WriteAllText(FichierBazaar, sortie.ToString(), new UTF8Encoding(false));
             Moteur.RechargerSignatures();
-            Moteur.ViderCache();
             return n.ToString("N0") + " " + Textes.T("empreintes");
         }
 

@@ -21,6 +21,8 @@ namespace FenleRo {
         public readonly List<Verdict> FichiersIA = new List<Verdict>();
 
         private readonly List<string> cibles;
+        // Les cibles se recouvrent (un programme lancé depuis Téléchargements) : chaque fichier n'est analysé qu'une fois.
+        private readonly HashSet<string> vus = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly bool personnalisee;
 
         // Cibles : "::processus", "::demarrage", "::N|dossier" (profondeur N), un fichier ou un dossier.
@@ -141,7 +143,7 @@ namespace FenleRo {
         }
 
         private void Fichier(string f) {
-            if (Annule || Moteur.Exclu(f)) return;
+            if (Annule || Moteur.Exclu(f) || !vus.Add(Path.GetFullPath(f))) return;
             Courant = f;
             Verdict v = Moteur.Analyser(f);
             Analyses++;

@@ -36,7 +36,8 @@ namespace Securite.Tests
             using (var arch = new ZipArchive(File.Create(Path.Combine(d, "courrier.zip")), ZipArchiveMode.Create))
             using (var w = arch.CreateEntry("facture.pdf.exe").Open()) { var mz = new byte[512]; mz[0] = 0x4D; mz[1] = 0x5A; w.Write(mz, 0, 512); }
 
-            var s = new SessionAnalyse("personnalisée", new[] { d }, true);
+            // le fichier listé est aussi une cible à lui seul : il n'est analysé qu'une fois
+            var s = new SessionAnalyse("personnalisée", new[] { d, liste }, true);
             var vus = new List<Verdict>();
             bool fini = false;
             s.Detection += vus.Add;
@@ -67,13 +68,20 @@ namespace Securite.Tests
         }
 
         [Fact]
-        public void MiseAJourSansCleNommeLaCleSansLever()
+        public void MiseAJourSansCleNommeLaCleSansLeverEtOublieLesVerdicts()
         {
+            string f = Path.Combine(Dossier(), "outil.bin");
+            byte[] o = Guid.NewGuid().ToByteArray();
+            File.WriteAllBytes(f, o);
+            Assert.Equal(Niveau.Sain, Moteur.Analyser(f).Niveau);
+            File.WriteAllText(Path.Combine(Chemins.Signatures, "maj.txt"), Moteur.Sha256(o) + " Essai.MiseAJour\n");
+            Moteur.RechargerSignatures();
             Reglages.Actuel.CleAbuseCh = null;
             string res = MiseAJour.Executer();
             Assert.Contains(Textes.T("clé abuse.ch manquante"), res);
             Assert.Equal(4, res.Split('\n').Length);
             Assert.NotNull(Reglages.Actuel.DerniereMiseAJour);
+            Assert.Equal(Niveau.Menace, Moteur.Analyser(f).Niveau);
         }
 
         [Fact]
