@@ -895,8 +895,8 @@ namespace DorteTro
                 throw new ErreurCoffre(Textes.T("Sauvegarde endommagée."));
             // The current session is saved and closed before its files are replaced.
             Deconnecter();
-            EcrireAtomique(FCles, Encoding.UTF8.GetBytes(pkg["cles"]));
-            EcrireAtomique(FDonnees, data);
+            EcrireAvecSecours(FCles, Encoding.UTF8.GetBytes(pkg["cles"]));
+            EcrireAvecSecours(FDonnees, data);
             // Cles must be set before Ouvrir, because Ouvrir reads SecoursParMaitre from it.
             Cles = cles; Ouvrir(mk);
             Reussite(Textes.T("sauvegarde importée"));

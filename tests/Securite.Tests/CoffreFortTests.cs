@@ -130,6 +130,23 @@ namespace Securite.Tests
         }
 
         [Fact]
+        public void SauvegardeImporteeSOuvreApresPerteDesCles()
+        {
+            Nouveau();
+            CoffreFort.ChangerMdp("Sauvegarde#2026-xK");
+            string sauvegarde = Path.Combine(Path.GetTempPath(), "sauvegarde-" + Guid.NewGuid().ToString("N") + ".json");
+            CoffreFort.Exporter(sauvegarde);
+            Nouveau();
+            CoffreFort.Importer(sauvegarde, "Sauvegarde#2026-xK");
+            CoffreFort.Deconnecter();
+            // le fichier des clés perdu, sa copie de secours doit être celle de la sauvegarde
+            File.Delete(Path.Combine(CoffreFort.Dossier, "cles.json"));
+            CoffreFort.Initialiser(CoffreFort.Dossier);
+            Assert.True(CoffreFort.Connecter("Sauvegarde#2026-xK"));
+            CoffreFort.Deconnecter();
+        }
+
+        [Fact]
         public void QrCodeVersion2()
         {
             Assert.Equal("c0b9affbf3c33a017689093e27b194f63ca646a321bf3d2ef0781c9a452db178", QrCode.Empreinte(QrCode.Encoder("Bonjour é ✓ 文件")));
