@@ -442,6 +442,8 @@ namespace DorteTro
             CleOuverture cle = CoffreFort.CleSession();
             cle.MotDePasse = mdp; cle.CleRecuperation = cleRecup;
             BouclierIA.ControlerAvantOuverture();
+            // Environnement déjà compromis : on ne dépose pas la copie en clair dessus.
+            Durcissement.ExigerEnvironnementSain();
             // No destination is given, so the clear path comes from the result r.
             Resultat r = Coffre.Deverrouiller(conteneur, cle, null, prog);
             Crypto.Effacer(cle.Maitre);
@@ -491,10 +493,13 @@ namespace DorteTro
 
         public static void ChangerMasquage(ElementProtege e, bool masquer)
         {
-            e.Masque = masquer;
             // Élément ouvert ou verrouillé sur place : c'est le chemin de l'élément qu'il faut masquer,
             // sinon le conteneur fermé.
-            Masquage(e.Deverrouille || e.EnPlace ? e.Chemin : e.Conteneur, masquer);
+            bool ls = e.Deverrouille && e.LectureSeule;
+            if (ls) LectureSeule(e.Chemin, e.EstDossier, false);
+            try { Masquage(e.Deverrouille || e.EnPlace ? e.Chemin : e.Conteneur, masquer); }
+            finally { if (ls) LectureSeule(e.Chemin, e.EstDossier, true); }
+            e.Masque = masquer;
             CoffreFort.Journaliser(masquer ? "Masquage" : "Affichage", e.Nom);
             CoffreFort.Enregistrer();
         }
