@@ -25,6 +25,7 @@ namespace DorteTro
         string dossier;  // dossier "Contenu protégé" à côté
         CleVerrou cle;   // ouverte ?
         bool ouvert;
+        bool enCours;    // ouverture ou reverrouillage en cours
 
         static readonly System.Windows.Media.Brush Fond = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(27, 29, 34));
         static readonly System.Windows.Media.Brush TexteB = System.Windows.Media.Brushes.White;
@@ -57,7 +58,7 @@ namespace DorteTro
             // Reverrouiller(true) cancels the close and reopens it only after a successful relock;
             // on failure the window stays open with the error shown. When cle is null (content
             // found already open at startup), no relock is offered.
-            Closing += (s, e) => { if (ouvert && cle != null && System.Windows.MessageBox.Show(this, T("La clé est ouverte. La reverrouiller avant de fermer ?"), Title, System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
+            Closing += (s, e) => { if (enCours) { e.Cancel = true; return; } if (ouvert && cle != null && System.Windows.MessageBox.Show(this, T("La clé est ouverte. La reverrouiller avant de fermer ?"), Title, System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
             { e.Cancel = true; Reverrouiller(true); } };
             Afficher();
         }
@@ -115,6 +116,7 @@ namespace DorteTro
         {
             if (string.IsNullOrEmpty(mdp)) { err.Text = T("Saisissez le mot de passe."); return; }
             Occupe(T("Ouverture… (vérification du mot de passe, puis déchiffrement)"));
+            enCours = true;
             new Thread(() =>
             {
                 string erreur = null;
@@ -132,7 +134,7 @@ namespace DorteTro
                 }
                 catch (MotDePasseIncorrect) { erreur = T("Mot de passe incorrect."); }
                 catch (Exception ex) { erreur = ex.Message; }
-                Dispatcher.BeginInvoke(new Action(() => { Afficher(); if (erreur != null) System.Windows.MessageBox.Show(this, erreur, Title, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); }));
+                Dispatcher.BeginInvoke(new Action(() => { enCours = false; Afficher(); if (erreur != null) System.Windows.MessageBox.Show(this, erreur, Title, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); }));
             })
             { IsBackground = true }.Start();
         }
@@ -140,6 +142,7 @@ namespace DorteTro
         void Reverrouiller(bool puisFermer)
         {
             Occupe(T("Reverrouillage… (chiffrement de vos fichiers)"));
+            enCours = true;
             new Thread(() =>
             {
                 string erreur = null;
@@ -159,7 +162,7 @@ namespace DorteTro
                     if (r.NonSupprimes.Count > 0) erreur = T("Verrouillée, mais des fichiers encore ouverts dans un programme sont restés en clair :") + "\n" + string.Join("\n", r.NonSupprimes.Take(5));
                 }
                 catch (Exception ex) { erreur = ex.Message; }
-                Dispatcher.BeginInvoke(new Action(() => { Afficher(); if (erreur != null) System.Windows.MessageBox.Show(this, erreur, Title, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); else if (puisFermer) Close(); }));
+                Dispatcher.BeginInvoke(new Action(() => { enCours = false; Afficher(); if (erreur != null) System.Windows.MessageBox.Show(this, erreur, Title, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); else if (puisFermer) Close(); }));
             })
             { IsBackground = true }.Start();
         }
