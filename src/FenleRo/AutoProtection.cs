@@ -64,10 +64,11 @@ namespace FenleRo
                 using (var cle = baseReg.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Image File Execution Options\\" + nom, false))
                 {
                     if (cle == null) continue;
-                    // A GlobalFlag counts only when its value is exactly "1"; any Debugger value
+                    // A GlobalFlag counts when it holds any value other than "0"; any Debugger value
                     // at all counts.
                     bool debogueur = cle.GetValue("Debugger") != null
-                        || "1".Equals(Convert.ToString(cle.GetValue("GlobalFlag")));
+                        || (cle.GetValue("GlobalFlag") != null
+                            && !"0".Equals(Convert.ToString(cle.GetValue("GlobalFlag")).Trim()));
                     if (!debogueur) continue;
                     sain = false;
                     Journal.Ajouter("menace", "haute", Textes.T("Tentative de blocage de SELTARIX Antivirus"),
