@@ -597,6 +597,7 @@ namespace FenleRo
 
             foreach (string chemin in fichiers)
             {
+                int lusAvant = lus;
                 try
                 {
                     using (FileStream entree = new FileStream(chemin, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
@@ -671,7 +672,7 @@ namespace FenleRo
                         }
                     }
                 }
-                catch { }
+                catch { if (lus > lusAvant) return null; }
             }
             // When no file was a valid database, the existing indexes and lists are left in place.
             if (lus == 0) return null;

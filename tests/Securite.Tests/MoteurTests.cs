@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
 using FenleRo;
 using Xunit;
 
@@ -82,6 +84,26 @@ namespace Securite.Tests
             Assert.Equal(4, res.Split('\n').Length);
             Assert.NotNull(Reglages.Actuel.DerniereMiseAJour);
             Assert.Equal(Niveau.Menace, Moteur.Analyser(f).Niveau);
+        }
+
+        [Fact]
+        public void BaseClamAVGardeeQuandUneBaseTelechargeeEstEndommagee()
+        {
+            var o = new byte[3000];
+            Guid.NewGuid().ToByteArray().CopyTo(o, 0);
+            string md5;
+            using (var m = MD5.Create()) md5 = BitConverter.ToString(m.ComputeHash(o)).Replace("-", "").ToLowerInvariant();
+            var cvd = (byte[])typeof(Verifications).GetMethod("CvdEssai", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { new Dictionary<string, string> { { "essai.hdb", md5 + ":3000:Essai.ClamAV-1\n" } } });
+            string d = Dossier(), bonne = Path.Combine(d, "main.cvd"), abimee = Path.Combine(d, "daily.cvd");
+            File.WriteAllBytes(bonne, cvd);
+            Assert.NotNull(BaseVirale.ImporterClamAV(new[] { bonne }));
+            Assert.Equal("Essai.ClamAV-1", Moteur.AnalyserOctets("a.bin", o).Nom);
+            // même en-tête et même début gzip, puis des données compressées illisibles
+            File.WriteAllBytes(abimee, cvd.Take(522).Concat(Enumerable.Repeat((byte)0xFF, 64)).ToArray());
+            Assert.Null(BaseVirale.ImporterClamAV(new[] { abimee }));
+            Moteur.ViderCache();
+            Assert.Equal("Essai.ClamAV-1", Moteur.AnalyserOctets("a.bin", o).Nom);
         }
 
         [Fact]
