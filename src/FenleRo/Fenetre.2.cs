@@ -107,9 +107,10 @@ namespace FenleRo
             TempsReel.MiseAJourAutoDue += () => System.Threading.ThreadPool.QueueUserWorkItem(_ =>
             {
                 string res;
+                bool echec = false;
                 // A failed update is not rethrown: its message becomes the text shown in the
                 // notification below.
-                try { res = MiseAJour.Executer(); } catch (Exception ex) { res = ex.Message; }
+                try { res = MiseAJour.Executer(); } catch (Exception ex) { res = ex.Message; echec = true; }
                 finally { TempsReel.MiseAJourAutoFinie(); }
                 // Suivi du produit : la version annoncée n'est signalée qu'une fois.
                 string[] nv = Reglages.Actuel.VerifierVersion ? NouvelleVersion.Verifier() : null;
@@ -128,7 +129,7 @@ namespace FenleRo
                     // montre est rafraîchi.
                     if (pageCourante == "reglages" || pageCourante == "accueil") Aller(pageCourante);
                     if (!Reglages.Actuel.ModeSilencieux)
-                        Notifier(new Alerte { Type = "info", Titre = T("Bases de signatures à jour"), Detail = res.Replace("\n", " · ") });
+                        Notifier(new Alerte { Type = "info", Titre = echec ? T("Échec de la mise à jour des signatures") : T("Bases de signatures à jour"), Detail = res.Replace("\n", " · ") });
                 }));
             });
 

@@ -734,6 +734,7 @@ namespace FenleRo
                 "Dernière mise à jour automatique", "Last automatic update",
                 "jamais", "never",
                 "Bases de signatures à jour", "Signature databases updated",
+                "Échec de la mise à jour des signatures", "Signature update failed",
                 "L'antivirus se protège lui-même", "The antivirus protects itself"
             };
             // A fresh Dictionary with the default comparer, so lookups are ordinal and
