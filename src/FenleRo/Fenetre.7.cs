@@ -257,7 +257,7 @@ namespace FenleRo
         private void LancerAnalyseCollecte()
         {
             // Guards against a second scan while one is running. The flag is set here on the UI
-            // thread and only cleared in FinAnalyseCollecte, which is marshalled back through the
+            // thread and only cleared when the scan ends, back on the UI thread through the
             // Dispatcher, so two scans never overlap.
             if (collecteEnCours) return;
             collecteEnCours = true;
@@ -265,15 +265,16 @@ namespace FenleRo
             Aller("confidentialite");
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                List<Collecteur> r = null;
+                List<Collecteur> r = null; Exception erreur = null;
                 // The progress callback runs on the pool thread and only writes the fields. The
                 // page reads them when it refreshes, so a rebuild shows the latest step, not every
                 // step.
                 try { r = Collecteurs.Analyser((f, t) => { progresCollecte = f; etapeCollecte = t; }); }
-                catch { r = new List<Collecteur>(); }
+                catch (Exception ex) { erreur = ex; }
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    FinAnalyseCollecte(r, true);
+                    if (erreur != null) { collecteEnCours = false; Message(T("Analyse impossible"), erreur.Message); }
+                    else FinAnalyseCollecte(r, true);
                     // Redraws only if the user is still on this page, so a finishing scan never
                     // pulls them back from another page.
                     if (pageCourante == "confidentialite") Aller("confidentialite");

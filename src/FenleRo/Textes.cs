@@ -466,6 +466,7 @@ namespace FenleRo
                 "Ces fichiers ne sont pas dangereux en eux-mêmes : ils permettent de faire tourner une IA hors ligne sur ce PC.", "These files are not dangerous in themselves: they let an AI run offline on this PC.",
                 "Menace", "Threat", "Suspect", "Suspicious", "score", "score",
                 "Quarantaine impossible", "Cannot quarantine",
+                "Analyse impossible", "Scan failed",
                 "Le fichier est verrouillé ou protégé. Relancez l'analyse après un redémarrage.", "The file is locked or protected. Scan again after a restart.",
                 "Mis en quarantaine par l'utilisateur", "Quarantined by the user",
                 "Bac à sable", "Sandbox", "Exclure", "Exclude", "Ajouté aux exclusions", "Added to exclusions",
