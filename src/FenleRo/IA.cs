@@ -192,6 +192,7 @@ namespace FenleRo
         /// <summary>Fil d'observation (faible priorité).</summary>
         private static Thread fil;
         private static volatile bool actif;
+        private static readonly object verrouTour = new object();
 
         // ------------------------------------------------------------------
         //  Journal des détections (une par processus et par service).
@@ -223,17 +224,17 @@ namespace FenleRo
         public static void Arreter()
         {
             actif = false;
-            // Stopping only clears the flag. The loop ends after its current round and sleep, so a
-            // fast restart can start a second thread while the old one is still finishing.
+            // Stopping only clears the flag. The loop ends after its current round and sleep; after a
+            // fast restart, the old thread sees it is no longer the current one and stops.
             fil = null;
         }
 
         private static void Boucle()
         {
-            while (actif)
+            while (actif && Volatile.Read(ref fil) == Thread.CurrentThread)
             {
                 // Any error in a round is swallowed so the loop keeps running every three seconds.
-                try { Tour(); } catch { }
+                try { lock (verrouTour) Tour(); } catch { }
                 Thread.Sleep(3000);
             }
         }
