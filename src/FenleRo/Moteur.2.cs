@@ -42,7 +42,7 @@ namespace FenleRo
     internal static class SurveillanceProcessus
     {
         public static event Action<InfoProcessus> Nouveau;
-        static Thread fil;
+        static volatile Thread fil;
         static volatile bool actif;
 
         public static void Demarrer()
@@ -74,7 +74,7 @@ namespace FenleRo
         static void Boucle()
         {
             bool premier = true;
-            while (actif)
+            while (actif && fil == Thread.CurrentThread)
             {
                 // An exception in one pass is ignored so that monitoring keeps running.
                 try { Tour(premier); }
