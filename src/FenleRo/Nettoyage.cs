@@ -434,15 +434,16 @@ namespace FenleRo {
                 if (ruche == RegistryHive.CurrentUser || Systeme.EstAdmin()) {
                     using (RegistryKey b = RegistryKey.OpenBaseKey(ruche, vue))
                     using (RegistryKey r = b.CreateSubKey(d["cle"])) r.SetValue(d["nom"], d["valeur"]);
-                } else Admin.Executer(new OperationAdmin { Action = "reg-ecrire", Ruche = d["ruche"], Vue = d["vue"], Cle = d["cle"], Nom = d["nom"], Valeur = d["valeur"] });
+                } else if (Admin.Executer(new OperationAdmin { Action = "reg-ecrire", Ruche = d["ruche"], Vue = d["vue"], Cle = d["cle"], Nom = d["nom"], Valeur = d["valeur"] }) != 0)
+                    throw new InvalidOperationException(Textes.T("Droits administrateur refusés"));
             } else if (q.Type == "tache" && !string.IsNullOrEmpty(q.Restauration)) {
                 string xmlFichier = Path.Combine(Path.GetTempPath(), "vdav-tache.xml");
                 // The XML is written as UTF-16, the encoding the schtasks export uses.
                 File.WriteAllText(xmlFichier, q.Restauration, Encoding.Unicode);
                 Systeme.Executer("schtasks.exe", "/create /tn \"" + SansGuillemets(q.Nom) + "\" /xml \"" + xmlFichier + "\" /f", 20000);
                 try { File.Delete(xmlFichier); } catch { }
-            } else if (q.Type == "service")
-                Admin.Executer(new OperationAdmin { Action = "commande", Exe = "sc.exe", Arguments = "config \"" + SansGuillemets(q.Nom) + "\" start= auto" });
+            } else if (q.Type == "service" && Admin.Executer(new OperationAdmin { Action = "commande", Exe = "sc.exe", Arguments = "config \"" + SansGuillemets(q.Nom) + "\" start= auto" }) != 0)
+                throw new InvalidOperationException(Textes.T("Droits administrateur refusés"));
         }
     }
 }
