@@ -56,7 +56,11 @@ namespace FenleRo {
             Version dv, lv;
             return Version.TryParse(distante.Contains(".") ? distante : distante + ".0", out dv)
                  && Version.TryParse(locale.Contains(".") ? locale : locale + ".0", out lv)
-                 && dv > lv;
+                 && Complete(dv) > Complete(lv);
+        }
+
+        private static Version Complete(Version v) {
+            return new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
         }
 
         /// <summary>Interroge le serveur. Nul en cas d'échec ou si aucune version plus récente n'est annoncée.</summary>
