@@ -35,13 +35,13 @@ namespace FenleRo
             {
                 if (File.Exists(fichier))
                 {
-                    // Any failure to read or unprotect the stored key is swallowed and falls
-                    // through to generating a new key.
+                    // A read failure is passed to the caller, so the stored key is never replaced
+                    // by a passing lock. A key this account can no longer unprotect is kept aside.
                     cle = ProtectedData.Unprotect(File.ReadAllBytes(fichier), null, DataProtectionScope.CurrentUser);
                     return cle;
                 }
             }
-            catch { }
+            catch (CryptographicException) { File.Copy(fichier, fichier + ".illisible-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), true); }
             // A fresh 256-bit key is written over cle.bin protected with the current user scope.
             cle = new byte[32];
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(cle);
