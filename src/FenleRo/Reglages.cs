@@ -4,6 +4,7 @@ namespace FenleRo
  public class Reglages
  {
   private static Reglages actuel;
+  private static readonly object verrouEcriture=new object();
   public string Langue{get;set;}                  // fr|en
   public string Theme{get;set;}                   // sombre
   public bool PremierLancement{get;set;}
@@ -150,12 +151,27 @@ namespace FenleRo
   {
    // verrou : l'interface, le service et les taches ecrivent tous le meme fichier ;
    // ecriture puis bascule par renommage = un lecteur ne voit JAMAIS un fichier coupe.
-   lock(this){
+   lock(verrouEcriture){
     string cfg=Chemins.Config;
+    using(FileStream verrou=OuvrirVerrou(cfg+".lock")){
     string tmp=cfg+".tmp";
     File.WriteAllText(tmp,Json.Ecrire(this),Encoding.UTF8);
     // File.Replace needs an existing target, hence File.Move for the first save.
     if(File.Exists(cfg)) File.Replace(tmp,cfg,null); else File.Move(tmp,cfg);
+    }
+   }
+  }
+  private static FileStream OuvrirVerrou(string chemin)
+  {
+   while(true)
+   {
+    try{ return new FileStream(chemin,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None); }
+    catch(IOException e)
+    {
+     int code=System.Runtime.InteropServices.Marshal.GetHRForException(e)&0xFFFF;
+     if(code!=32 && code!=33) throw;
+     System.Threading.Thread.Sleep(20);
+    }
    }
   }
   public void DefinirMotDePasse(string mdp)

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading;
 using FenleRo;
 using Xunit;
 
@@ -104,6 +105,20 @@ namespace Securite.Tests
             Assert.Null(BaseVirale.ImporterClamAV(new[] { abimee }));
             Moteur.ViderCache();
             Assert.Equal("Essai.ClamAV-1", Moteur.AnalyserOctets("a.bin", o).Nom);
+        }
+
+        [Fact]
+        public void ReglagesEnregistresEnMemeTempsParLInterfaceEtLeService()
+        {
+            var erreurs = new List<Exception>();
+            var fils = new[] { new Reglages(), new Reglages() }.Select(r => new Thread(() =>
+            {
+                try { for (int i = 0; i < 100; i++) r.Enregistrer(); }
+                catch (Exception e) { lock (erreurs) erreurs.Add(e); }
+            })).ToList();
+            fils.ForEach(f => f.Start());
+            fils.ForEach(f => f.Join());
+            Assert.Empty(erreurs);
         }
 
         [Fact]
