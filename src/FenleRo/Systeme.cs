@@ -573,6 +573,7 @@ namespace FenleRo
                 var psi = new System.Diagnostics.ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage) };
                 using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
                 {
+                    p.BeginErrorReadLine();
                     string sortie = p.StandardOutput.ReadToEnd();
                     // The output is returned even if the time limit expires first. The process is
                     // not killed.

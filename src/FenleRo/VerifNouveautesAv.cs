@@ -267,6 +267,7 @@ namespace FenleRo
                 };
                 using (var p = Process.Start(info))
                 {
+                    p.BeginErrorReadLine();
                     var sortie = p.StandardOutput.ReadToEndAsync();
                     if (!p.WaitForExit(180000))
                     {
