@@ -52,7 +52,7 @@ namespace FenleRo
             // Lettres de lecteur déjà branchées : ce ne sont pas des connexions,
             // donc on les reconnaît d'avance.
             foreach (DriveInfo d in DriveInfo.GetDrives())
-                try { if (d.DriveType == DriveType.Removable && d.IsReady) lecteursVus.Add(d.Name); }
+                try { if (d.DriveType == DriveType.Removable && d.IsReady) lock (lecteursVus) lecteursVus.Add(d.Name); }
                 catch { }
             // The timer always starts, even when real-time protection is off. USB checks, updates
             // and scheduled scans depend on it.
@@ -468,8 +468,8 @@ namespace FenleRo
                 {
                     // Each removable drive is announced and scanned only once while it stays
                     // plugged in.
-                    if (d.DriveType != DriveType.Removable || !d.IsReady || lecteursVus.Contains(d.Name)) continue;
-                    lecteursVus.Add(d.Name);
+                    if (d.DriveType != DriveType.Removable || !d.IsReady) continue;
+                    lock (lecteursVus) if (!lecteursVus.Add(d.Name)) continue;
                     Journal.Ajouter("info", "info", Textes.T("Périphérique USB connecté"), d.Name + " " + d.VolumeLabel,
                         d.Name, Textes.T("Analyse lancée"));
                     Lever(new Alerte { Type = "usb", Titre = Textes.T("Clé USB connectée") + " : " + d.Name, Detail = Textes.T("Analyse en cours…") });
@@ -487,7 +487,7 @@ namespace FenleRo
             var presents = new HashSet<string>(DriveInfo.GetDrives().Where(x => { try { return x.DriveType == DriveType.Removable && x.IsReady; } catch { return false; } }).Select(x => x.Name));
             // Drives that are no longer present are forgotten. Plugging one back in under the same
             // letter starts a new scan.
-            lecteursVus.RemoveWhere(x => !presents.Contains(x));
+            lock (lecteursVus) lecteursVus.RemoveWhere(x => !presents.Contains(x));
         }
 
         // ---------------------------------------------------------------
