@@ -206,10 +206,10 @@ namespace DorteTro
                 i.Taille = f.Length;
                 // The vault ID shown comes from the first master or backup slot. A vault with only
                 // its own password has none.
-                Emplacement mdp = e.Emplacements.FirstOrDefault(x => x.Type == 1 || x.Type == 4);
-                if (mdp != null)
+                Emplacement emplacementCle = e.Emplacements.FirstOrDefault(x => x.Type == Emplacement.DekParMaitre || x.Type == Emplacement.DekParSecours);
+                if (emplacementCle != null)
                 {
-                    i.IdCoffreFort = mdp.IdCle;
+                    i.IdCoffreFort = emplacementCle.IdCle;
                 }
                 return i;
             }
@@ -226,7 +226,7 @@ namespace DorteTro
             {
                 // Only slots carrying the same vault key ID are tried, so a key from another vault
                 // is never tested against them.
-                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == 1 && Crypto.Egal(x.IdCle, c.IdCoffreFort)))
+                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == Emplacement.DekParMaitre && Crypto.Egal(x.IdCle, c.IdCoffreFort)))
                 {
                     if ((dek = em.Ouvrir(c.Maitre)) != null)
                     {
@@ -237,7 +237,7 @@ namespace DorteTro
             // 2) Clé de secours
             if (c.Secours != null)
             {
-                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == 4 && Crypto.Egal(x.IdCle, c.IdCoffreFort)))
+                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == Emplacement.DekParSecours && Crypto.Egal(x.IdCle, c.IdCoffreFort)))
                 {
                     if ((dek = em.Ouvrir(c.Secours)) != null)
                     {
@@ -248,7 +248,7 @@ namespace DorteTro
             if (!String.IsNullOrEmpty(c.MotDePasse))
             {
                 // 3) Mot de passe propre
-                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == 2))
+                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == Emplacement.DekParMdpPropre))
                 {
                     byte[] cle = em.Kdf.Deriver(c.MotDePasse, em.Sel);
                     try
@@ -264,7 +264,7 @@ namespace DorteTro
                     }
                 }
                 // 4) Copies propres : le mot de passe ouvre la clé maîtresse du même coffre-fort
-                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == 3))
+                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == Emplacement.MaitreParMdp))
                 {
                     byte[] sousCle = em.Kdf.Deriver(c.MotDePasse, em.Sel);
                     dek = null;
@@ -276,9 +276,9 @@ namespace DorteTro
                         }
                         // The type 3 slot gives the master key, not the DEK. The DEK comes from a
                         // type 1 slot with the same vault key ID.
-                        foreach (Emplacement mdpFort in e.Emplacements.Where(x => x.Type == 1 && Crypto.Egal(x.IdCle, em.IdCle)))
+                        foreach (Emplacement parMaitre in e.Emplacements.Where(x => x.Type == Emplacement.DekParMaitre && Crypto.Egal(x.IdCle, em.IdCle)))
                         {
-                            byte[] d2 = mdpFort.Ouvrir(dek);
+                            byte[] d2 = parMaitre.Ouvrir(dek);
                             if (d2 != null)
                             {
                                 return d2;
@@ -296,7 +296,7 @@ namespace DorteTro
             if (!String.IsNullOrEmpty(c.CleRecuperation))
             {
                 string norm = Crypto.NormaliserCleRecuperation(c.CleRecuperation);
-                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == 5))
+                foreach (Emplacement em in e.Emplacements.Where(x => x.Type == Emplacement.SecoursParCleRecup))
                 {
                     byte[] sousCle = em.Kdf.Deriver(norm, em.Sel);
                     dek = null;
@@ -308,7 +308,7 @@ namespace DorteTro
                         }
                         // Likewise, type 5 gives the backup key, and the DEK is then opened by the
                         // matching type 4 slot.
-                        foreach (Emplacement entree in e.Emplacements.Where(x => x.Type == 4 && Crypto.Egal(x.IdCle, em.IdCle)))
+                        foreach (Emplacement entree in e.Emplacements.Where(x => x.Type == Emplacement.DekParSecours && Crypto.Egal(x.IdCle, em.IdCle)))
                         {
                             byte[] d2 = entree.Ouvrir(dek);
                             if (d2 != null)
@@ -615,24 +615,24 @@ namespace DorteTro
                 e.Prefixe = Crypto.Aleatoire(4);
                 if (cle.Maitre != null)
                 {
-                    e.Emplacements.Add(Emplacement.Creer(1, cle.IdCoffreFort, cle.Maitre, dek, null, null));
+                    e.Emplacements.Add(Emplacement.Creer(Emplacement.DekParMaitre, cle.IdCoffreFort, cle.Maitre, dek, null, null));
                 }
                 if (cle.Propre != null)
                 {
                     // An own-password slot has no vault key ID, so a 16-byte zero ID is written in
                     // its place.
-                    e.Emplacements.Add(Emplacement.Creer(2, new byte[16], cle.Propre, dek, cle.KdfPropre, cle.SelPropre));
+                    e.Emplacements.Add(Emplacement.Creer(Emplacement.DekParMdpPropre, new byte[16], cle.Propre, dek, cle.KdfPropre, cle.SelPropre));
                 }
                 if (cle.Secours != null)
                 {
-                    e.Emplacements.Add(Emplacement.Creer(4, cle.IdCoffreFort, cle.Secours, dek, null, null));
+                    e.Emplacements.Add(Emplacement.Creer(Emplacement.DekParSecours, cle.IdCoffreFort, cle.Secours, dek, null, null));
                 }
                 foreach (Emplacement copie in cle.Copies)
                 {
                     // Une copie correspond à une clé (maîtresse ou secours) : on ne la reprend que
                     // si cette clé est bien mise en place pour ce nouveau coffre
-                    if ((copie.Type == 3 && cle.Maitre != null)
-                        || (copie.Type == 5 && cle.Secours != null))
+                    if ((copie.Type == Emplacement.MaitreParMdp && cle.Maitre != null)
+                        || (copie.Type == Emplacement.SecoursParCleRecup && cle.Secours != null))
                     {
                         e.Emplacements.Add(copie);
                     }

@@ -203,7 +203,7 @@ namespace DorteTro
         {
             var sel = Crypto.Aleatoire(16);
             var c = Kdf.Deriver(mdp, sel);
-            try { Cles.EmplMdp = Convert.ToBase64String(OctetsEmplacement(Emplacement.Creer(3, IdCoffreFort, c, maitre, Kdf, sel))); }
+            try { Cles.EmplMdp = Convert.ToBase64String(OctetsEmplacement(Emplacement.Creer(Emplacement.MaitreParMdp, IdCoffreFort, c, maitre, Kdf, sel))); }
             finally { Crypto.Effacer(c); }
         }
 
@@ -212,7 +212,7 @@ namespace DorteTro
             string cle = Crypto.NouvelleCleRecuperation();
             var sel = Crypto.Aleatoire(16);
             var c = Kdf.Deriver(Crypto.NormaliserCleRecuperation(cle), sel);
-            try { Cles.EmplRecup = Convert.ToBase64String(OctetsEmplacement(Emplacement.Creer(5, IdCoffreFort, c, secours, Kdf, sel))); }
+            try { Cles.EmplRecup = Convert.ToBase64String(OctetsEmplacement(Emplacement.Creer(Emplacement.SecoursParCleRecup, IdCoffreFort, c, secours, Kdf, sel))); }
             finally { Crypto.Effacer(c); }
             return cle;
         }
@@ -434,7 +434,7 @@ namespace DorteTro
             string secret = ReponsesJointes(reponses);
             var sel = Crypto.Aleatoire(16);
             var c = Kdf.Deriver(secret, sel);
-            try { Cles.EmplQuestions = Convert.ToBase64String(OctetsEmplacement(Emplacement.Creer(5, IdCoffreFort, c, secours, Kdf, sel))); }
+            try { Cles.EmplQuestions = Convert.ToBase64String(OctetsEmplacement(Emplacement.Creer(Emplacement.SecoursParCleRecup, IdCoffreFort, c, secours, Kdf, sel))); }
             finally { Crypto.Effacer(c); }
             Cles.Questions = questions.ToList();
             EnregistrerCles();

@@ -184,7 +184,7 @@ namespace DorteTro
                 lecture.ReadBytes(16); lecture.ReadInt32(); lecture.ReadInt32(); lecture.ReadInt32();
                 int lgInd = lecture.ReadByte(); lecture.ReadBytes(lgInd);
                 int lgC = lecture.ReadUInt16(); lecture.ReadBytes(lgC);
-                if (type == 3 || type == 5 || type == 2) { posKdf = (int)pos; break; }
+                if (type == Emplacement.MaitreParMdp || type == Emplacement.SecoursParCleRecup || type == Emplacement.DekParMdpPropre) { posKdf = (int)pos; break; }
             }
             if (posKdf >= 0)
             {
