@@ -310,13 +310,13 @@ namespace DorteTro
             if (e.EnAttente.Count > 200) e.EnAttente.RemoveRange(0, e.EnAttente.Count - 200);
             // A lockout is set only on every fifth failure. The failures in between only add to
             // the count and leave BloqueJusqua as it was.
-            if (e.Echecs >= 5 && e.Echecs % 5 == 0)
+            if (e.Echecs >= MaxEchecs && e.Echecs % MaxEchecs == 0)
             {
                 // Lockout length doubles every five failures and is capped at one hour. At 5
                 // failures it is 1 << 0 = 1 min, at 10 it is 2 min, at 15 it is 4, at 20 it is 8,
                 // at 25 it is 16 and at 30 it is 32. From 35 failures on, the shift stops at 6,
                 // which gives 64, and the cap brings it down to 60.
-                int min = Math.Min(60, 1 << Math.Min(6, e.Echecs / 5 - 1));
+                int min = Math.Min(60, 1 << Math.Min(6, e.Echecs / MaxEchecs - 1));
                 e.BloqueJusqua = DateTime.UtcNow.AddMinutes(min);
                 e.EnAttente.Add(new EntreeJournal { Action = "Blocage anti-intrusion", Cible = moyen, Detail = min + " min", Echec = true });
             }

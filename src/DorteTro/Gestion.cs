@@ -515,24 +515,18 @@ namespace DorteTro
                 var di = new DirectoryInfo(chemin);
                 DirectorySecurity ds = di.GetAccessControl();
                 // On a folder, the rule is inherited by subfolders and files.
-                var r = new FileSystemAccessRule(idu, FileSystemRights.WriteData | FileSystemRights.AppendData
-                    | FileSystemRights.WriteExtendedAttributes | FileSystemRights.DeleteSubdirectoriesAndFiles
-                    | FileSystemRights.WriteAttributes | FileSystemRights.Delete,
+                var r = new FileSystemAccessRule(idu, DroitsEcriture,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Deny);
                 // Removal drops every Deny rule of this user on the folder, not just the rights
                 // listed here.
-                if (activer) ds.AddAccessRule(r); else ds.RemoveAccessRuleAll(new FileSystemAccessRule(idu, FileSystemRights.WriteData | FileSystemRights.AppendData
-                    | FileSystemRights.WriteExtendedAttributes | FileSystemRights.DeleteSubdirectoriesAndFiles
-                    | FileSystemRights.WriteAttributes | FileSystemRights.Delete, AccessControlType.Deny));
+                if (activer) ds.AddAccessRule(r); else ds.RemoveAccessRuleAll(new FileSystemAccessRule(idu, DroitsEcriture, AccessControlType.Deny));
                 di.SetAccessControl(ds);
             }
             else
             {
                 var fi = new FileInfo(chemin);
                 FileSecurity fs = fi.GetAccessControl();
-                var r = new FileSystemAccessRule(idu, FileSystemRights.WriteData | FileSystemRights.AppendData
-                    | FileSystemRights.WriteExtendedAttributes | FileSystemRights.DeleteSubdirectoriesAndFiles
-                    | FileSystemRights.WriteAttributes | FileSystemRights.Delete, AccessControlType.Deny);
+                var r = new FileSystemAccessRule(idu, DroitsEcriture, AccessControlType.Deny);
                 // On a file, removal drops every Deny rule of this user on that file.
                 if (activer) fs.AddAccessRule(r); else fs.RemoveAccessRuleAll(r);
                 fi.SetAccessControl(fs);
