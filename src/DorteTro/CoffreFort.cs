@@ -52,10 +52,10 @@ namespace DorteTro
             {
                 // Fichier courant abîmé ou absent : on retombe sur la sauvegarde valide
                 // tenue à jour à chaque écriture.
-                var secour = LireCles(FCles + ".bak");
-                if (secour != null)
+                var copieSecours = LireCles(FCles + ".bak");
+                if (copieSecours != null)
                 {
-                    Cles = secour;
+                    Cles = copieSecours;
                     try
                     {
                         if (System.IO.File.Exists(FCles))

@@ -95,11 +95,11 @@ namespace DorteTro
                 // Each period from 1 to 4 is tried. The run needs two full copies and at least
                 // three characters. Only the copies after the first are covered, so the first
                 // keeps its full cost. For "abcabc" with period 3, positions 3 to 5 share 2 bits.
-                for (int m2 = 1; m2 <= 4 && i + 2 * m2 <= n; m2++)
+                for (int periode = 1; periode <= 4 && i + 2 * periode <= n; periode++)
                 {
-                    int p = i + m2;
-                    while (p < n && lower[p] == lower[p - m2]) p++;
-                    if (p - i >= 2 * m2 && p - i >= 3) { Couvrir(cout, i + m2, p - i - m2, 2); rep = true; }
+                    int p = i + periode;
+                    while (p < n && lower[p] == lower[p - periode]) p++;
+                    if (p - i >= 2 * periode && p - i >= 3) { Couvrir(cout, i + periode, p - i - periode, 2); rep = true; }
                 }
             }
             if (rep) r.Problemes.Add(Textes.T("Contient des répétitions."));
@@ -115,11 +115,11 @@ namespace DorteTro
             for (int i = 0; i + 6 <= n; i++)
             {
                 if (!m.Substring(i, 6).All(char.IsDigit)) continue;
-                int aa = 0, mm = 0;
+                int jj = 0, mm = 0;
                 // Six digits starting with a day from 01 to 31 and a month from 01 to 12 are
                 // covered. The span runs to eight characters (a DDMMYYYY date) when the password
                 // is long enough.
-                if (int.TryParse(m.Substring(i, 2), out aa) && int.TryParse(m.Substring(i + 2, 2), out mm) && aa >= 1 && aa <= 31 && mm >= 1 && mm <= 12)
+                if (int.TryParse(m.Substring(i, 2), out jj) && int.TryParse(m.Substring(i + 2, 2), out mm) && jj >= 1 && jj <= 31 && mm >= 1 && mm <= 12)
                 { Couvrir(cout, i, Math.Min(8, n - i), 12); dt = true; }
             }
             if (dt) r.Problemes.Add(Textes.T("Contient une date ou une année."));

@@ -362,9 +362,9 @@ namespace DorteTro
         {
             // Only paths that still exist are queried for blocking programs. The message gives the
             // full count but lists at most 5 paths.
-            var prog = Bloqueurs.Programmes(restes.Where(File.Exists).ToList());
+            var programmes = Bloqueurs.Programmes(restes.Where(File.Exists).ToList());
             return "« " + nom + " » " + Textes.T("est bien verrouillé, mais ") + restes.Count + Textes.T(" original(aux) n'ont pas pu être supprimés") +
-                (prog.Count > 0 ? Textes.T(" car ouverts dans : ") + string.Join(", ", prog) : "") + ".\n\n" +
+                (programmes.Count > 0 ? Textes.T(" car ouverts dans : ") + string.Join(", ", programmes) : "") + ".\n\n" +
                 Textes.T("Fermez ce programme puis supprimez ces copies en clair :") + "\n" + string.Join("\n", restes.Take(5));
         }
 

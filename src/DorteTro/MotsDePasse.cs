@@ -111,7 +111,7 @@ namespace DorteTro
             if (cPass < 0 || (cUrl < 0 && cName < 0))
                 throw new ErreurCoffre(Textes.T("Format non reconnu : il faut au moins les colonnes « url » ou « name », et « password »."));
             Func<List<string>, int, string> v = (l, i) => i >= 0 && i < l.Count ? l[i] : "";
-            int n0 = 0;
+            int importes = 0;
             foreach (var l in lignes.Skip(1))
             {
                 string mdp = v(l, cPass), url = v(l, cUrl), user = v(l, cUser);
@@ -122,11 +122,11 @@ namespace DorteTro
                 // text when it isn't an absolute URL.
                 string site = v(l, cName); if (site.Length == 0) { Uri u; site = Uri.TryCreate(url, UriKind.Absolute, out u) ? u.Host : url; }
                 MotsDePasse.Liste.Add(new EntreeMdp { Site = site, Adresse = url, Identifiant = user, MotDePasse = mdp, Notes = v(l, cNote) });
-                n0++;
+                importes++;
             }
-            CoffreFort.Journaliser("Mots de passe importés", Path.GetFileName(fichier), n0.ToString(), false);
+            CoffreFort.Journaliser("Mots de passe importés", Path.GetFileName(fichier), importes.ToString(), false);
             CoffreFort.Enregistrer();
-            return n0;
+            return importes;
         }
 
         internal static List<List<string>> LireCsv(string s)

@@ -105,15 +105,15 @@ namespace DorteTro
             var positionsAlign = new List<int>();
             if (v > 1)
             {
-                int α = v / 7 + 2;
+                int nbAlign = v / 7 + 2;
                 // Alignment spacing; version 32 does not follow the formula and takes 26 as a
                 // fixed value.
-                int écart = v == 32 ? 26 : (int)Math.Ceiling((v * 4 + 4) / (double)(α * 2 - 2)) * 2;
+                int écart = v == 32 ? 26 : (int)Math.Ceiling((v * 4 + 4) / (double)(nbAlign * 2 - 2)) * 2;
                 positionsAlign.Add(6);
                 int p = n - 7;
                 // Positions are built from the far edge inward, each inserted right after 6, so
                 // the list stays ascending.
-                while (positionsAlign.Count < α) { positionsAlign.Insert(1, p); p -= écart; }
+                while (positionsAlign.Count < nbAlign) { positionsAlign.Insert(1, p); p -= écart; }
             }
             // The three corners that collide with the finders get no alignment pattern.
             for (int i = 0; i < positionsAlign.Count; i++) for (int j = 0; j < positionsAlign.Count; j++)

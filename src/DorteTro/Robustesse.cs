@@ -278,9 +278,9 @@ namespace DorteTro
             // 4 protections en parallèle
             var ts = dossiers.Select(d => new Thread(() => { try { Gestion.Proteger(d, new Gestion.OptionsProtection()); } catch (Exception e) { lock (erreurs) erreurs.Add(Path.GetFileName(d) + " : " + e.GetType().Name + " " + e.Message); } })).ToList();
             // pendant ce temps, la configuration est enregistrée de nombreuses fois
-            var serrure = new Thread(() => { for (int i = 0; i < 40; i++) { try { CoffreFort.Journaliser("essai", "x", "y"); CoffreFort.Enregistrer(); } catch (Exception e) { lock (erreurs) erreurs.Add("enregistrement : " + e.Message); } } });
-            ts.ForEach(t => t.Start()); serrure.Start();
-            ts.ForEach(t => t.Join()); serrure.Join();
+            var enregistreur = new Thread(() => { for (int i = 0; i < 40; i++) { try { CoffreFort.Journaliser("essai", "x", "y"); CoffreFort.Enregistrer(); } catch (Exception e) { lock (erreurs) erreurs.Add("enregistrement : " + e.Message); } } });
+            ts.ForEach(t => t.Start()); enregistreur.Start();
+            ts.ForEach(t => t.Join()); enregistreur.Join();
             V(erreurs.Count == 0, "4 verrouillages + 40 enregistrements en parallèle sans erreur" + (erreurs.Count > 0 ? " — " + string.Join(" | ", erreurs.Take(3)) : ""));
             // la configuration a bien retenu les 4 éléments, rien n'a été perdu
             var verrouilles = dossiers.Select(d => Gestion.Trouver(d)).ToList();
@@ -445,13 +445,13 @@ namespace DorteTro
                 V(commandes.All(c => c.StartsWith("\"") && c.Contains("\"%1\"")), commandes.Count + " commandes du clic droit : exe et chemin entre guillemets");
             // droits du dossier de données : seuls vous, le système et les administrateurs
             var sec = new DirectoryInfo(CoffreFort.Dossier).GetAccessControl();
-            bool largeur = sec.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier)).Cast<FileSystemAccessRule>()
+            bool droitsLarges = sec.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier)).Cast<FileSystemAccessRule>()
                 .Any(r => r.AccessControlType == AccessControlType.Allow && (r.FileSystemRights & (FileSystemRights.WriteData | FileSystemRights.Delete)) != 0
                     && (r.IdentityReference.Value == "S-1-1-0" || r.IdentityReference.Value == "S-1-5-32-545" || r.IdentityReference.Value == "S-1-5-11"));
             if (CoffreFort.Dossier.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringComparison.OrdinalIgnoreCase))
-                V(!largeur, "dossier de données : modifiable uniquement par vous, le système et les administrateurs");
+                V(!droitsLarges, "dossier de données : modifiable uniquement par vous, le système et les administrateurs");
             else
-                Note("dossier de données d'essai hors %LOCALAPPDATA% : droits hérités du dossier de test" + (largeur ? " (larges)" : ""));
+                Note("dossier de données d'essai hors %LOCALAPPDATA% : droits hérités du dossier de test" + (droitsLarges ? " (larges)" : ""));
             V(!Durcissement.SousAnalyse(), "aucun débogueur détecté pendant les tests");
 
             // --------------------------------------------------- isolement : une session n'ouvre pas un autre coffre-fort

@@ -229,9 +229,9 @@ namespace DorteTro
             CoffreFort.Deconnecter();
             V(CoffreFort.ConnecterQuestions("aminata", "BAFOUSSAM", "le ndole"), "questions n°1, 25 et 50 : récupération réussie");
             // une question personnelle, deux de la liste
-            string[] perso_ = { "Quel est le surnom de mon grand frère ?" };
-            string[] de_ = { choix[10], choix[40] };
-            CoffreFort.DefinirQuestions(perso_.Concat(de_).ToArray(), new[] { "Tonton Jo", "Yaoundé", "Orange" });
+            string[] perso = { "Quel est le surnom de mon grand frère ?" };
+            string[] deLaListe = { choix[10], choix[40] };
+            CoffreFort.DefinirQuestions(perso.Concat(deLaListe).ToArray(), new[] { "Tonton Jo", "Yaoundé", "Orange" });
             CoffreFort.Deconnecter();
             V(!CoffreFort.ConnecterQuestions("Aminata", "Bafoussam", "Le Ndolé"), "les anciennes réponses ne marchent plus après un changement");
             V(CoffreFort.ConnecterQuestions("tonton-jo", "yaounde", "ORANGE"), "question personnelle + 2 questions de la liste : récupération réussie");
@@ -315,7 +315,7 @@ namespace DorteTro
             File.Delete(ro.Chemin);
 
             Console.WriteLine("\n— Intégrité et attaques");
-            Action<string, Action<byte[]>> _attaque = (nom, modif) =>
+            Action<string, Action<byte[]>> attaque = (nom, modif) =>
             {
                 string copie2 = Path.Combine(racine, "attaque.dortetro");
                 byte[] b = File.ReadAllBytes(copie);
@@ -325,8 +325,8 @@ namespace DorteTro
                 V(!Directory.Exists(Path.Combine(racine, "attaque-sortie")) && Directory.GetDirectories(racine, ".dortetro-*").Length == 0, nom + " : rien n'est écrit");
                 File.Delete(copie2);
             };
-            _attaque("octet du contenu modifié", b => b[b.Length / 2] ^= 0x40);
-            _attaque("indice de l'en-tête modifié", b => { int p = 19; b[p] ^= 0x01; });
+            attaque("octet du contenu modifié", b => b[b.Length / 2] ^= 0x40);
+            attaque("indice de l'en-tête modifié", b => { int p = 19; b[p] ^= 0x01; });
             string tronque = Path.Combine(racine, "tronque.dortetro");
             byte[] complet = File.ReadAllBytes(copie);
             File.WriteAllBytes(tronque, complet.Take(complet.Length - 100).ToArray());
@@ -407,14 +407,14 @@ namespace DorteTro
             string dossierSurPlace = CreerArbre("Coupure sur place");
             string copieSurPlace = dossierSurPlace + "-copie";
             Copier(dossierSurPlace, copieSurPlace);
-            List<string> sansInvisible = Directory.GetFiles(dossierSurPlace, "*", SearchOption.AllDirectories).ToList();
-            List<string> sansInvisibles = Directory.GetDirectories(dossierSurPlace, "*", SearchOption.AllDirectories).ToList();
+            List<string> fichiersSurPlace = Directory.GetFiles(dossierSurPlace, "*", SearchOption.AllDirectories).ToList();
+            List<string> dossiersSurPlace = Directory.GetDirectories(dossierSurPlace, "*", SearchOption.AllDirectories).ToList();
             Resultat rsp = Coffre.Verrouiller(dossierSurPlace, cleEss);
             Copier(copieSurPlace, dossierSurPlace);
             File.Move(rsp.Chemin, rsp.Chemin + ".partiel");
-            Coffre.Operation.Debuter("verrouiller", dossierSurPlace, rsp.Chemin, rsp.Chemin + ".partiel", null, sansInvisible, sansInvisibles, true, true).Etape("verifie");
+            Coffre.Operation.Debuter("verrouiller", dossierSurPlace, rsp.Chemin, rsp.Chemin + ".partiel", null, fichiersSurPlace, dossiersSurPlace, true, true).Etape("verifie");
             Coffre.Reprendre();
-            V(Directory.Exists(dossierSurPlace) && File.Exists(rsp.Chemin) && !sansInvisible.Any(File.Exists), "coupure sur place : dossier gardé, verrouillage terminé");
+            V(Directory.Exists(dossierSurPlace) && File.Exists(rsp.Chemin) && !fichiersSurPlace.Any(File.Exists), "coupure sur place : dossier gardé, verrouillage terminé");
 
             // et la coupure inverse : ouverture sur place interrompue, le dossier revient
             string decoy = Path.Combine(dossierSurPlace, ".dortetro-essai");
