@@ -74,7 +74,7 @@ namespace DorteTro {
             for (int m = 0; m < Mots; m++) c[m] ^= bl[m];
          }
          byte[] cb = new byte[1024];
-         for (int m = 0; m < Mots; m++) { byte[] b1 = BitConverter.GetBytes(c[m]); Buffer.BlockCopy(b1, 0, cb, m * 8, 8); }
+         for (int m = 0; m < Mots; m++) Buffer.BlockCopy(BitConverter.GetBytes(c[m]), 0, cb, m * 8, 8);
          byte[] sortie = HPrime(cb, taille);
          foreach (ulong[] bloc in mem) Array.Clear(bloc, 0, bloc.Length);
          Array.Clear(cb, 0, cb.Length); Array.Clear(c, 0, c.Length);

@@ -1205,7 +1205,7 @@ namespace DorteTro
                         else if (marque == 1)
                         {
                             // A single-file vault carries exactly one file, named like the root;
-                            // line 1165 checks the count again at the end.
+                            // the count is checked again after the loop.
                             if (type == 1 && (fichiers > 0 || rel != nomRacine))
                             {
                                 throw new ErreurCoffre(Textes.T("Contenu du coffre illisible."));

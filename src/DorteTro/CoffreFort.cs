@@ -289,8 +289,7 @@ namespace DorteTro
 
         public static TimeSpan BlocageRestant()
         {
-            var e = LireEtat();
-            var r = e.BloqueJusqua.ToUniversalTime() - DateTime.UtcNow;
+            var r = LireEtat().BloqueJusqua.ToUniversalTime() - DateTime.UtcNow;
             return r > TimeSpan.Zero ? r : TimeSpan.Zero;
         }
 

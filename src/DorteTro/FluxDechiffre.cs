@@ -32,7 +32,7 @@ namespace DorteTro
             if (fini) return false;
             // Reads a full block plus tag, or whatever remains for the final, possibly shorter,
             // block.
-            int bloc = (int)Math.Min((long)Bloc + 16, reste);
+            int bloc = (int)Math.Min(Bloc + 16, reste);
             // Fewer than 16 remaining bytes cannot hold a tag, so the file was truncated.
             if (bloc < 16) throw new ErreurCoffre(Textes.T("Coffre endommagé ou incomplet."));
             int taille = bloc - 16;

@@ -122,9 +122,8 @@ namespace DorteTro
                         for (int dx = -2; dx <= 2; dx++)
                             poser(positionsAlign[i] + dx, positionsAlign[j] + dy, Math.Max(Math.Abs(dx), Math.Abs(dy)) != 1);
             // Dessiner le format du masque choisi
-            Action<int> dessinerFormat = (masqueDessine) =>
+            Action<int> dessinerFormat = (masque) =>
             {
-                int masque = masqueDessine;
                 // BCH(15,5) code with generator 0x537; the two bits for level M are zero, so the
                 // mask number alone is the input.
                 int egalite = masque; for (int k = 0; k < 10; k++) egalite = (egalite << 1) ^ ((egalite >> 9) * 0x537);

@@ -342,8 +342,7 @@ namespace DorteTro
             string fmp = Path.Combine(racine, "mdp-geant.txt");
             File.WriteAllText(fmp, "x");
             var em = Gestion.Proteger(fmp, new Gestion.OptionsProtection { MotDePassePropre = mdpLong });
-            string cmp = em.Conteneur;
-            V(Coffre.TesterCle(cmp, new CleOuverture { MotDePasse = mdpLong }) && !Coffre.TesterCle(em.Conteneur, new CleOuverture { MotDePasse = mdpLong.Substring(1) }), "mot de passe de 10 001 caractères (accents, émoji) : exact au caractère près");
+            V(Coffre.TesterCle(em.Conteneur, new CleOuverture { MotDePasse = mdpLong }) && !Coffre.TesterCle(em.Conteneur, new CleOuverture { MotDePasse = mdpLong.Substring(1) }), "mot de passe de 10 001 caractères (accents, émoji) : exact au caractère près");
             // le calcul de force du mot de passe ne s'emballe pas
             var swF = Stopwatch.StartNew();
             ForceMdp.Evaluer(new string('a', 20000), new string[0]);

@@ -326,7 +326,7 @@ namespace DorteTro
                 File.Delete(copie2);
             };
             attaque("octet du contenu modifié", b => b[b.Length / 2] ^= 0x40);
-            attaque("indice de l'en-tête modifié", b => { int p = 19; b[p] ^= 0x01; });
+            attaque("indice de l'en-tête modifié", b => b[19] ^= 0x01);
             string tronque = Path.Combine(racine, "tronque.dortetro");
             byte[] complet = File.ReadAllBytes(copie);
             File.WriteAllBytes(tronque, complet.Take(complet.Length - 100).ToArray());
@@ -349,7 +349,7 @@ namespace DorteTro
             Leve<ErreurCoffre>(() => Coffre.VerifierCible("C:\\"), "disque entier refusé");
             Leve<ErreurCoffre>(() => Coffre.VerifierCible(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\Test"), "Program Files refusé");
 
-            // F11 : lecture seule — l'ouvrant ne peut plus rien écrire
+            // Lecture seule — l'ouvrant ne peut plus rien écrire
             Console.WriteLine("\n— Lecture seule (F11)");
             string ls = CreerArbre("Lecture seule");
             ElementProtege lectureSeule = Gestion.Proteger(ls, new Gestion.OptionsProtection { LectureSeule = true });
@@ -425,7 +425,7 @@ namespace DorteTro
             V(!Directory.Exists(decoy) && File.Exists(Path.Combine(dossierSurPlace, "contrat.txt")) && Directory.Exists(Path.Combine(dossierSurPlace, "Sous dossier")),
                 "coupure pendant l'ouverture sur place : contenu remis en place");
 
-            // 100 cycles, sans copie ni perte (F07)
+            // 100 cycles, sans copie ni perte
             Console.WriteLine("\n— 100 cycles verrouillage / ouverture");
             string cycles = Path.Combine(racine, "Cycles");
             Directory.CreateDirectory(cycles);
@@ -454,7 +454,7 @@ namespace DorteTro
                 Leve<BouclierIA.IABloquante>(() => Gestion.Ouvrir(bloque, null), "mode « bloquer » : ouverture refusée tant qu'une IA tourne (" + string.Join(", ", BouclierIA.Detecter()) + ")");
             CoffreFort.D.Securite.BouclierIA = "avertir";
 
-            // F18-F26 : personnalisation des dossiers (desktop.ini)
+            // Personnalisation des dossiers (desktop.ini)
             Console.WriteLine("\n— Personnalisation des dossiers");
             string dossierCol = Path.Combine(racine, "Clients");
             Directory.CreateDirectory(Path.Combine(dossierCol, "Sous"));
@@ -509,7 +509,7 @@ namespace DorteTro
             double s2 = d.Elapsed.TotalSeconds;
             Console.WriteLine("       256 Mo déchiffrés en " + s2.ToString("0.00") + " s (" + (256 / s2).ToString("0") + " Mo/s)");
             V(256 / s2 >= 100, "déchiffrement ≥ 100 Mo/s");
-            // F06 : retirer la protection rend un fichier en clair et supprime le coffre
+            // Retirer la protection rend un fichier en clair et supprime le coffre
             Gestion.RetirerProtection(gros, null);
             V(File.Exists(video) && !File.Exists(gros.Conteneur), "retirer la protection : fichier en clair, coffre supprimé");
             CoffreFort.Deconnecter();
