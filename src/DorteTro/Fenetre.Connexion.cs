@@ -352,7 +352,7 @@ namespace DorteTro
             coque.Children.Clear();
             coque.ColumnDefinitions.Clear();
 
-            Grid racine = new Grid();
+            Grid grille = new Grid();
             Border carte = new Border
             {
                 Background = Panneau,
@@ -501,8 +501,8 @@ namespace DorteTro
             miseAJour();
 
             carte.Child = c;
-            racine.Children.Add(carte);
-            this.coque.Children.Add(racine);
+            grille.Children.Add(carte);
+            this.coque.Children.Add(grille);
             // Focus is deferred to Input priority so that it is applied after the new card has
             // been added to the visual tree and laid out.
             this.Dispatcher.BeginInvoke(new Action(() => m1.Focaliser()),

@@ -318,8 +318,8 @@ namespace DorteTro
             if (args.Length >= 2 && args[0] == "--masquer")
             {
                 if (!CoffreFort.Connecte) return;
-                var melange = Gestion.Trouver(args[1]);
-                if (melange != null) Gestion.ChangerMasquage(melange, !melange.Masque);
+                var connu = Gestion.Trouver(args[1]);
+                if (connu != null) Gestion.ChangerMasquage(connu, !connu.Masque);
                 else Gestion.Masquage(args[1], (System.IO.File.GetAttributes(args[1]) & System.IO.FileAttributes.Hidden) == 0);
                 Rafraichir(); return;
             }

@@ -208,9 +208,9 @@ namespace DorteTro {
         Background = e.Deverrouille ? (Brush)new SolidColorBrush(Color.FromArgb(40, 245,165,36)) : new SolidColorBrush(Color.FromArgb(36, 61,214,140)),
         Margin = new Thickness(0, 0, 14, 0)
       };
-      TextBlock letre = Glyphe(e.Deverrouille ? "\uE785" : "\uE72E", 20, e.Deverrouille ? AccentTexte : Succes);
-      letre.HorizontalAlignment = HorizontalAlignment.Center;
-      ico.Child = letre;
+      TextBlock cadenas = Glyphe(e.Deverrouille ? "\uE785" : "\uE72E", 20, e.Deverrouille ? AccentTexte : Succes);
+      cadenas.HorizontalAlignment = HorizontalAlignment.Center;
+      ico.Child = cadenas;
       g.Children.Add(ico);
 
       StackPanel mid = new StackPanel { VerticalAlignment = VerticalAlignment.Center };

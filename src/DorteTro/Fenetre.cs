@@ -279,10 +279,10 @@ namespace DorteTro
                 coque.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
                 coque.RowDefinitions.Add(new System.Windows.Controls.RowDefinition());
                 var bandeau = new System.Windows.Controls.DockPanel { Margin = new Thickness(30, 18, 30, 0) };
-                var vrouiller = Bouton(T("Verrouiller la session"), "Secondaire", delegate { VerrouillerSession(T("manuel")); }, "\uE72E");
-                vrouiller.ToolTip = "Ctrl+L";
-                DockPanel.SetDock(vrouiller, Dock.Right);
-                bandeau.Children.Add(vrouiller);
+                var verrouiller = Bouton(T("Verrouiller la session"), "Secondaire", delegate { VerrouillerSession(T("manuel")); }, "\uE72E");
+                verrouiller.ToolTip = "Ctrl+L";
+                DockPanel.SetDock(verrouiller, Dock.Right);
+                bandeau.Children.Add(verrouiller);
                 navigation = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 bandeau.Children.Add(navigation);
                 coque.Children.Add(bandeau);

@@ -21,7 +21,7 @@ namespace DorteTro
     public class FenetrePortable : Window
     {
         readonly string racine;
-        string coffre;   // chemin du .dossier actuel
+        string coffre;   // chemin du .dortetro actuel
         string dossier;  // dossier "Contenu protégé" à côté
         CleVerrou cle;   // ouverte ?
         bool ouvert;
