@@ -699,7 +699,7 @@ namespace DorteTro
         /// du voile ne peut pas bloquer). Annuler renvoie null.</summary>
         void BrancherDoubleAuth()
         {
-            CoffreFort.DemanderCode = () => Dispatcher.CheckAccess() ? DemanderCodeModal() : (string)Dispatcher.Invoke(new Func<string>(DemanderCodeModal));
+            CoffreFort.DemanderCode = () => Dispatcher.CheckAccess() ? DemanderCodeModal() : Dispatcher.Invoke(new Func<string>(DemanderCodeModal));
         }
 
         string DemanderCodeModal()

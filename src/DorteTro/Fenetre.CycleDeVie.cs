@@ -767,9 +767,8 @@ namespace DorteTro
             var ouverts = CoffreFort.D.Elements.Where(x => x.Deverrouille).ToList();
             if (ouverts.Count == 0) return;
             m.Items.Add(new Forms.ToolStripSeparator());
-            foreach (var el in ouverts)
+            foreach (var e in ouverts)
             {
-                var e = el;
                 m.Items.Add(T("Reverrouiller « ") + e.Nom + " »", null, (s, a) => { Afficher(); DemanderReverrouillage(e); });
             }
         }

@@ -63,10 +63,10 @@ namespace DorteTro {
       // Four columns, one for each counter below; the last argument of each counter is the filter
       // id it applies on click.
       UniformGrid stats = new UniformGrid { Columns = 4, Margin = new Thickness(0, 0, 0, 16) };
-      { int _c = els.Count; stats.Children.Add(Stat(_c.ToString(), T("éléments sécurisés"), "\uE72E", Texte, "tous")); }
-      { int _c = els.FindAll(delegate(ElementProtege x){ return !x.Deverrouille; }).Count; stats.Children.Add(Stat(_c.ToString(), T("verrouillés"), "\uE72E", Succes, "verrouilles")); }
-      { int _c = els.FindAll(delegate(ElementProtege x){ return x.Deverrouille; }).Count; stats.Children.Add(Stat(_c.ToString(), T("ouverts"), "\uE785", els.Exists(delegate(ElementProtege x){ return x.Deverrouille; }) ? Accent : Doux, "ouverts")); }
-      { int _c = els.FindAll(delegate(ElementProtege x){ return x.Masque; }).Count; stats.Children.Add(Stat(_c.ToString(), T("masqués"), "\uED1A", Info, "masques")); }
+      stats.Children.Add(Stat(els.Count.ToString(), T("éléments sécurisés"), "\uE72E", Texte, "tous"));
+      stats.Children.Add(Stat(els.FindAll(delegate(ElementProtege x){ return !x.Deverrouille; }).Count.ToString(), T("verrouillés"), "\uE72E", Succes, "verrouilles"));
+      stats.Children.Add(Stat(els.FindAll(delegate(ElementProtege x){ return x.Deverrouille; }).Count.ToString(), T("ouverts"), "\uE785", els.Exists(delegate(ElementProtege x){ return x.Deverrouille; }) ? Accent : Doux, "ouverts"));
+      stats.Children.Add(Stat(els.FindAll(delegate(ElementProtege x){ return x.Masque; }).Count.ToString(), T("masqués"), "\uED1A", Info, "masques"));
       p.Children.Add(stats);
 
       // Zone d'invite : un clic ouvre le choix d'un dossier à sécuriser.
@@ -205,7 +205,7 @@ namespace DorteTro {
 
       Border ico = new Border {
         Width = 44, Height = 44, CornerRadius = new CornerRadius(10),
-        Background = e.Deverrouille ? (Brush)new SolidColorBrush(Color.FromArgb(40, 245,165,36)) : new SolidColorBrush(Color.FromArgb(36, 61,214,140)),
+        Background = e.Deverrouille ? new SolidColorBrush(Color.FromArgb(40, 245,165,36)) : new SolidColorBrush(Color.FromArgb(36, 61,214,140)),
         Margin = new Thickness(0, 0, 14, 0)
       };
       TextBlock cadenas = Glyphe(e.Deverrouille ? "\uE785" : "\uE72E", 20, e.Deverrouille ? AccentTexte : Succes);
