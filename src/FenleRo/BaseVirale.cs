@@ -497,9 +497,9 @@ namespace FenleRo
             // The three references are copied under the lock and the scan runs without it.
             // PreparerCorps swaps in new objects rather than changing the old ones, so the copies
             // stay consistent with each other.
-            List<SigCorps> lu; Dictionary<uint, int[]> ap; ulong[] bits;
+            List<SigCorps> lu; Dictionary<uint, int[]> parAncre; ulong[] bits;
             Charger();
-            lock (verrou) { lu = corps; ap = ancres; bits = filtre; }
+            lock (verrou) { lu = corps; parAncre = ancres; bits = filtre; }
             if (lu.Count == 0 || o == null || o.Length < 4) return null;
 
             // -2 means the entry point has not been computed yet; PointEntree returns -1 when the
@@ -519,7 +519,7 @@ namespace FenleRo
                 // the lookup still follows.
                 if ((bits[bit >> 6] & (1UL << (bit & 63))) == 0) continue;
                 int[] cand;
-                if (!ap.TryGetValue(f, out cand)) continue;
+                if (!parAncre.TryGetValue(f, out cand)) continue;
                 int debutAncre = i - 3;
                 foreach (int ci in cand)
                 {

@@ -283,17 +283,17 @@ namespace FenleRo
             Dictionary<int, DetectionIA> signaux = new Dictionary<int, DetectionIA>();
             Func<InfoProcessus, ServiceIA, DetectionIA> obtenir = (p, s) =>
             {
-                string mk = s.Id + "|" + p.Pid;
+                string cleDetection = s.Id + "|" + p.Pid;
                 DetectionIA d;
                 // The key is pid × 1000 plus the service's position in the catalogue, so one
                 // process gets a separate detection for each service it matches. This relies on
-                // the catalogue holding fewer than 1000 entries. The string key mk is the one used
+                // the catalogue holding fewer than 1000 entries. The string key cleDetection is the one used
                 // in Detections.
                 if (!signaux.TryGetValue(p.Pid * 1000 + Catalogue.IndexOf(s), out d))
                 {
                     d = new DetectionIA
                     {
-                        Cle = mk, ServiceId = s.Id, Service = s.Nom, Categorie = s.Categorie,
+                        Cle = cleDetection, ServiceId = s.Id, Service = s.Nom, Categorie = s.Categorie,
                         Pid = p.Pid, Processus = p.Nom, Chemin = p.Chemin, Navigateur = Navigateurs.Contains(p.Nom),
                     };
                     signaux[p.Pid * 1000 + Catalogue.IndexOf(s)] = d;
@@ -805,13 +805,13 @@ namespace FenleRo
                 }
                 catch { }
             }
-            Stack<KeyValuePair<string, int>> file = new Stack<KeyValuePair<string, int>>();
-            foreach (string r in racines) file.Push(new KeyValuePair<string, int>(r, 0));
+            Stack<KeyValuePair<string, int>> pile = new Stack<KeyValuePair<string, int>>();
+            foreach (string r in racines) pile.Push(new KeyValuePair<string, int>(r, 0));
             // Depth-first search with a stack. Roots pushed later are popped first. Cancellation
             // is checked between folders.
-            while (file.Count > 0 && !annule())
+            while (pile.Count > 0 && !annule())
             {
-                KeyValuePair<string, int> dossier = file.Pop();
+                KeyValuePair<string, int> dossier = pile.Pop();
                 try
                 {
                     foreach (string f in Directory.GetFiles(dossier.Key))
@@ -839,7 +839,7 @@ namespace FenleRo
                         // Junctions and symbolic links are skipped, which avoids loops and
                         // scanning the same folder twice.
                         if ((File.GetAttributes(d) & FileAttributes.ReparsePoint) != 0) continue;
-                        file.Push(new KeyValuePair<string, int>(d, dossier.Value + 1));
+                        pile.Push(new KeyValuePair<string, int>(d, dossier.Value + 1));
                     }
                 }
                 catch { }
@@ -931,10 +931,10 @@ namespace FenleRo
             // When removing, the list of domains is empty, so the hosts section and the browser
             // lists come out empty.
             List<string> domaines = appliquer ? DomainesABloquer() : new List<string>();
-            List<string> webMccr = (appliquer && r.ProtectionWeb) ? ProtectionWeb.Domaines() : new List<string>();
+            List<string> domainesWeb = (appliquer && r.ProtectionWeb) ? ProtectionWeb.Domaines() : new List<string>();
 
             // Une seule section hosts : domaines d'IA et, si activée, protection web.
-            ops.Add(new OperationAdmin { Action = "hosts", Valeur = SectionHosts(domaines, webMccr) });
+            ops.Add(new OperationAdmin { Action = "hosts", Valeur = SectionHosts(domaines, domainesWeb) });
 
             // Chrome, Edge et Brave : politique URLBlocklist (HKLM), vidée puis réécrite.
             foreach (string nav in Navs)

@@ -363,10 +363,10 @@ namespace FenleRo {
                 int tailleOpt = BitConverter.ToUInt16(o, pe + 20);
                 int opt = pe + 24;
                 bool pe64 = BitConverter.ToUInt16(o, opt) == 0x20B;
-                int secs = opt + (pe64 ? 112 : 96);
-                uint airImport = BitConverter.ToUInt32(o, secs + 8);
-                uint cert_rva = BitConverter.ToUInt32(o, secs + 32);
-                uint airCheck = BitConverter.ToUInt32(o, secs + 112);
+                int repertoires = opt + (pe64 ? 112 : 96);
+                uint rvaImport = BitConverter.ToUInt32(o, repertoires + 8);
+                uint cert_rva = BitConverter.ToUInt32(o, repertoires + 32);
+                uint rvaClr = BitConverter.ToUInt32(o, repertoires + 112);
 
                 var ss = new List<Section>();
                 int debutTables = opt + tailleOpt;
@@ -404,20 +404,20 @@ namespace FenleRo {
                         v.Ajouter(15, "T1027.002", Textes.T("Section à la fois modifiable et exécutable"));
                 }
 
-                HashSet<string> imports = Imports(o, ss, airImport, pe64);
+                HashSet<string> imports = Imports(o, ss, rvaImport, pe64);
                 Func<string, bool> dans = imports.Contains;
-                Func<string[], bool> algo = f => f.Any(imports.Contains);
-                if (airCheck == 0 && imports.Count > 0 && imports.Count < 6 && !compresse)
+                Func<string[], bool> unDe = f => f.Any(imports.Contains);
+                if (rvaClr == 0 && imports.Count > 0 && imports.Count < 6 && !compresse)
                     v.Ajouter(10, "T1027.002", Textes.T("Très peu de fonctions importées"));
-                if (algo(new[] { "virtualallocex", "ntallocatevirtualmemory" }) &&
-                    algo(new[] { "writeprocessmemory", "ntwritevirtualmemory" }) &&
-                    algo(new[] { "createremotethread", "ntcreatethreadex", "queueuserapc", "setthreadcontext", "rtlcreateuserthread" }))
+                if (unDe(new[] { "virtualallocex", "ntallocatevirtualmemory" }) &&
+                    unDe(new[] { "writeprocessmemory", "ntwritevirtualmemory" }) &&
+                    unDe(new[] { "createremotethread", "ntcreatethreadex", "queueuserapc", "setthreadcontext", "rtlcreateuserthread" }))
                     v.Ajouter(30, "T1055", Textes.T("Injection de code dans d'autres programmes"));
-                if ((dans("setwindowshookexa") || dans("setwindowshookexw")) && algo(new[] { "getasynckeystate", "getkeyboardstate", "getkeystate" }))
+                if ((dans("setwindowshookexa") || dans("setwindowshookexw")) && unDe(new[] { "getasynckeystate", "getkeyboardstate", "getkeystate" }))
                     v.Ajouter(15, "T1056.001", Textes.T("Capture des touches du clavier"));
-                if (algo(new[] { "cryptencrypt", "bcryptencrypt" }) &&
-                    algo(new[] { "findfirstfilew", "findfirstfileexw" }) &&
-                    algo(new[] { "movefileexw", "movefilew", "setfileinformationbyhandle" }))
+                if (unDe(new[] { "cryptencrypt", "bcryptencrypt" }) &&
+                    unDe(new[] { "findfirstfilew", "findfirstfileexw" }) &&
+                    unDe(new[] { "movefileexw", "movefilew", "setfileinformationbyhandle" }))
                     v.Ajouter(10, "T1486", Textes.T("Chiffre et renomme des fichiers"));
                 if (dans("isdebuggerpresent") && dans("checkremotedebuggerpresent") && dans("ntqueryinformationprocess"))
                     v.Ajouter(5, "T1622", Textes.T("Détection de débogueur"));
@@ -425,7 +425,7 @@ namespace FenleRo {
                     v.Ajouter(10, "T1105", Textes.T("Télécharge des fichiers"));
 
                 if (horloge > (uint)(DateTime.UtcNow.AddDays(2) - new DateTime(1970, 1, 1)).TotalSeconds &&
-                    horloge != uint.MaxValue && airCheck == 0)
+                    horloge != uint.MaxValue && rvaClr == 0)
                     v.Ajouter(5, "T1070.006", Textes.T("Date de compilation dans le futur"));
 
                 // Texte visible dans le fichier
@@ -1064,10 +1064,10 @@ namespace FenleRo {
         }
         private static string TexteUtf16(byte[] o, int debut) { return TexteUtf16(o, debut, o.Length); }
         private static string TexteUtf16(byte[] o, int debut, int limite) {
-            var s = new StringBuilder(limite / 4); bool mine = false;
+            var s = new StringBuilder(limite / 4); bool dansMot = false;
             for (int i = debut; i + 1 < limite; i += 2) {
-                if (o[i] >= 32 && o[i] < 127 && o[i + 1] == 0) { s.Append(char.ToLowerInvariant((char)o[i])); mine = true; }
-                else if (mine) { s.Append('\n'); mine = false; }
+                if (o[i] >= 32 && o[i] < 127 && o[i + 1] == 0) { s.Append(char.ToLowerInvariant((char)o[i])); dansMot = true; }
+                else if (dansMot) { s.Append('\n'); dansMot = false; }
             }
             return s.ToString();
         }

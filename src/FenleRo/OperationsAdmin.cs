@@ -230,16 +230,16 @@ namespace FenleRo
             // Inherited rules are dropped and not copied, so only the three rules below apply:
             // full control for SYSTEM and Administrators, read and execute for Users.
             acl.SetAccessRuleProtection(true, false);
-            Action<System.Security.Principal.WellKnownSidType, System.Security.AccessControl.FileSystemRights> da =
+            Action<System.Security.Principal.WellKnownSidType, System.Security.AccessControl.FileSystemRights> autoriser =
                 (sid, droits) => acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
                     new System.Security.Principal.SecurityIdentifier(sid, null),
                     droits,
                     System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
                     System.Security.AccessControl.PropagationFlags.None,
                     System.Security.AccessControl.AccessControlType.Allow));
-            da(System.Security.Principal.WellKnownSidType.LocalSystemSid, System.Security.AccessControl.FileSystemRights.FullControl);
-            da(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, System.Security.AccessControl.FileSystemRights.FullControl);
-            da(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, System.Security.AccessControl.FileSystemRights.ReadAndExecute);
+            autoriser(System.Security.Principal.WellKnownSidType.LocalSystemSid, System.Security.AccessControl.FileSystemRights.FullControl);
+            autoriser(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, System.Security.AccessControl.FileSystemRights.FullControl);
+            autoriser(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, System.Security.AccessControl.FileSystemRights.ReadAndExecute);
             Directory.SetAccessControl(donnees, acl);
 
             System.IO.File.WriteAllText(Path.Combine(donnees, "config.json"), op.Valeur ?? "{}", Encoding.UTF8);

@@ -206,12 +206,12 @@ namespace FenleRo
         /// <summary>Le programme le plus actif en écriture, candidat crédible.</summary>
         public static InfoProcessus Coupable()
         {
-            int a = System.Diagnostics.Process.GetCurrentProcess().Id;
+            int monPid = System.Diagnostics.Process.GetCurrentProcess().Id;
             var avant = new Dictionary<int, ulong>();
             var procs = System.Diagnostics.Process.GetProcesses();
             // Process ids up to 4 are skipped along with this process itself. The same snapshot is
             // reused after the pause, so processes started in between are ignored.
-            foreach (var p in procs) if (p.Id > 4 && p.Id != a) avant[p.Id] = Systeme.OctetsEcrits(p.Id);
+            foreach (var p in procs) if (p.Id > 4 && p.Id != monPid) avant[p.Id] = Systeme.OctetsEcrits(p.Id);
             // Bytes written are sampled 800 ms apart; the difference picks the heaviest writer in
             // that interval.
             Thread.Sleep(800);

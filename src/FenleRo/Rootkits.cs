@@ -59,10 +59,10 @@ namespace FenleRo
         static void Processus(List<Trouvaille> l)
         {
             // vue profonde : ouverture directe de chaque PID possible
-            var deux = new List<string>();
+            var profonde = new List<string>();
             for (int pid = 8; pid < 262144; pid += 4)
-                if (Vivant(pid)) deux.Add(pid.ToString());
-            var cachés = Comparer(deux, ListeProcessus());
+                if (Vivant(pid)) profonde.Add(pid.ToString());
+            var cachés = Comparer(profonde, ListeProcessus());
             if (cachés.Count > 0)
             {
                 // On relit les deux côtés une seconde fois : seul un processus qui reste

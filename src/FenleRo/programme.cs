@@ -55,9 +55,9 @@ namespace FenleRo
             if (a0 == "--capture" && args.Length > 1) return Capture(args[1]);
             if (a0 == "--quitter")
             {
-                EventWaitHandle qredLegacy;
+                EventWaitHandle quitterExistant;
                 // With no running instance, nothing listens for the event and 1 is returned.
-                if (EventWaitHandle.TryOpenExisting(@"Local\FenleRo-Quitter", out qredLegacy)) { qredLegacy.Set(); return 0; }
+                if (EventWaitHandle.TryOpenExisting(@"Local\FenleRo-Quitter", out quitterExistant)) { quitterExistant.Set(); return 0; }
                 return 1;
             }
             bool createdNew;
@@ -66,8 +66,8 @@ namespace FenleRo
             {
                 /* Deuxième lancement : on "réveille" la première instance pour lui
                    faire ouvrir sa fenêtre, au lieu de rester résident en silence. */
-                EventWaitHandle qredAwake;
-                if (EventWaitHandle.TryOpenExisting(@"Local\FenleRo-Afficher", out qredAwake)) qredAwake.Set();
+                EventWaitHandle afficherExistant;
+                if (EventWaitHandle.TryOpenExisting(@"Local\FenleRo-Afficher", out afficherExistant)) afficherExistant.Set();
                 return 0;
             }
             Application app = new Application();
@@ -84,11 +84,11 @@ namespace FenleRo
             Fenetre win = new Fenetre(demarrage);
 
             EventWaitHandle afficher = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\FenleRo-Afficher");
-            EventWaitHandle qred = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\FenleRo-Quitter");
+            EventWaitHandle quitter = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\FenleRo-Quitter");
             // A background thread so it does not keep the process alive once the app exits.
             Thread ecouteur = new Thread(() =>
             {
-                WaitHandle[] attente = { afficher, qred };
+                WaitHandle[] attente = { afficher, quitter };
                 while (true)
                 {
                     int i = WaitHandle.WaitAny(attente);
