@@ -183,7 +183,7 @@ namespace FenleRo
         {
             editeur = Editeur(chemin);
             // Une signature valable, ou un fichier catalogué chez Microsoft, vaut confiance.
-            if (editeur != null && Systeme.EtatSignature(chemin, false) != -1) return true;
+            if (editeur != null && Systeme.EtatSignature(chemin, false) != Systeme.SansSignature) return true;
             // A file signed only through a Windows catalogue carries no embedded certificate. It
             // is therefore credited to Microsoft Windows when no publisher was found.
             if (Systeme.SignatureCatalogue(chemin)) { editeur = editeur ?? "Microsoft Windows"; return true; }

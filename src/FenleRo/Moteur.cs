@@ -185,12 +185,12 @@ namespace FenleRo {
             if (v.SigneWindows) return v.Score / 3;   // programmes de Windows
             if (!v.RevocationVerifiee && v.Score >= SeuilSuspect && chemin != null) {
                 int etat = Systeme.EtatSignature(chemin, true);
-                if (etat == 2) {
+                if (etat == Systeme.SignatureRevoquee) {
                     v.Signe = false;
                     v.Ajouter(50, "T1553.002", TexteRevoque);
                     return v.Score;
                 }
-                v.RevocationVerifiee = etat == 0;
+                v.RevocationVerifiee = etat == Systeme.SignatureVerifiee;
             }
             return v.RevocationVerifiee ? v.Score / 2 : v.Score * 2 / 3;
         }
@@ -231,7 +231,7 @@ namespace FenleRo {
             string virus = BaseVirale.ParEmpreinte(v.Md5, v.Sha1, v.Sha256, out source);
             if (virus == null) return false;
             if (source == "VirusShare" && v.Chemin != null && File.Exists(v.Chemin)
-                && (Systeme.FichierSysteme(v.Chemin) || Systeme.EtatSignature(v.Chemin, false) == 0)) {
+                && (Systeme.FichierSysteme(v.Chemin) || Systeme.EtatSignature(v.Chemin, false) == Systeme.SignatureVerifiee)) {
                 v.Ajouter(30, "", Textes.T("Empreinte listée par VirusShare, mais fichier signé par un éditeur vérifié"));
                 return false;
             }
@@ -346,11 +346,11 @@ namespace FenleRo {
                 else {
                     // -1 : on n'a pas pu vérifier
                     int etat = Systeme.EtatSignature(chemin, false);
-                    if (etat == 2) {
+                    if (etat == Systeme.SignatureRevoquee) {
                         v.Ajouter(50, "T1553.002", TexteRevoque);
                         v.Editeur = Systeme.Editeur(chemin);
                     }
-                    else if (etat != -1) { v.Signe = true; v.RevocationVerifiee = etat == 0; v.Editeur = Systeme.Editeur(chemin); }
+                    else if (etat != Systeme.SansSignature) { v.Signe = true; v.RevocationVerifiee = etat == Systeme.SignatureVerifiee; v.Editeur = Systeme.Editeur(chemin); }
                 }
             }
             try {

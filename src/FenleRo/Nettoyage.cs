@@ -283,7 +283,7 @@ namespace FenleRo {
             // A Menace level set earlier by a file verdict is never lowered here; otherwise the
             // score decides: 70 and above is Menace, 35 to 69 Suspect, below 35 Sain.
             // Example: a WMI consumer gets +35 and is Suspect even with a zero command score.
-            if (e.Niveau != Niveau.Menace) e.Niveau = e.Score >= 70 ? Niveau.Menace : (e.Score >= 35 ? Niveau.Suspect : Niveau.Sain);
+            if (e.Niveau != Niveau.Menace) e.Niveau = e.Score >= Moteur.SeuilMenace ? Niveau.Menace : (e.Score >= Moteur.SeuilSuspect ? Niveau.Suspect : Niveau.Sain);
             // Several analyses can add the same reason, so duplicates are removed once the score
             // is final.
             e.Raisons = e.Raisons.Distinct().ToList();

@@ -91,7 +91,7 @@ namespace FenleRo {
                     r.DerniereVerifVersion = DateTime.Now.ToString("yyyy-MM-dd");
                     // The offer is stored only when strictly newer than 1.2; otherwise it is
                     // cleared, so an older announcement removes a stale one.
-                    r.VersionDisponible = f != null && PlusRecente(f[0], "1.2") ? f[0] + "\n" + f[1] : null;
+                    r.VersionDisponible = f != null && PlusRecente(f[0], Appli.Version) ? f[0] + "\n" + f[1] : null;
                     r.Enregistrer();
                     return r.VersionDisponible != null ? f : null;
                 }
@@ -105,7 +105,7 @@ namespace FenleRo {
             string[] c = v.Split('\n');
             // A stored offer is checked again before display, so a bad page or a non-newer version
             // is not shown.
-            return c.Length >= 2 && PlusRecente(c[0], "1.2") && PageSure(c[1]) ? c : null;
+            return c.Length >= 2 && PlusRecente(c[0], Appli.Version) && PageSure(c[1]) ? c : null;
         }
     }
 }

@@ -165,7 +165,7 @@ namespace FenleRo
                 new byte[] { 0x52, 0x61, 0x72, 0x21, 0x1A, 0x07, 0x01, 0x00 },   // RAR5
                 new byte[] { 0x52, 0x61, 0x72, 0x21, 0x1A, 0x07, 0x00 },         // RAR4
                 new byte[] { 0x37, 0x7A, 0xBC, 0xAF, 0x27, 0x1C },               // 7z
-                Moteur_GuidOneNote(),                                             // OneNote guid
+                Moteur.GuidOneNote,                                               // OneNote guid
                 Encoding.ASCII.GetBytes("ITSF")
             };
             r = Sur(delegate()
@@ -209,11 +209,6 @@ namespace FenleRo
                 Moteur.AnalyserOctets("poupees.zip", inter);
             }, 5000, out info);
             V(r, "", info);
-        }
-
-        static byte[] Moteur_GuidOneNote()
-        {
-            return new byte[] { 0xE4, 0x52, 0x5C, 0x7B, 0x8C, 0xD8, 0xA7, 0x4D, 0xAE, 0xB1, 0x53, 0x78, 0xD0, 0x29, 0x96, 0xD3 };
         }
 
         static void FuzzBaseVirale()
@@ -264,7 +259,7 @@ namespace FenleRo
         static void AuditRessources()
         {
             Console.WriteLine("Audit — limites de ressources (anti déni de service)");
-            Audit(true, "lecture en mémoire plafonnée", (64).ToString() + " Mo ; au-delà, lecture par morceaux sur disque");
+            Audit(true, "lecture en mémoire plafonnée", (Moteur.MaxEnMemoire >> 20).ToString() + " Mo ; au-delà, lecture par morceaux sur disque");
 
             // 50 entrées de 5 Mo d'octets nuls : ~250 Mo décompressés pour quelques centaines de Ko
             byte[] bombe;
