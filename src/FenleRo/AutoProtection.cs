@@ -133,9 +133,8 @@ namespace FenleRo
                 veilleurExe.NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite;
                 // Changed events report a modification only; deletion and renaming report a
                 // disappearance and trigger a restore.
-                FileSystemEventHandler changement = delegate { ExeTouche(false); };
                 veilleurExe.Deleted += delegate { ExeTouche(true); };
-                veilleurExe.Changed += changement;
+                veilleurExe.Changed += delegate { ExeTouche(false); };
                 veilleurExe.Renamed += delegate { ExeTouche(true); };
                 veilleurExe.EnableRaisingEvents = true;
             }

@@ -863,8 +863,7 @@ namespace FenleRo
             if (fichiers.Count == 0)
                 return (freshclam == null ? Textes.T("ClamAV non installé") : Textes.T("échec") + " (" + DerniereLigne(sortie) + ")");
 
-            string resultat = ImporterClamAV(fichiers);
-            return resultat ?? Textes.T("échec");
+            return ImporterClamAV(fichiers) ?? Textes.T("échec");
         }
 
         static string DerniereLigne(string s)

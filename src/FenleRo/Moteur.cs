@@ -764,10 +764,9 @@ namespace FenleRo {
                                 continue;
                             }
                         } catch { continue; }
-                        ZipArchiveEntry entree = e;
                         entrees.Add(new Entree {
                             Nom = e.FullName, Taille = e.Length, Compresse = e.CompressedLength, Chiffre = chiffre,
-                            Lire = max => LireEntree(entree, max)
+                            Lire = max => LireEntree(e, max)
                         });
                     }
                     EvaluerEntrees(v, ExtArchives.Contains(ExtensionSure(nom)) ? "archive" : "document", entrees, profondeur);
@@ -972,8 +971,7 @@ namespace FenleRo {
                             }
                             else {
                                 long debut = extent * 2048L;
-                                long t = taille;
-                                entrees.Add(new Entree { Nom = chemin.TrimStart('/'), Taille = t, Lire = max => LireBloc(s, debut, (int)Math.Min(t, max)) });
+                                entrees.Add(new Entree { Nom = chemin.TrimStart('/'), Taille = taille, Lire = max => LireBloc(s, debut, (int)Math.Min(taille, max)) });
                             }
                         }
                         p += lg;

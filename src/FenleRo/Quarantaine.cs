@@ -279,7 +279,7 @@ namespace FenleRo
                         {
                             // The last chunk is cut to the remaining bytes, so the file does not
                             // grow; for 100,000 bytes the writes are 65,536 then 34,464.
-                            fs.Write(alea, 0, (int)Math.Min((long)alea.Length, longueur - ecrits));
+                            fs.Write(alea, 0, (int)Math.Min(alea.Length, longueur - ecrits));
                             ecrits += alea.Length;
                         }
                     }

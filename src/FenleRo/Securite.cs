@@ -64,10 +64,8 @@ namespace FenleRo
             var fini = new ManualResetEventSlim(false);
             var t = new Thread(delegate() { try { try { a(); } catch (Exception ex) { err = ex; } } finally { fini.Set(); } });
             t.IsBackground = true;
-            var sw = Stopwatch.StartNew();
             t.Start();
             bool dansTemps = fini.Wait(msMax);
-            sw.Stop();
             if (err != null) { pourquoi = "exception " + err.GetType().Name + " : " + err.Message; return false; }
             if (!dansTemps) { pourquoi = "dépassement (> " + msMax + " ms)"; return false; }
             return true;
