@@ -17,7 +17,7 @@ namespace FenleRo
     static class AutoProtection
     {
         // Constantes de SetProcessMitigationPolicy non exposées en .NET Framework.
-        private const int ExtensionPointDisablePolicy = 7; // ProcessExtensionPointDisablePolicy
+        private const int ExtensionPointDisablePolicy = 6; // ProcessExtensionPointDisablePolicy
         private const int ImageLoadPolicy = 10;            // ProcessImageLoadPolicy
 
         [DllImport("kernel32.dll", SetLastError = true)]
