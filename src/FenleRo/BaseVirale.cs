@@ -275,7 +275,7 @@ namespace FenleRo
                     else return null;
                 }
 
-                // Corps : suite d'octets et de jokers.  HH=octet  ??=joker  {A-B}=joker de A ŕ B  *=joker quelconque
+                // Corps : suite d'octets et de jokers.  HH=octet  ??=joker  {A-B}=joker de A à B  *=joker quelconque
                 string motif = parties[3].ToLowerInvariant();
                 // Bytes are stored as shorts so that -1 can mark a "??" joker next to the values 0
                 // to 255.
@@ -797,7 +797,7 @@ namespace FenleRo
             while (n > 0) { int l = s.Read(tampon, 0, (int)Math.Min(tampon.Length, n)); if (l <= 0) return; n -= l; }
         }
 
-        // ---------- Mise ŕ jour : ClamAV via freshclam ----------
+        // ---------- Mise à jour : ClamAV via freshclam ----------
 
         /// <summary>Le freshclam de ClamAV installé, ou null.</summary>
         public static string Freshclam()
@@ -873,7 +873,7 @@ namespace FenleRo
             return utiles.Count == 0 ? "?" : utiles[utiles.Count - 1];
         }
 
-        // ---------- Mise ŕ jour : VirusShare, hashs MD5 des malwares ----------
+        // ---------- Mise à jour : VirusShare, hashs MD5 des malwares ----------
 
         /// <summary>Hashs "plats" : on ajoute les derniers fichiers et on reconstruit l'index.</summary>
         public static string MettreAJourVirusShare(int nombreFichiers, Func<int, string> telecharger = null, int dernier = -1)
@@ -948,7 +948,7 @@ namespace FenleRo
             {
                 // The current index is released before it is replaced, and the flag is reset so
                 // the next read reopens it.
-                if (vsMd5 != null) { vsMd5.Dispose(); vsMd5 = null; }       // libčre le fichier avant de l'écraser
+                if (vsMd5 != null) { vsMd5.Dispose(); vsMd5 = null; }       // libère le fichier avant de l'écraser
                 charge = false;
                 // Without a table of numbers, every key maps to the single name
                 // "Malware.VirusShare".
