@@ -104,7 +104,7 @@ namespace FenleRo
             // types such as "ransomware" are not counted here.
             List<Evenement> evenements = Journal.Tous();
             int menacesBloquees = evenements.Count(e => e.Type == "menace" && e.Gravite == "haute");
-            UniformGrid4 compteurs = new UniformGrid4();
+            GrilleCompteurs compteurs = new GrilleCompteurs();
             compteurs.Ajouter(this, menacesBloquees.ToString("N0"), T("Menaces bloquées"), Rouge);
             compteurs.Ajouter(this, reglages.FichiersAnalyses.ToString("N0"), T("Fichiers analysés"), Accent);
             TextBlock compteurIa = compteurs.Ajouter(this, IA.Liste().Count.ToString(), T("IA actives détectées"), Orange);

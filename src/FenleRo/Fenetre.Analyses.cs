@@ -168,14 +168,14 @@ namespace FenleRo
             liCle.Children.Add(lCle);
             var champCle = Champ(r.CleAbuseCh ?? "", 300);
             liCle.Children.Add(champCle);
-            var voirCle = Bouton(T("Enregistrer"), () =>
+            var enregistrerCle = Bouton(T("Enregistrer"), () =>
             {
                 // The key is stored trimmed. An empty field saves an empty string, not null.
                 r.CleAbuseCh = champCle.Text.Trim(); r.Enregistrer();
                 Message(T("Bases de signatures"), T("Clé enregistrée."));
             }, "secondaire");
-            voirCle.Margin = new Thickness(10, 0, 0, 0);
-            liCle.Children.Add(voirCle);
+            enregistrerCle.Margin = new Thickness(10, 0, 0, 0);
+            liCle.Children.Add(enregistrerCle);
             sigs.Children.Add(liCle);
             sigs.Children.Add(Txt(T("Créez-la sur auth.abuse.ch (compte gratuit) : elle donne accès aux nouveaux malwares et sites malveillants du jour."), 11.5, Discret));
             sigs.Children.Add(new Border { Height = 8 });
@@ -184,7 +184,7 @@ namespace FenleRo
             liVs.Children.Add(lVs);
             var champVs = Champ(r.VirusShareFichiers.ToString(), 60);
             liVs.Children.Add(champVs);
-            var voirVs = Bouton(T("Enregistrer"), () =>
+            var enregistrerVs = Bouton(T("Enregistrer"), () =>
             {
                 int nb;
                 // Allowed range is 0 to 600 lists inclusive. 0 is valid, anything else is refused
@@ -192,8 +192,8 @@ namespace FenleRo
                 if (int.TryParse(champVs.Text.Trim(), out nb) && nb >= 0 && nb <= 600) { r.VirusShareFichiers = nb; r.Enregistrer(); Message(T("Bases de signatures"), T("Nombre de listes enregistré.")); }
                 else Message(T("Valeur invalide"), T("Indiquez un nombre entre 0 et 600."));
             }, "secondaire");
-            voirVs.Margin = new Thickness(10, 0, 0, 0);
-            liVs.Children.Add(voirVs);
+            enregistrerVs.Margin = new Thickness(10, 0, 0, 0);
+            liVs.Children.Add(enregistrerVs);
             sigs.Children.Add(liVs);
             sigs.Children.Add(new Border { Height = 6 });
             sigs.Children.Add(Interrupteur(T("Mise à jour automatique chaque jour"),

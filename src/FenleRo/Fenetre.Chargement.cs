@@ -93,14 +93,14 @@ namespace FenleRo
         internal class Correction { public string Libelle; public Action Faire; }
 
         /// <summary>
-        /// Despite the name, this grid has 7 columns: 4 star-sized cells for cards with 14-pixel
+        /// This grid has 7 columns: 4 star-sized cells for cards with 14-pixel
         /// gutters at odd indices between them. Card n goes in column n*2, so only 4 cards fit.
         /// </summary>
-        class UniformGrid4
+        class GrilleCompteurs
         {
             public Grid Grille = new Grid { Margin = new Thickness(0, 0, 0, 0) };
             int n = 0;
-            public UniformGrid4() { for (int i = 0; i < 7; i++) Grille.ColumnDefinitions.Add(new ColumnDefinition { Width = i % 2 == 1 ? new GridLength(14) : new GridLength(1, GridUnitType.Star) }); }
+            public GrilleCompteurs() { for (int i = 0; i < 7; i++) Grille.ColumnDefinitions.Add(new ColumnDefinition { Width = i % 2 == 1 ? new GridLength(14) : new GridLength(1, GridUnitType.Star) }); }
             public TextBlock Ajouter(Fenetre f, string valeur, string libelle, Brush c)
             {
                 StackPanel sp = new StackPanel(); TextBlock vt = new TextBlock { Text = valeur, FontSize = 26, FontWeight = FontWeights.SemiBold, Foreground = c, FontFamily = PoliceTitre };

@@ -93,7 +93,7 @@ namespace FenleRo
             // Iterates over a ToList() snapshot, so the list can still be changed while the rows
             // are being built. The copy into d gives each "Retirer" button its own folder rather
             // than a shared loop variable.
-            foreach (var dX in r.DossiersProteges.ToList()) { var d = dX;
+            foreach (var dossier in r.DossiersProteges.ToList()) { var d = dossier;
                 var l = new Grid { Margin = new Thickness(0, 0, 0, 4) };
                 l.ColumnDefinitions.Add(new ColumnDefinition());
                 l.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -177,12 +177,12 @@ namespace FenleRo
                 ThreadPool.QueueUserWorkItem(_ => {
                     // Entries are sorted by descending Score, so the most suspicious ones are
                     // listed first.
-                    var le = Nettoyage.Entrees().OrderByDescending(x => x.Score).ToList();
+                    var entrees = Nettoyage.Entrees().OrderByDescending(x => x.Score).ToList();
                     // UI elements can only be touched on the dispatcher thread, so the button is
                     // re-enabled and the list is filled through BeginInvoke.
                     Dispatcher.BeginInvoke(new Action(() => {
                         bch.IsEnabled = true;
-                        RemplirDemarrage(liste, le);
+                        RemplirDemarrage(liste, entrees);
                     }));
                 });
             };
@@ -206,7 +206,7 @@ namespace FenleRo
             liste.Children.Add(new Border { Height = 6 });
             // Each row's closure captures its own x. The delete handler removes that exact entry
             // from l and then rebuilds the whole list from l.
-            foreach (var xz in l) { var x = xz;
+            foreach (var x in l) {
                 var lig = new Grid { Margin = new Thickness(0, 8, 0, 0) };
                 lig.ColumnDefinitions.Add(new ColumnDefinition());
                 lig.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

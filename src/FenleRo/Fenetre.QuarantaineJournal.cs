@@ -28,17 +28,17 @@ namespace FenleRo
             List<string> domaines = IA.DomainesABloquer();
             // Malicious sites count only when web protection is on. An empty list while it is on
             // means the signatures have not been loaded.
-            int dns = r.ProtectionWeb ? ProtectionWeb.Domaines().Count : 0;
+            int sitesMalveillants = r.ProtectionWeb ? ProtectionWeb.Domaines().Count : 0;
             // Removing is always allowed, even with nothing configured, so rules set earlier can
             // still be cleared. Applying needs at least one AI domain, one malicious site or the
             // Copilot switch.
-            if (appliquer && domaines.Count == 0 && dns == 0 && !r.CouperCopilot)
+            if (appliquer && domaines.Count == 0 && sitesMalveillants == 0 && !r.CouperCopilot)
             {
                 Message(T("Rien à bloquer"), T("Aucun service n'est réglé sur « Empêcher » et la liste des sites malveillants est vide (mettez à jour les signatures)."));
                 return;
             }
             string detail = appliquer
-                ? T("Windows va demander l'autorisation administrateur.") + "\n\n" + domaines.Count + " " + T("domaines d'IA") + " · " + dns + " " + T("sites malveillants") + (r.BloquerDoH ? " · " + T("DNS chiffré coupé") : "") + (r.CouperCopilot ? " · " + T("Copilot et Recall coupés") : "") + "\n\n" + T("Redémarrez les navigateurs ouverts pour que le blocage s'applique.")
+                ? T("Windows va demander l'autorisation administrateur.") + "\n\n" + domaines.Count + " " + T("domaines d'IA") + " · " + sitesMalveillants + " " + T("sites malveillants") + (r.BloquerDoH ? " · " + T("DNS chiffré coupé") : "") + (r.CouperCopilot ? " · " + T("Copilot et Recall coupés") : "") + "\n\n" + T("Redémarrez les navigateurs ouverts pour que le blocage s'applique.")
                 : T("Windows va demander l'autorisation administrateur pour retirer toutes les règles posées par SELTARIX Antivirus.");
             // Message returns the index of the chosen button: 0 is "Continuer". Closing the dialog
             // or cancelling stops here, before any admin prompt.
@@ -111,8 +111,7 @@ namespace FenleRo
                     // Restoring adds the file to the exclusions, so it will not be flagged again.
                     // That is why the warning is shown first.
                     if (Message(T("Restaurer ce fichier ?"), T("Ne restaurez un fichier que si vous êtes certain qu'il est sain. Il sera ajouté aux exclusions."), T("Restaurer"), T("Annuler")) != 0) return;
-                    string o = Quarantaine.Restaurer(captif);
-                    Message(T("Restauré"), o);
+                    Message(T("Restauré"), Quarantaine.Restaurer(captif));
                     Aller("quarantaine");
                 }, "fantome"));
                 actions.Children.Add(Bouton(T("Supprimer"), () =>

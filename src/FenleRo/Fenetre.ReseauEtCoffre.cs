@@ -329,14 +329,14 @@ namespace FenleRo
         /// </summary>
         bool AllerSuite(string id)
         {
-            bool coffreAction = id == "coffre";
+            bool estCoffre = id == "coffre";
             if (hoteCoffre != null)
             {
-                hoteCoffre.Visibility = coffreAction ? Visibility.Visible : Visibility.Collapsed;
-                enteteAntivirus.Visibility = coffreAction ? Visibility.Collapsed : Visibility.Visible;
-                zoneAntivirus.Visibility = coffreAction ? Visibility.Collapsed : Visibility.Visible;
+                hoteCoffre.Visibility = estCoffre ? Visibility.Visible : Visibility.Collapsed;
+                enteteAntivirus.Visibility = estCoffre ? Visibility.Collapsed : Visibility.Visible;
+                zoneAntivirus.Visibility = estCoffre ? Visibility.Collapsed : Visibility.Visible;
             }
-            if (!coffreAction) return false;
+            if (!estCoffre) return false;
             // actualiser is cleared so no refresh from the previous page runs while the vault is
             // shown.
             pageCourante = id; actualiser = null; ConstruireNavigation();

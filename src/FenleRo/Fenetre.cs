@@ -147,7 +147,7 @@ namespace FenleRo
                 // shows.
                 string lettre = LettreValide(r.LettreFurtif) ? r.LettreFurtif : "V";
                 raccourciActif = RegisterHotKey(hwndFurtif, IdRaccourci, ModCtrl | ModAlt | ModMaj | ModSansRepetition,
-                    (uint)lettre[0]);
+                    lettre[0]);
                 // RegisterHotKey returns false when another program already holds the same
                 // combination. The failure is logged, and raccourciActif stays false so callers
                 // can warn the user.
@@ -681,7 +681,7 @@ namespace FenleRo
             string resultat = null;
             PasswordBox mdp = masque ? new PasswordBox { Style = (Style)Resources[typeof(PasswordBox)] } : null;
             TextBox ligne = masque ? null : new TextBox { Style = (Style)Resources[typeof(TextBox)] };
-            Control saisie = masque ? (Control)mdp : ligne;
+            Control saisie = masque ? mdp : ligne;
             saisie.FontSize = 14;
             saisie.Margin = new Thickness(0, 0, 0, 18);
             StackPanel actions = new StackPanel();
