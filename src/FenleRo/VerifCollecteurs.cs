@@ -90,8 +90,8 @@ namespace FenleRo
             var signeDiscret = Collecteurs.Juger(Collecteurs.CapacitesDe(Faux("clavier", "fenetre", "envoi")), @"C:\x\outil.exe", true, "Éditeur SA");
             V(signeDiscret != null && signeDiscret.Niveau == "moyenne", "frappes + envoi discret dans un programme signé : à vérifier", null);
             // Espionnage complet (+ copie du presse-papiers) dans un programme non signé.
-            var connu = Collecteurs.Juger(Collecteurs.CapacitesDe(Faux("clavier", "fenetre", "ecran", "presse")), @"C:\x\svc.exe", false, null);
-            V(connu != null && connu.Niveau == "haute", "espionnage complet (clavier, fenêtre, écran, presse-papiers) non signé : DANGEREUX", null);
+            var espionComplet = Collecteurs.Juger(Collecteurs.CapacitesDe(Faux("clavier", "fenetre", "ecran", "presse")), @"C:\x\svc.exe", false, null);
+            V(espionComplet != null && espionComplet.Niveau == "haute", "espionnage complet (clavier, fenêtre, écran, presse-papiers) non signé : DANGEREUX", null);
             // Les propres programmes de SELTARIX Sécurité ne se signalent pas eux-mêmes.
             V(Collecteurs.EstNotreProgramme(Process.GetCurrentProcess().MainModule.FileName),
               "SELTARIX Sécurité ne se dénonce pas lui-même", null);

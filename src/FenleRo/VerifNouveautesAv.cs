@@ -113,10 +113,10 @@ namespace FenleRo
             // ===== 4) pare-feu : commandes sûres =====
             Console.WriteLine("Pare-feu");
             string exe = Appli.CheminExe;
-            var ouvrir = Parefeu.OperationsBlocage(exe, true);
-            V(ouvrir.Count == 3 && ouvrir.All(o => o.Action == "commande" && o.Exe == "netsh.exe")
-                && ouvrir[1].Arguments.Contains("dir=out") && ouvrir[2].Arguments.Contains("dir=in")
-                && ouvrir[1].Arguments.Contains("program=\"" + exe + "\""), "");
+            var blocage = Parefeu.OperationsBlocage(exe, true);
+            V(blocage.Count == 3 && blocage.All(o => o.Action == "commande" && o.Exe == "netsh.exe")
+                && blocage[1].Arguments.Contains("dir=out") && blocage[2].Arguments.Contains("dir=in")
+                && blocage[1].Arguments.Contains("program=\"" + exe + "\""), "");
             V(Parefeu.OperationsBlocage(exe, false).Count == 1, "déblocage = suppression de la règle");
             V(!Parefeu.CheminSur("C:\\x\" & calc.exe") && !Parefeu.CheminSur("calc.exe")
                 && !Parefeu.CheminSur("C:\\Windows\\win.ini") && Parefeu.CheminSur(exe),

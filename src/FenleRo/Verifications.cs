@@ -220,10 +220,10 @@ namespace FenleRo
             var cvd = new MemoryStream();
             // 512-byte text header in front of the compressed data. Its fields are read by
             // BaseVirale.ImporterClamAV, and the bytes after the text stay zero.
-            var en_tete = new byte[512];
+            var enteteCvd = new byte[512];
             Encoding.ASCII.GetBytes("ClamAV-VDB:06 Nov 2026 08-00 +0000:"
-                + "1:5:90:X:X:essai:0").CopyTo(en_tete, 0);
-            cvd.Write(en_tete, 0, 512);
+                + "1:5:90:X:X:essai:0").CopyTo(enteteCvd, 0);
+            cvd.Write(enteteCvd, 0, 512);
             // leaveOpen is true so that cvd can still be read once the GZipStream is disposed. The
             // dispose writes the gzip trailer, which is why ToArray is called only after the using
             // block.
@@ -456,9 +456,9 @@ namespace FenleRo
                       "archive RAR 5 : noms et contenu stocke lus",
                       ri.Score + " : " + ri.Resume);
                     // Archive RAR 5 dont les en-têtes sont chiffrés.
-                    var junk = Concat(rarsig,
+                    var rarChiffre = Concat(rarsig,
                         BlocRar5(new byte[]{ 4, 0, 0, 0, 0 }, null));
-                    V(Moteur.AnalyserOctets("secret.rar", junk).Mitre.Contains("T1027.013"),
+                    V(Moteur.AnalyserOctets("secret.rar", rarChiffre).Mitre.Contains("T1027.013"),
                       "archive RAR aux noms chiffres reperee", "");
                     // Même archive au format RAR 4.
                     var ra3 = new List<byte>(new byte[]{0x52, 0x61, 0x72, 0x21, 0x1A, 0x07, 0});
@@ -756,10 +756,10 @@ namespace FenleRo
 
                     // Gros fichier aléatoire : aucun motif ne doit y être trouvé,
                     // et le parcours doit rester rapide même à plusieurs signatures.
-                    var douze = new byte[64 << 20];
-                    new Random(3).NextBytes(douze);
+                    var aleatoires = new byte[64 << 20];
+                    new Random(3).NextBytes(aleatoires);
                     var vite = Stopwatch.StartNew();
-                    var rien = BaseVirale.ParContenu(douze);
+                    var rien = BaseVirale.ParContenu(aleatoires);
                     vite.Stop();
                     V(rien == null,
                       "64 Mo de donnees aleatoires parcourus par les motifs",
@@ -778,12 +778,10 @@ namespace FenleRo
 
                     // ---- Auto-protection de l'antivirus ----
                     Console.WriteLine("Auto-protection de l'antivirus");
-                    bool process = Systeme.ProtegerProcessus();
-                    V(process, "liste de controle posee sur le processus (non-admins ne peuvent ni l'arreter ni l'injecter)", "");
+                    V(Systeme.ProtegerProcessus(), "liste de controle posee sur le processus (non-admins ne peuvent ni l'arreter ni l'injecter)", "");
                     AutoProtection.Durcir();
                     V(true, "durcissement contre l'injection de DLL applique", "");
-                    bool ifeo = AutoProtection.VerifierIFEO();
-                    V(ifeo, "aucun detournement du lancement (Image File Execution Options) sur cet exe", "");
+                    V(AutoProtection.VerifierIFEO(), "aucun detournement du lancement (Image File Execution Options) sur cet exe", "");
                     var alt = AutoProtection.Alterations;
                     AutoProtection.Proteger();
                     // The backup copy sits under Chemins.Racine, which is inside the temporary
@@ -838,12 +836,12 @@ namespace FenleRo
                     // Expected score reductions: 60 with a checked certificate gives 60 / 2 = 30.
                     // 30 with revocation not checked gives 30 − 30/3 = 20. 60 with a Windows
                     // signature gives 60 / 3 = 20.
-                    var nonVerifie = new Verdict { Score = 60, Signe = true, RevocationVerifiee = true };
+                    var verifie = new Verdict { Score = 60, Signe = true, RevocationVerifiee = true };
                     var horsLigne = new Verdict { Score = 30, Signe = true };
-                    var bireque = new Verdict { Score = 60, Signe = true, SigneWindows = true };
-                    V(Moteur.ScoreSigne(nonVerifie, null) == 30 &&
+                    var signeWindows = new Verdict { Score = 60, Signe = true, SigneWindows = true };
+                    V(Moteur.ScoreSigne(verifie, null) == 30 &&
                       Moteur.ScoreSigne(horsLigne, null) == 20 &&
-                      Moteur.ScoreSigne(bireque, null) == 20,
+                      Moteur.ScoreSigne(signeWindows, null) == 20,
                       "reduction : /2 certificat verifie, -1/3 revocation inconnue, /3 Windows", "");
                     string defender = Path.Combine(Environment.GetFolderPath(
                         Environment.SpecialFolder.ProgramFiles),
@@ -854,14 +852,14 @@ namespace FenleRo
                         // could not be checked offline. An unsigned file gives -1, as the next
                         // check shows.
                         int etatDefender = Systeme.EtatSignature(defender, false);
-                        V(etatDefender == 0 || etatDefender == 1,
+                        V(etatDefender == Systeme.SignatureVerifiee || etatDefender == Systeme.SignatureNonVerifiee,
                           "MpCmdRun.exe : signature valide, non revoquee",
-                          etatDefender == 0 ? "revocation verifiee"
+                          etatDefender == Systeme.SignatureVerifiee ? "revocation verifiee"
                               : "revocation non verifiable hors ligne");
                     }
                     string nonSigne = Path.Combine(dossier, "non-signe.exe");
                     File.WriteAllBytes(nonSigne, PeMinimal(1024));
-                    V(Systeme.EtatSignature(nonSigne, false) == -1,
+                    V(Systeme.EtatSignature(nonSigne, false) == Systeme.SansSignature,
                       "programme sans signature reconnu comme tel", "");
                     File.Delete(nonSigne);
 
@@ -968,14 +966,14 @@ namespace FenleRo
 
                     // ---- Quarantaine ----
                     Console.WriteLine("Quarantaine");
-                    string aRisoler = Path.Combine(dossier, "a-isoler.txt");
-                    File.WriteAllText(aRisoler, "contenu de test " + Guid.NewGuid());
-                    string contenu = File.ReadAllText(aRisoler);
+                    string aIsoler = Path.Combine(dossier, "a-isoler.txt");
+                    File.WriteAllText(aIsoler, "contenu de test " + Guid.NewGuid());
+                    string contenu = File.ReadAllText(aIsoler);
 
                     // The file must be gone from its place. Its stored copy must not contain the
                     // plain text, which shows it is encrypted.
-                    var elem = Quarantaine.MettreFichier(aRisoler, "Test", "verification");
-                    V(elem != null && !File.Exists(aRisoler), "fichier retire de son emplacement", "");
+                    var elem = Quarantaine.MettreFichier(aIsoler, "Test", "verification");
+                    V(elem != null && !File.Exists(aIsoler), "fichier retire de son emplacement", "");
                     byte[] chiffre = File.ReadAllBytes(Path.Combine(
                         Chemins.Quarantaine, elem.Id + ".vdq"));
                     V(Encoding.UTF8.GetString(chiffre).IndexOf("contenu de test",
@@ -1236,9 +1234,9 @@ namespace FenleRo
                     // session even when the third argument is false.
                     var sessionDistante = ControleADistance.Analyser(new[] { "svchost", "rdpclip" }, false, TimeSpan.Zero);
                     V(sessionDistante.SessionDistante, "session Bureau a distance (RDP) reperee par rdpclip", "");
-                    var sousSurveillance = ControleADistance.Analyser(new[] { "chrome", "notepad", "explorer" },
+                    var pcOrdinaire = ControleADistance.Analyser(new[] { "chrome", "notepad", "explorer" },
                         false, TimeSpan.Zero);
-                    V(!sousSurveillance.Actif, "PC ordinaire : aucun outil de controle a distance signale", "");
+                    V(!pcOrdinaire.Actif, "PC ordinaire : aucun outil de controle a distance signale", "");
                     // Temps d'inactivité mesuré par l'API utilisateur : lisible
                     V(ControleADistance.Inactivite().TotalMilliseconds >= 0,
                       "temps d'inactivite lisible (GetLastInputInfo)", "");
@@ -1265,8 +1263,8 @@ namespace FenleRo
                     V(Systeme.SignatureCatalogue(pilote) || Systeme.SignatureValide(pilote),
                       "signature d'un pilote Windows reconnue", "");
                     // Un fichier quelconque n'est pas dans les catalogues
-                    string aProteger = Path.Combine(chemin, "donnees", "config.json");
-                    V(!Systeme.SignatureCatalogue(aProteger),
+                    string quelconque = Path.Combine(chemin, "donnees", "config.json");
+                    V(!Systeme.SignatureCatalogue(quelconque),
                       "fichier quelconque : absent des catalogues", "");
 
                     // Logique de comparaison, sans rien lire sur le système
