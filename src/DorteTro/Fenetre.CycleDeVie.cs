@@ -226,12 +226,14 @@ namespace DorteTro
             // protection.
             var bruts = chemins.Where(c => (System.IO.File.Exists(c) || System.IO.Directory.Exists(c))
                 && !Coffre.EstCoffre(c) && Gestion.Trouver(c) == null).ToArray();
+            // Les coffres et les éléments connus attendent leur tour : Tic les traite un à un.
+            cheminsEnAttente.AddRange(chemins.Except(bruts));
             if (bruts.Length > 1) { DialogueProteger(bruts); return; }
             // Un seul élément passe aussi par la boîte ciblée.
             if (bruts.Length == 1) { DialogueProteger(bruts); return; }
-            // When nothing is left to protect, only the first path is handled; the rest are
-            // dropped.
-            if (chemins.Count > 0) TraiterChemin(chemins[0]);
+            // When nothing is left to protect, the first path is handled at once; the rest wait
+            // their turn.
+            if (chemins.Count > 0) { cheminsEnAttente.Remove(chemins[0]); TraiterChemin(chemins[0]); }
         }
 
         /// <summary>Un chemin venu du clic droit ou d'un glisser-déposer.</summary>
@@ -378,6 +380,8 @@ namespace DorteTro
             // Avertissement à l'approche du verrouillage automatique.
             Preavis();
 
+            // Chemins reçus ensemble : le suivant dès qu'aucune boîte n'est ouverte.
+            if (cheminsEnAttente.Count > 0 && voile.Visibility != Visibility.Visible) { var c = cheminsEnAttente[0]; cheminsEnAttente.RemoveAt(0); TraiterChemin(c); }
             // The AI check runs every other tick, about every two seconds.
             if (++tics % 2 != 0) return;
             bool ouverts = CoffreFort.D.Elements.Any(x => x.Deverrouille);
